@@ -1,4 +1,5 @@
 using Zenmetix.App.Core;
+using System.IO;
 using System.Windows;
 
 namespace Zenmetix.App;

@@ -1,0 +1,12 @@
+namespace Zenmetix.App.Core;
+
+/// <summary>
+/// Programdaki modüller. Sıra menü sırası, ana sayfa kartlarının sırası ve dosya açmadaki
+/// önceliktir: bir dosyayı açabilen ilk modül onu açar.
+/// </summary>
+public static class ModuleCatalog
+{
+    public static IReadOnlyList<IModule> Create() =>
+    [
+    ];
+}
