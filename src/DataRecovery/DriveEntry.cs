@@ -1,3 +1,4 @@
+using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
 using Sm = System.Management;
@@ -33,6 +34,36 @@ public sealed record DriveEntry(string Letter, string Label, string Format, long
 
 public static class DriveList
 {
+    /// <summary>Sabit ve çıkarılabilir sürücüler: NTFS/FAT/exFAT olanlar ve okunamayanlar (RAW).</summary>
+    public static List<DriveEntry> Load()
+    {
+        var media = MediaByLetter();
+        var list = new List<DriveEntry>();
+        foreach (var d in DriveInfo.GetDrives())
+        {
+            if (d.DriveType is not (DriveType.Fixed or DriveType.Removable)) continue;
+            var letter = d.Name.TrimEnd('\\', '/', ':');
+            if (letter.Length != 1 || !char.IsAsciiLetter(letter[0])) continue;
+            string format = "", label = "";
+            long size = 0;
+            try
+            {
+                if (d.IsReady)
+                {
+                    format = d.DriveFormat;
+                    label = d.VolumeLabel;
+                    size = d.TotalSize;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { format = ""; }
+            if (format is not ("" or "RAW" or "NTFS" or "FAT" or "FAT32" or "exFAT")) continue;
+            var upper = char.ToUpperInvariant(letter[0]);
+            var (m, bus) = media.TryGetValue(upper, out var mb) ? mb : ("", "");
+            list.Add(new DriveEntry(upper.ToString(), label, format, size, d.DriveType == DriveType.Removable, m, bus));
+        }
+        return list;
+    }
+
     /// <summary>Harf→(medya, bus) haritası. WMI'da harf Partition üzerinde, fiziksel ayrıntı
     /// PhysicalDisk üzerinde — aradaki Disk Numarası bağlar.</summary>
     static Dictionary<char, (string Media, string Bus)> MediaByLetter()

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 namespace Zenmetix.App.Modules.DataRecovery;

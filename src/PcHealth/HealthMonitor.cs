@@ -53,7 +53,7 @@ public sealed class HealthMonitor
         {
             // Yalnız engelleyici bulgular dikkate alınır.
             var blockers = (await Task.Run(() => HealthReport.Evaluate(HealthCollector.Collect())))
-                .Where(f => f.Severity >= FindingSeverity.Blocker).ToList();
+                .Where(f => f.Severity >= Severity.Danger).ToList();
             // Keys are deduplicated so two blockers that differ only in their digits are stored
             // once; the stored list is replaced on every run, not merged.
             var keys = blockers.Select(Key).Distinct().ToList();

@@ -74,7 +74,7 @@ public static class HealthReport
     }
 
     /// <summary>Ölçüm + açıklayıcı kayıtlardan sorun listesi (önce ağır olanlar).</summary>
-    public static List<Finding> Evaluate(HealthSnapshot s, SensorFile? sensors)
+    public static List<Finding> Evaluate(HealthSnapshot s, SensorFile? sensors = null)
     {
         var findings = new List<Finding>();
         void add(Severity severity, string area, string text, string advice) => findings.Add(new Finding(severity, area, text, advice));
@@ -268,7 +268,7 @@ public static class HealthReport
 
     /// <summary>Ekranda gösterilen ayrıntılar.
     /// <paramref name="sensors"/> ölçüm için açılmadıysa sensör grupları hiç konmaz.</summary>
-    public static List<InfoGroup> Groups(HealthSnapshot s, SensorFile? sensors, double? cpuUsage)
+    public static List<InfoGroup> Groups(HealthSnapshot s, SensorFile? sensors, double? cpuUsage = null)
     {
         var groups = new List<InfoGroup>();
 

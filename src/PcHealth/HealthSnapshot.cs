@@ -31,14 +31,14 @@ namespace Zenmetix.App.Modules.PcHealth
         /// false.
         /// </summary>
         public System.Nullable<bool> Virtualization { get; init; }
-        // GPU: Model, VRAM, Driver, DriverDate
-        public System.Collections.Generic.IReadOnlyList<(string Model, long VramBytes, string Driver, System.DateTime? DriverDate, string Isa)> Gpus { get; init; } =
+        // GPU: Name, VRAM, driver version, driver date, display mode
+        public System.Collections.Generic.IReadOnlyList<(string Name, long VramBytes, string DriverVersion, System.DateTime? Date, string Mode)> Gpus { get; init; } =
             System.Array.Empty<(string, long, string, System.DateTime?, string)>();
-        // RAM modules: Capacity, Speed MHz, Form (factor+type), Bank, Manufacturer
-        public System.Collections.Generic.IReadOnlyList<(string Capacity, long CapacityBytes, int Speed, string Form, string Bank, string Man)> MemoryModules { get; init; } =
+        // RAM modules: Slot, Size, Speed MHz, Type, Manufacturer, PartNumber
+        public System.Collections.Generic.IReadOnlyList<(string Slot, long Size, int SpeedMhz, string Type, string Manufacturer, string PartNumber)> MemoryModules { get; init; } =
             System.Array.Empty<(string, long, int, string, string, string)>();
-        // Network: Adapter + Fyzická + IPv4/IPv6
-        public System.Collections.Generic.IReadOnlyList<(string Name, string Type, string Status, long SpeedBps, string Ipv4, string Ipv6)> Networks { get; init; } =
+        // Network: Adapter (connection name), Name (description), Type, Speed, MAC, IP
+        public System.Collections.Generic.IReadOnlyList<(string Adapter, string Name, string Type, long Speed, string Mac, string Ip)> Networks { get; init; } =
             System.Array.Empty<(string, string, string, long, string, string)>();
         public long TotalMemory { get; init; }
         public long AvailableMemory { get; init; }
