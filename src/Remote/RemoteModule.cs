@@ -20,9 +20,8 @@ namespace Zenmetix.App.Modules.Remote
         public void Initialize(IModuleHost host)
         {
             _host = host;
-            // With isHost false the view runs as an embedded module; full-screen changes and file
-            // opening are passed to the host.
-            _view = new RemoteView(isHost: false)
+            // Full-screen changes and file opening are passed to the host.
+            _view = new RemoteView()
             {
                 SetWindowFullScreen = on => _host.SetFullScreen(on),
                 OpenFile = path => _host.OpenFile(path),

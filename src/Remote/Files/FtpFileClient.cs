@@ -115,9 +115,9 @@ public sealed class FtpFileClient : IFileClient
     {
         var info = await Client.GetObjectInfo(path, true, ct);
         if (info != null) return ToEntry(info);
-        // A server with MLSD answers GetObjectInfo reliably, so a null result means the path is
+        // A server with MLST answers GetObjectInfo reliably, so a null result means the path is
         // absent and the slower existence probes are skipped.
-        if (Client.HasFeature(FtpCapability.MLSD)) return null;
+        if (Client.HasFeature(FtpCapability.MLST)) return null;
         if (await Client.FileExists(path, ct))
             return new FileEntry(RemotePath.Name(path), path, false, await Client.GetFileSize(path, -1, ct), null, "", -1, false);
         return await Client.DirectoryExists(path, ct)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Markup;
-using Zenmetix.App.Infrastructure;
 
 namespace Zenmetix.App.Modules.Remote.Files;
 

@@ -8,5 +8,8 @@ public static class ModuleCatalog
 {
     public static IReadOnlyList<IModule> Create() =>
     [
+        new Modules.Remote.RemoteModule(),
+        new Modules.Remote.FtpModule(),
+        new Modules.DataRecovery.DataRecoveryModule(),
     ];
 }
