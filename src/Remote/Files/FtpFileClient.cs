@@ -138,7 +138,7 @@ public sealed class FtpFileClient : IFileClient
     {
         // A resume appends to the remote file, so it relies on the remote length equalling
         // resumeFrom; the local offset is not passed on.
-        var mode = resumeFrom > 0 ? FtpRemoteExists.AddToEnd : FtpRemoteExists.Overwrite;
+        var mode = resumeFrom > 0 ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite;
         FtpStatus status;
         try { status = await Client.UploadFile(localPath, remotePath, mode, false, FtpVerify.None, Wrap(progress), ct); }
         catch (Exception ex) when (ex is not OperationCanceledException && ct.IsCancellationRequested == false && Client.IsConnected) { status = FtpStatus.Failed; }
