@@ -4,21 +4,24 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using WinTextAlignment = System.Windows.TextAlignment;
+using ImageSource = MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource;
 
 namespace Zenmetix.App.Documents;
 
-// Renders a FlowDocument to a paginated PDF through MigraDoc, with page setup,
+// Renders a FlowDocument to a paginated PDF through MigraDoc (MigraDocCore), with page setup,
 // headers/footers, lists, tables and images.
 
 public static class PdfExporter
 {
     public static void Export(System.Windows.Documents.FlowDocument flow, string path)
     {
-        var document = new MigraDoc.DocumentObjectModel.Document();
+        // MigraDocCore loads images through this bridge; it is set once for the whole process.
+        ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+        var document = new MigraDocCore.DocumentObjectModel.Document();
         document.Info.Author = "Zenmetix";
 
         var normal = document.Styles["Normal"]!;
@@ -42,7 +45,7 @@ public static class PdfExporter
             var header = section.Headers.Primary.AddParagraph(headerText);
             header.Format.Alignment = ParagraphAlignment.Center;
             header.Format.Font.Size = 9;
-            header.Format.Font.Color = new MigraDoc.DocumentObjectModel.Color(128, 128, 128);
+            header.Format.Font.Color = new MigraDocCore.DocumentObjectModel.Color(128, 128, 128);
         }
 
         var footerText = DocumentDefaults.GetFooterText(flow).Trim();
@@ -51,7 +54,7 @@ public static class PdfExporter
             var footer = section.Footers.Primary.AddParagraph();
             footer.Format.Alignment = ParagraphAlignment.Center;
             footer.Format.Font.Size = 9;
-            footer.Format.Font.Color = new MigraDoc.DocumentObjectModel.Color(128, 128, 128);
+            footer.Format.Font.Color = new MigraDocCore.DocumentObjectModel.Color(128, 128, 128);
             // When page numbers follow, four spaces separate them from the footer text.
             if (footerText.Length > 0) footer.AddText(footerText + (DocumentDefaults.GetPageNumbers(flow) ? "    " : ""));
             if (DocumentDefaults.GetPageNumbers(flow))
@@ -68,7 +71,8 @@ public static class PdfExporter
         try
         {
             builder.AddBlocks(flow.Blocks, new Target(section.AddParagraph, section.AddTable), 0);
-            var renderer = new PdfDocumentRenderer { Document = document };
+            // Unicode rendering embeds the fonts, so Turkish letters (ğ, ş, ı, İ) survive.
+            var renderer = new PdfDocumentRenderer(true) { Document = document };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(path);
         }
@@ -81,7 +85,7 @@ public static class PdfExporter
     private static double Val(double value, double fallback) => double.IsNaN(value) ? fallback : value;
     private static Unit Pt(double px) => Unit.FromPoint(DocumentDefaults.PxToPt(px));
 
-    private sealed record Target(Func<MigraDoc.DocumentObjectModel.Paragraph> AddParagraph, Func<MigraDoc.DocumentObjectModel.Tables.Table>? AddTable);
+    private sealed record Target(Func<MigraDocCore.DocumentObjectModel.Paragraph> AddParagraph, Func<MigraDocCore.DocumentObjectModel.Tables.Table>? AddTable);
 
     private static readonly Lazy<HashSet<string>> InstalledFonts = new(() =>
         Fonts.SystemFontFamilies.Select(f => f.Source).ToHashSet(StringComparer.OrdinalIgnoreCase));
@@ -150,15 +154,15 @@ public static class PdfExporter
         {
             var listType = list.MarkerStyle switch
             {
-                TextMarkerStyle.None or TextMarkerStyle.Disc or TextMarkerStyle.Circle or TextMarkerStyle.Square or TextMarkerStyle.Box => level % 3 switch
+                TextMarkerStyle.None or TextMarkerStyle.Disc or TextMarkerStyle.Circle or TextMarkerStyle.Square or TextMarkerStyle.Box => (level % 3) switch
                 {
-                    0 => MigraDoc.DocumentObjectModel.ListType.BulletList1,
-                    1 => MigraDoc.DocumentObjectModel.ListType.BulletList2,
-                    _ => MigraDoc.DocumentObjectModel.ListType.BulletList3
+                    0 => MigraDocCore.DocumentObjectModel.ListType.BulletList1,
+                    1 => MigraDocCore.DocumentObjectModel.ListType.BulletList2,
+                    _ => MigraDocCore.DocumentObjectModel.ListType.BulletList3
                 },
-                TextMarkerStyle.LowerRoman => MigraDoc.DocumentObjectModel.ListType.NumberList3,
-                TextMarkerStyle.LowerLatin => MigraDoc.DocumentObjectModel.ListType.NumberList2,
-                _ => MigraDoc.DocumentObjectModel.ListType.NumberList1
+                TextMarkerStyle.LowerRoman => MigraDocCore.DocumentObjectModel.ListType.NumberList3,
+                TextMarkerStyle.LowerLatin => MigraDocCore.DocumentObjectModel.ListType.NumberList2,
+                _ => MigraDocCore.DocumentObjectModel.ListType.NumberList1
             };
 
             var first = true;
@@ -195,7 +199,7 @@ public static class PdfExporter
             }
         }
 
-        private MigraDoc.DocumentObjectModel.Paragraph AddParagraph(System.Windows.Documents.Paragraph p, Target target, ListInfo? listInfo, int listLevel)
+        private MigraDocCore.DocumentObjectModel.Paragraph AddParagraph(System.Windows.Documents.Paragraph p, Target target, ListInfo? listInfo, int listLevel)
         {
             var paragraph = target.AddParagraph();
             var format = paragraph.Format;
@@ -223,8 +227,8 @@ public static class PdfExporter
 
             if (p.BorderBrush is SolidColorBrush border && p.BorderThickness is var bt && bt.Left + bt.Top + bt.Right + bt.Bottom > 0)
             {
-                var borderColor = new MigraDoc.DocumentObjectModel.Color(border.Color.R, border.Color.G, border.Color.B);
-                void Side(MigraDoc.DocumentObjectModel.Border b, double width)
+                var borderColor = new MigraDocCore.DocumentObjectModel.Color(border.Color.R, border.Color.G, border.Color.B);
+                void Side(MigraDocCore.DocumentObjectModel.Border b, double width)
                 {
                     if (width <= 0) return;
                     // Hairline borders are raised to at least 0.5 pt so they stay visible in the
@@ -241,18 +245,18 @@ public static class PdfExporter
             }
 
             if (p.Background is SolidColorBrush background && background.Color.A > 0)
-                format.Shading.Color = new MigraDoc.DocumentObjectModel.Color(background.Color.R, background.Color.G, background.Color.B);
+                format.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(background.Color.R, background.Color.G, background.Color.B);
             // Paragraphs inside lists are indented by their nesting level.
             if (listLevel > 0)
             {
                 // List paragraphs ignore the WPF margins and text indent. They indent 18 pt per
                 // level and use a -12 pt hanging first line so the marker sits to the left of the
                 // text.
-                format.LeftIndent = MigraDoc.DocumentObjectModel.Unit.FromPoint(18 * listLevel);
+                format.LeftIndent = MigraDocCore.DocumentObjectModel.Unit.FromPoint(18 * listLevel);
                 if (listInfo is not null)
                 {
                     format.ListInfo = listInfo;
-                    format.FirstLineIndent = MigraDoc.DocumentObjectModel.Unit.FromPoint(-12);
+                    format.FirstLineIndent = MigraDocCore.DocumentObjectModel.Unit.FromPoint(-12);
                 }
             }
             else
@@ -275,7 +279,7 @@ public static class PdfExporter
             return paragraph;
         }
 
-        private void AddInlines(InlineCollection inlines, MigraDoc.DocumentObjectModel.Paragraph mp)
+        private void AddInlines(InlineCollection inlines, MigraDocCore.DocumentObjectModel.Paragraph mp)
         {
             foreach (var inline in inlines)
             {
@@ -302,10 +306,10 @@ public static class PdfExporter
             }
         }
 
-        private static void AddRun(System.Windows.Documents.Run run, MigraDoc.DocumentObjectModel.Paragraph mp)
+        private static void AddRun(System.Windows.Documents.Run run, MigraDocCore.DocumentObjectModel.Paragraph mp)
             => AddRun(run, mp.AddFormattedText, () => mp.AddTab());
 
-        private static void AddRun(System.Windows.Documents.Run run, Func<string, MigraDoc.DocumentObjectModel.FormattedText> add, Action addTab)
+        private static void AddRun(System.Windows.Documents.Run run, Func<string, MigraDocCore.DocumentObjectModel.FormattedText> add, Action addTab)
         {
             // Tabs become real MigraDoc tabs between the text pieces, and carriage returns are
             // dropped. Empty pieces still produce their tab, so "a\t\tb" gives two tabs.
@@ -324,14 +328,14 @@ public static class PdfExporter
                 font.Bold = run.FontWeight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight();
                 font.Italic = run.FontStyle == FontStyles.Italic || run.FontStyle == FontStyles.Oblique;
                 var (documentUnderline, baseline) = Decorations(run);
-                if (documentUnderline) font.Underline = Underline.Single;
+                if (documentUnderline) font.Underline = MigraDocCore.DocumentObjectModel.Underline.Single;
                 if (baseline == BaselineAlignment.Superscript) font.Superscript = true;
                 else if (baseline == BaselineAlignment.Subscript) font.Subscript = true;
                 else font.Size = DocumentDefaults.PxToPt(run.FontSize);
                 if (run.Foreground is SolidColorBrush brush)
                 {
                     var c = brush.Color;
-                    font.Color = new MigraDoc.DocumentObjectModel.Color(c.R, c.G, c.B);
+                    font.Color = new MigraDocCore.DocumentObjectModel.Color(c.R, c.G, c.B);
                 }
             }
         }
@@ -353,7 +357,7 @@ public static class PdfExporter
             return (underline, baseline);
         }
 
-        private void AddImage(MigraDoc.DocumentObjectModel.Paragraph paragraph, Image image)
+        private void AddImage(MigraDocCore.DocumentObjectModel.Paragraph paragraph, Image image)
         {
             if (image.Source is not BitmapSource source) return;
 
@@ -387,7 +391,7 @@ public static class PdfExporter
             // For example, a 1200×600 image in 600 px of content becomes 600×300.
             if (width > _contentWidthPx) { height *= _contentWidthPx / width; width = _contentWidthPx; }
 
-            var mi = paragraph.AddImage(path);
+            var mi = paragraph.AddImage(ImageSource.FromFile(path));
             mi.Width = Pt(width);
             mi.Height = Pt(height);
             mi.LockAspectRatio = true;
@@ -395,7 +399,7 @@ public static class PdfExporter
             if (image.Margin.Top > 0) paragraph.Format.SpaceBefore = Pt(image.Margin.Top);
         }
 
-        private void AddTable(System.Windows.Documents.Table table, MigraDoc.DocumentObjectModel.Tables.Table md)
+        private void AddTable(System.Windows.Documents.Table table, MigraDocCore.DocumentObjectModel.Tables.Table md)
         {
             var rows = table.RowGroups.SelectMany(g => g.Rows).ToList();
             // The column count is the larger of the declared columns and the widest row, where a
@@ -444,7 +448,7 @@ public static class PdfExporter
                     if (cell.Background is SolidColorBrush bg)
                     {
                         var c = bg.Color;
-                        target.Shading.Color = new MigraDoc.DocumentObjectModel.Color(c.R, c.G, c.B);
+                        target.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(c.R, c.G, c.B);
                     }
                     // Cells get a target with no table factory, so a table inside a cell is
                     // written as tab-separated text rather than a nested table.
