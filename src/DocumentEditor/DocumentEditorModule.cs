@@ -1,3 +1,6 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Input;
 
 using Zenmetix.App.Core;

@@ -7,9 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Zenmetix.App.Abstractions.Module;
-using Zenmetix.App.Abstractions.UI;
-using Zenmetix.App.ContentLifetime;
 using Zenmetix.App.Documents;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -51,7 +48,7 @@ namespace Zenmetix.App.Modules.DocumentEditor
             menu.Items.Add(MenuAction("Her Sözcüğün İlk Harfi Büyük", () => ChangeCase(CaseMode.Title)));
             menu.Items.Add(MenuAction("bÜYÜK/kÜÇÜK hARF dEĞİŞTİR", () => ChangeCase(CaseMode.Toggle)));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuAction("Sırayla değiştir", () => ChangeCase(null), "Shift+F3"));
+            menu.Items.Add(MenuAction("Sırayla değiştir", () => ChangeCase(null), gesture: "Shift+F3"));
             menu.IsOpen = true;
         }
 
@@ -364,9 +361,9 @@ namespace Zenmetix.App.Modules.DocumentEditor
             var menu = new ContextMenu();
             menu.Items.Add(MenuAction("Tablo…", () => InsertTable_Click(this, new RoutedEventArgs())));
             menu.Items.Add(MenuAction("Resim…", () => InsertImage_Click(this, new RoutedEventArgs())));
-            menu.Items.Add(MenuAction("Sayfa sonu", InsertPageBreak, "Ctrl+Enter"));
+            menu.Items.Add(MenuAction("Sayfa sonu", InsertPageBreak, gesture: "Ctrl+Enter"));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuAction("Köprü (bağlantı)…", InsertHyperlink, "Ctrl+K"));
+            menu.Items.Add(MenuAction("Köprü (bağlantı)…", InsertHyperlink, gesture: "Ctrl+K"));
             menu.Items.Add(MenuAction("Simge…", () => ShowSymbols((FrameworkElement)sender)));
 
             var date = new MenuItem { Header = "Tarih ve saat" };

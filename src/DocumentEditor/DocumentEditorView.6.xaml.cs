@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Zenmetix.App.Core.Services;
 using Zenmetix.App.Documents;
 
 namespace Zenmetix.App.Modules.DocumentEditor;
@@ -122,9 +121,9 @@ public partial class DocumentEditorView : UserControl
         // the page the slice STARTS on (slice tops are exact boundaries, so
         // a caret sitting there must map to the page BELOW, not above)
         for (var i = 0; i < tab.Slices.Count; i++)
-            if (tab.Slices[i].T <= y + 0.5) sheet = i;
+            if (tab.Slices[i].Top <= y + 0.5) sheet = i;
         // With no slices, the editor is treated as starting at the top margin of page 0.
-        var sTop = tab.Slices.Count > 0 ? tab.Slices[sheet].T : pad.Top;
+        var sTop = tab.Slices.Count > 0 ? tab.Slices[sheet].Top : pad.Top;
         return PageOrigin(tab, sheet).Y + pad.Top + (y - sTop);
     }
 

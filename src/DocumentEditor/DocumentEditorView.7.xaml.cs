@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Zenmetix.App.Documents;
-using Zenmetix.App.Modules.DocumentEditor.Controls;
 
 namespace Zenmetix.App.Modules.DocumentEditor;
 
@@ -283,9 +282,9 @@ public partial class DocumentEditorView : UserControl
         }
     }
 
-    private MenuItem MenuAction(string header, Action action, bool asChange = true, string? gesture = null)
+    private MenuItem MenuAction(string header, Action action, bool asChange = true, string? gesture = null, bool keepOpen = false)
     {
-        var item = new MenuItem { Header = header, InputGestureText = gesture ?? "" };
+        var item = new MenuItem { Header = header, InputGestureText = gesture ?? "", StaysOpenOnClick = keepOpen };
         item.Click += (_, _) =>
         {
             // Changes are wrapped in one undo unit and mark the document dirty.

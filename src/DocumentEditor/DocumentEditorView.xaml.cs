@@ -37,7 +37,6 @@ namespace Zenmetix.App.Modules.DocumentEditor
         private readonly DispatcherTimer _countTimer;
         private bool _updatingToolbar;
         private bool _loading;
-        private bool _pickingHighlight;
         private bool _toolbarScheduled;
         private const double PageGap = 24;
         private const int SpellCheckLimit = 150_000;
