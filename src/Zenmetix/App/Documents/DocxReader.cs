@@ -265,7 +265,6 @@ public static class DocxReader
             {
                 while (lists.Peek() != owner)
                     lists.Pop();
-                paragraph.ClearValue(Block.MarginProperty);
                 owner.Item.Blocks.Add(paragraph);
                 return;
             }
