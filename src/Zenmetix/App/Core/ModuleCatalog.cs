@@ -9,5 +9,8 @@ public static class ModuleCatalog
     public static IReadOnlyList<IModule> Create() =>
     [
         new Modules.DocumentEditor.DocumentEditorModule(),
+        new Modules.Remote.RemoteModule(),
+        new Modules.Remote.FtpModule(),
+        new Modules.DataRecovery.DataRecoveryModule(),
     ];
 }
