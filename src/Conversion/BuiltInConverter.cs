@@ -567,7 +567,7 @@ public sealed partial class BuiltInConverter : IFileConverter, IDisposable
         var height = (uint)(page.Height * TwipsPerPoint);
         bool landscape = page.Width > page.Height;
         return new SectionProperties(
-            new PageSize
+            new DocumentFormat.OpenXml.Wordprocessing.PageSize
             {
                 Width = width,
                 Height = height,
