@@ -8,5 +8,9 @@ public static class ModuleCatalog
 {
     public static IReadOnlyList<IModule> Create() =>
     [
+        new Modules.PdfTools.PdfToolsModule(),
+        new Modules.TextTools.TextToolsModule(),
+        new Modules.Conversion.ConversionModule(),
+        new Modules.ImageProcessing.ImageProcessingModule(),
     ];
 }
