@@ -209,9 +209,16 @@ public partial class PdfToolsView : UserControl
         var selected = Selected();
         if (selected.Count == 0) return;
         // Her kopya kendi sayfasının hemen arkasına girer.
+        var copies = new List<PdfPageItem>();
         foreach (var item in Enumerable.Reverse(selected))
-            _pages.Insert(_pages.IndexOf(item) + 1, item.Clone());
+        {
+            var copy = item.Clone();
+            copies.Add(copy);
+            _pages.Insert(_pages.IndexOf(item) + 1, copy);
+        }
         Changed();
+        // Küçük resmi henüz çizilmemiş bir sayfanın kopyası kendi küçük resmini alır.
+        _ = RenderThumbnailsAsync(copies.Where(c => c.Thumbnail is null).ToList());
     }
 
     private void Delete_Click(object sender, RoutedEventArgs e)
