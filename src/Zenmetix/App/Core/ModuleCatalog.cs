@@ -12,5 +12,9 @@ public static class ModuleCatalog
         new Modules.Remote.RemoteModule(),
         new Modules.Remote.FtpModule(),
         new Modules.DataRecovery.DataRecoveryModule(),
+        new Modules.PdfTools.PdfToolsModule(),
+        new Modules.TextTools.TextToolsModule(),
+        new Modules.Conversion.ConversionModule(),
+        new Modules.ImageProcessing.ImageProcessingModule(),
     ];
 }
