@@ -63,6 +63,63 @@ public sealed class TextEditorView : UserControl
     private double _fontSize = 14;
     private bool _updatingLanguage;
 
+    public TextEditorView()
+    {
+        _wrapButton = Toggle("\uE751", "Sözcük kaydır", icon: true);
+        _wrapButton.Click += WrapButton_Click;
+        var toolbar = BuildToolbar();
+
+        _findBox = new TextBox { Width = 260, Padding = new Thickness(3, 2, 3, 2), VerticalContentAlignment = VerticalAlignment.Center };
+        _replaceBox = new TextBox { Width = 260, Padding = new Thickness(3, 2, 3, 2), VerticalContentAlignment = VerticalAlignment.Center };
+        _replaceRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+        _matchCase = Toggle("Aa", "Büyük/küçük harf duyarlı");
+        _wholeWord = Toggle("ab", "Tam sözcük");
+        _regex = Toggle(".*", "Düzenli ifade");
+        _matchCount = new TextBlock { Foreground = Muted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
+        _searchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+        _searchTimer.Tick += SearchTimer_Tick;
+        _findBar = BuildFindBar();
+
+        _position = StatusText();
+        _selection = StatusText();
+        _encoding = StatusText();
+        _newLine = StatusText();
+        _zoomText = StatusText();
+        _language = new ComboBox { MinWidth = 120, Margin = new Thickness(0, 1, 0, 1), Focusable = false };
+        var statusBar = BuildStatusBar();
+
+        _plusTab = new TabItem { Header = "+", ToolTip = "Yeni sekme (Ctrl+N)", Padding = new Thickness(10, 2, 10, 2) };
+        _plusTab.PreviewMouseLeftButtonDown += PlusTab_MouseDown;
+        _tabControl = new TabControl { BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0) };
+        _tabControl.Items.Add(_plusTab);
+        _tabControl.SelectionChanged += Tabs_SelectionChanged;
+
+        // Files dropped anywhere on the editor open as tabs; the text box would take them as text.
+        AllowDrop = true;
+        PreviewDragOver += (_, e) =>
+        {
+            if (!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) return;
+            e.Effects = System.Windows.DragDropEffects.Copy;
+            e.Handled = true;
+        };
+        PreviewDrop += (sender, e) =>
+        {
+            if (!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) return;
+            Editor_Drop(sender, e);
+            e.Handled = true;
+        };
+
+        var root = new DockPanel();
+        DockPanel.SetDock(toolbar, Dock.Top);
+        DockPanel.SetDock(_findBar, Dock.Top);
+        DockPanel.SetDock(statusBar, Dock.Bottom);
+        root.Children.Add(toolbar);
+        root.Children.Add(_findBar);
+        root.Children.Add(statusBar);
+        root.Children.Add(_tabControl);
+        Content = root;
+    }
+
     public event EventHandler? NewRequested;
     public event EventHandler<string>? FileDropped;
     public event EventHandler<TextEditorTab>? CloseRequested;
