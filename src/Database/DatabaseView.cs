@@ -427,7 +427,7 @@ public sealed class DatabaseView : UserControl
     // ── Bağlantılar ────────────────────────────────────────────────────────────
 
     /// <summary>Oturum kaydı için açık SQL sekmeleri: bağlantı kimliği, veritabanı ve metin.</summary>
-    public IEnumerable<(string Id, string Database, string Sql)> QueryTabs()
+    public IEnumerable<(string ConnectionId, string Database, string Sql)> QueryTabs()
         => _tabs.Items.OfType<TabItem>().Select(t => t.Tag).OfType<QueryTab>().Select(q => (q.Info.Id, q.Database, q.Editor.Text));
     public bool SessionDirty { get; set; }
     public DbConnectionInfo? ConnectionById(string id) => _connections.FirstOrDefault(c => c.Id == id);
@@ -624,7 +624,7 @@ public sealed class DatabaseView : UserControl
         // A table data tab with pending edits is saved without asking before it closes. If the
         // save fails, the tab stays open.
         if (item.Tag is TableDataTab data && data.CommitAndCheckChanges()
-            && !await data.SaveAsync(ask: false)) return;
+            && !await data.SaveAsync()) return;
         _tabs.Items.Remove(item);
         // Closing a query tab changes the set of tabs that QueryTabs reports, so the session is
         // marked as changed.
@@ -664,7 +664,7 @@ public sealed class DatabaseView : UserControl
     private static async Task SaveThenCloseAsync(List<TableDataTab> dirty, Window window)
     {
         foreach (TableDataTab t in dirty)
-            if (!await t.SaveAsync(ask: false)) return;
+            if (!await t.SaveAsync()) return;
         window.Close();
     }
 

@@ -46,20 +46,20 @@ public sealed class DbMetadata : IAsyncDisposable
         }
     }
 
-    public async Task<List<string>> DatabasesAsync(CancellationToken ct) =>
+    public async Task<List<string>> DatabasesAsync(CancellationToken ct = default) =>
         _databases ??= await WithSessionAsync(null, s => s.Dialect.DatabasesAsync(s.Connection, ct), ct);
 
-    public async Task<string> DefaultDatabaseAsync(CancellationToken ct) =>
+    public async Task<string> DefaultDatabaseAsync(CancellationToken ct = default) =>
         Info.Kind == DbKind.Sqlite ? "main" : await WithSessionAsync(null, s => Task.FromResult(s.Database), ct);
 
-    public async Task<List<DbObjectRef>> ObjectsAsync(string database, CancellationToken ct)
+    public async Task<List<DbObjectRef>> ObjectsAsync(string database, CancellationToken ct = default)
     {
         if (!_objects.TryGetValue(database, out var cached))
             _objects[database] = cached = await WithSessionAsync(database, s => s.Dialect.ObjectsAsync(s.Connection, database, ct), ct);
         return cached;
     }
 
-    public async Task<List<DbColumn>> ColumnsAsync(string database, DbObjectRef table, CancellationToken ct)
+    public async Task<List<DbColumn>> ColumnsAsync(string database, DbObjectRef table, CancellationToken ct = default)
     {
         var key = (database, table.Schema, table.Name);
         if (!_columns.TryGetValue(key, out var cached))
@@ -67,7 +67,7 @@ public sealed class DbMetadata : IAsyncDisposable
         return cached;
     }
 
-    public Task<string> CreateScriptAsync(string database, DbObjectRef o, CancellationToken ct) =>
+    public Task<string> CreateScriptAsync(string database, DbObjectRef o, CancellationToken ct = default) =>
         WithSessionAsync(database, s => s.Dialect.CreateScriptAsync(s.Connection, database, o, ct), ct);
 
     public IReadOnlyList<DbObjectRef> CachedObjects(string database) =>

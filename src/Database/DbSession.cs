@@ -47,7 +47,7 @@ public sealed class DbSession : IAsyncDisposable
     /// <summary>Veritabanı kendisinden geçen bilgi mesajları (SQL Server 'PRINT' gibi) — sonuç paneline düşer.</summary>
     public event Action<string>? Message;
 
-    public async Task OpenAsync(string database, CancellationToken ct)
+    public async Task OpenAsync(string? database, CancellationToken ct = default)
     {
         LastUsedUtc = DateTime.UtcNow;
         // Only the database connection is replaced. The SSH tunnel is kept and reused below if it
@@ -86,7 +86,7 @@ public sealed class DbSession : IAsyncDisposable
 
     /// <summary>Bağlantıyı istenen veritabanına geçirir; bağlantı kapalıysa ya da motor bunu gerektiriyorsa
     /// bağlantı o veritabanıyla yeniden kuruluyor.</summary>
-    public async Task UseDatabaseAsync(string database, CancellationToken ct)
+    public async Task UseDatabaseAsync(string database, CancellationToken ct = default)
     {
         if (database == Database && IsOpen) return;
 

@@ -3,7 +3,7 @@ using System.Data;
 namespace Zenmetix.App.Modules.Database;
 
 /// <summary>One result set: its table, how many rows the statement affected, and whether it was cut short.</summary>
-public sealed record QueryResult(DataTable? Table, int RecordsAffected, bool Truncated);
+public sealed record QueryResult(DataTable? Table, int RecordsAffected, bool Truncated = false);
 
 /// <summary>
 /// What executing a script produced: every result set in the order it arrived, plus the messages

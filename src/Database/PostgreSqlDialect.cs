@@ -9,7 +9,7 @@ namespace Zenmetix.App.Modules.Database;
 /// </summary>
 public sealed class PostgreSqlDialect : DbDialect
 {
-    public override DbConnection CreateConnection(DbConnectionInfo info, string host, int port, string database)
+    public override DbConnection CreateConnection(DbConnectionInfo info, string host, int port, string? database)
     {
         var builder = new NpgsqlConnectionStringBuilder(info.Options);
         builder.Host = host;

@@ -35,12 +35,12 @@ public sealed partial class QueryTab : IAsyncDisposable
     private bool _changingDatabase;
     private const int AllRowsIndex = 4;
 
-    public QueryTab(DbMetadata metadata, string database, string initialSql = "")
+    public QueryTab(DbMetadata metadata, string? database, string initialSql = "")
     {
         _metadata = metadata;
         _session = new DbSession(metadata.Info);
         _session.IdleClosed += minutes => _status.Dispatcher.BeginInvoke(() => _status.Text = $"Bağlantı {minutes} dk kullanılmadığı için kapatıldı; sonraki işlemde kendiliğinden yeniden açılır.");
-        Editor = new TextEditor
+        Editor = new ICSharpCode.AvalonEdit.TextEditor
         {
             ShowLineNumbers = true, FontFamily = new FontFamily("Cascadia Mono, Consolas, Courier New"),
             FontSize = 14, SyntaxHighlighting = HighlightingManager.Instance.GetDefinition("TSQL"),
@@ -154,7 +154,7 @@ public sealed partial class QueryTab : IAsyncDisposable
     static readonly Brush Bar = Frozen(Color.FromRgb(247, 247, 247));
     static readonly Brush Line = Frozen(Color.FromRgb(221, 221, 221));
 
-    public TextEditor Editor { get; }
+    public ICSharpCode.AvalonEdit.TextEditor Editor { get; }
     public FrameworkElement View { get; }
     public DbConnectionInfo Info => _metadata.Info;
     public string Database { get; private set; }

@@ -7,7 +7,7 @@ namespace Zenmetix.App.Modules.Database;
 public static class SqlSplitter
 {
     /// <summary>Every statement in order, as (start, end at the ';', trimmed text).</summary>
-    public static List<(int From, int To, string Sql)> Statements(string sql)
+    public static List<(int start, int end, string text)> Statements(string sql)
     {
         var result = new List<(int, int, string)>();
         var from = 0;
@@ -72,7 +72,7 @@ public static class SqlSplitter
     /// <summary>
     /// Statements as plain text, split on semicolons outside literals and comments.
     /// </summary>
-    public static List<string> BySemicolon(string sql) => Statements(sql).Select(s => s.Sql).ToList();
+    public static List<string> BySemicolon(string sql) => Statements(sql).Select(s => s.text).ToList();
 
     /// <summary>The GO form (SQL Server): a line reading GO separates batches.</summary>
     public static List<string> ByGo(string sql)

@@ -10,7 +10,7 @@ namespace Zenmetix.App.Modules.Database;
 /// </summary>
 public sealed class SqliteDialect : DbDialect
 {
-    public override DbConnection CreateConnection(DbConnectionInfo info, string host, int port, string database)
+    public override DbConnection CreateConnection(DbConnectionInfo info, string host, int port, string? database)
     {
         var options = new SqliteConnectionStringBuilder(info.Options);
         options.DataSource = info.FilePath;

@@ -9,5 +9,6 @@ public static class ModuleCatalog
     public static IReadOnlyList<IModule> Create() =>
     [
         new Modules.TextEditor.TextEditorModule(),
+        new Modules.Database.DatabaseModule(),
     ];
 }
