@@ -32,7 +32,15 @@ public sealed class TextDocument
     internal TextDocument(TextBox box)
     {
         _box = box;
-        _box.TextChanged += (_, _) => { _text = null; _lineStarts = null; };
+        // The box may report the caret move of an edit before the text change: both drop the copy.
+        _box.TextChanged += (_, _) => Invalidate();
+        _box.SelectionChanged += (_, _) => Invalidate();
+    }
+
+    private void Invalidate()
+    {
+        _text = null;
+        _lineStarts = null;
     }
 
     public string Text
