@@ -200,6 +200,27 @@ public class DbDialectTests
     }
 }
 
+public class ResultReadingTests
+{
+    [Fact]
+    public async Task ReadTableNamesColumnsUniquelyShowsBytesAsHexAndStopsAtTheRowLimit()
+    {
+        await using var c = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:");
+        await c.OpenAsync();
+        await using var command = c.CreateCommand();
+        command.CommandText = "SELECT 1 AS Id, 2 AS id, 3 AS \"\", x'00ff' AS b, zeroblob(40) AS z UNION ALL SELECT 4, 5, 6, NULL, NULL UNION ALL SELECT 7, 8, 9, NULL, NULL";
+        await using var reader = await command.ExecuteReaderAsync();
+
+        var (table, truncated) = await DbSession.ReadTableAsync(reader, 2, default);
+
+        Assert.Equal(["Id", "id (2)", "(sütun 3)", "b", "z"], table.Columns.Cast<DataColumn>().Select(col => col.ColumnName));
+        Assert.True(truncated);
+        Assert.Equal(2, table.Rows.Count);
+        Assert.Equal("0x00FF", table.Rows[0]["b"]);
+        Assert.Equal("0x" + new string('0', 64) + "… (40 bayt)", table.Rows[0]["z"]);
+    }
+}
+
 public class SqlSplitterTests
 {
     [Fact]
