@@ -122,12 +122,14 @@ public class CompletionWindow : Window
             item?.Complete(_area, segment, e);
             _area.Focus();
         };
-        _area.PreviewKeyDown += Area_PreviewKeyDown;
+        // Keys are taken where they start to tunnel (the window), before the text area's own handling.
+        UIElement keys = Owner is { } owner ? owner : _area;
+        keys.PreviewKeyDown += Area_PreviewKeyDown;
         _area.SelectionChanged += Area_CaretMoved;
         _area.LostKeyboardFocus += Area_LostKeyboardFocus;
         Closed += (_, _) =>
         {
-            _area.PreviewKeyDown -= Area_PreviewKeyDown;
+            keys.PreviewKeyDown -= Area_PreviewKeyDown;
             _area.SelectionChanged -= Area_CaretMoved;
             _area.LostKeyboardFocus -= Area_LostKeyboardFocus;
         };

@@ -64,7 +64,8 @@ public sealed class TextView
             while (to < end && text[to] is not ('\r' or '\n')) to++;
             var a = _area.GetRectFromCharacterIndex(Math.Min(from, text.Length));
             var b = _area.GetRectFromCharacterIndex(Math.Min(to, text.Length));
-            if (!a.IsEmpty && !b.IsEmpty)
+            // An empty piece (a match of a bare line break) is marked only where the segment starts.
+            if (!a.IsEmpty && !b.IsEmpty && (to > from || from == offset))
             {
                 if (Math.Abs(a.Top - b.Top) < 0.5)
                     yield return new Rect(a.Left, a.Top, Math.Max(b.Left - a.Left, to > from ? 0 : 4), a.Height);
