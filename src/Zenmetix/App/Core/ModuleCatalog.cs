@@ -16,5 +16,7 @@ public static class ModuleCatalog
         new Modules.TextTools.TextToolsModule(),
         new Modules.Conversion.ConversionModule(),
         new Modules.ImageProcessing.ImageProcessingModule(),
+        new Modules.TextEditor.TextEditorModule(),
+        new Modules.Database.DatabaseModule(),
     ];
 }
