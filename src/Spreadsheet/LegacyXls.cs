@@ -85,23 +85,6 @@ public static class LegacyXls
                         {
                             cell.Style.NumberFormat.NumberFormatId = 49;
                         }
-
-                        var style = reader.GetCellStyle(columnIndex);
-                        if (style.HorizontalAlignment != ExcelDataReader.HorizontalAlignment.General)
-                        {
-                            cell.Style.Alignment.Horizontal = style.HorizontalAlignment switch
-                            {
-                                ExcelDataReader.HorizontalAlignment.Centered => XLAlignmentHorizontalValues.Center,
-                                ExcelDataReader.HorizontalAlignment.Right => XLAlignmentHorizontalValues.Right,
-                                ExcelDataReader.HorizontalAlignment.Justified => XLAlignmentHorizontalValues.Justify,
-                                _ => XLAlignmentHorizontalValues.Left,
-                            };
-                        }
-
-                        if (style.IndentLevel > 0)
-                        {
-                            cell.Style.Alignment.Indent = style.IndentLevel;
-                        }
                     }
                 }
 
