@@ -9,7 +9,7 @@ namespace Zenmetix.App.Modules.Spreadsheet;
 /// <summary>
 /// .xls (BIFF) reader. ClosedXML only opens .xlsx, so a legacy workbook is
 /// read into a new workbook with its values (a formula shows its last
-/// calculated result), number formats, horizontal alignment, indents, row
+/// calculated result), number formats, row
 /// heights, column widths and merged ranges.
 /// </summary>
 public static class LegacyXls
