@@ -1,9 +1,4 @@
 using ClosedXML.Excel;
-using Zenmetix.App.Behaviors;
-using Zenmetix.App.Controllers;
-using Zenmetix.App.Converters;
-using Zenmetix.App.Modules.Sheets;
-using Zenmetix.App.Theming;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Microsoft.Win32;
-using Zenmetix.App.Models;
 using System;
 using System.Globalization;
 using System.Windows;

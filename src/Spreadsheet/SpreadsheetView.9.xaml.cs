@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
 using ClosedXML.Excel;
-using Zenmetix.App.Models;
 
 namespace Zenmetix.App.Modules.Spreadsheet;
 
