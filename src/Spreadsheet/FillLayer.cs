@@ -518,7 +518,7 @@ public sealed class FillLayer : Canvas
         e.Handled = true;
         // Farenin altındaki hücre (seçime kıstırılarak) taşıma çapası
         // olur; bulunamazsa seçimin sol üst hücresi.
-        var anchor = PointOverlay.Locate(_tab, this,
+        (int row, int column) anchor = PointOverlay.Locate(_tab, this,
                 e.GetPosition(this), false) is { } a
             ? a
             : (box.top, box.left);

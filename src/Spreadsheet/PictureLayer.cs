@@ -556,10 +556,10 @@ public sealed class PictureLayer : Canvas
         var before = PictureState.Of(picture);
         var after = before with
         {
-            Row = cell.row,
-            Column = cell.column,
-            OffsetX = (int)Math.Round(cell.offsetX),
-            OffsetY = (int)Math.Round(cell.offsetY),
+            Row = cell.Row,
+            Column = cell.Column,
+            OffsetX = (int)Math.Round(cell.Dx),
+            OffsetY = (int)Math.Round(cell.Dy),
             Width = Math.Max(4, (int)Math.Round(rect.Width)),
             Height = Math.Max(4, (int)Math.Round(rect.Height)),
             // Serbest yüzen resim taşındığında hücreye çapalanıyor.
@@ -649,10 +649,10 @@ public sealed class PictureLayer : Canvas
         var before = PictureState.Of(picture);
         var after = before with
         {
-            Row = cell.row,
-            Column = cell.column,
-            OffsetX = (int)Math.Round(cell.offsetX),
-            OffsetY = (int)Math.Round(cell.offsetY)
+            Row = cell.Row,
+            Column = cell.Column,
+            OffsetX = (int)Math.Round(cell.Dx),
+            OffsetY = (int)Math.Round(cell.Dy)
         };
         if (after == before) return;
         var ws = _tab.ActiveWorksheet;

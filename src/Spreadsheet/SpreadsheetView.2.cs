@@ -12,7 +12,7 @@ public partial class SpreadsheetView
     //  ── Koşullu biçimlendirme ───────────────────────────────────────────────
     private void SetupConditionalMenu()
     {
-        static MenuItem Item(string header, Action action)
+        static MenuItem MenuEntry(string header, Action action)
         {
             var m = new MenuItem { Header = header };
             m.Click += (_, _) => action();
@@ -21,16 +21,16 @@ public partial class SpreadsheetView
 
         var menu = new ContextMenu();
         var highlight = new MenuItem { Header = "Hücre vurgulama kuralları" };
-        highlight.Items.Add(Item("Büyüktür…", () => AddCfRule(CfRuleKind.GreaterThan)));
-        highlight.Items.Add(Item("Küçüktür…", () => AddCfRule(CfRuleKind.LessThan)));
-        highlight.Items.Add(Item("Arasında…", () => AddCfRule(CfRuleKind.Between)));
-        highlight.Items.Add(Item("Eşittir…", () => AddCfRule(CfRuleKind.EqualTo)));
-        highlight.Items.Add(Item("Metin içerir…", () => AddCfRule(CfRuleKind.Contains)));
-        highlight.Items.Add(Item("Yinelenen değerler…", () => AddCfRule(CfRuleKind.Duplicates)));
+        highlight.Items.Add(MenuEntry("Büyüktür…", () => AddCfRule(CfRuleKind.GreaterThan)));
+        highlight.Items.Add(MenuEntry("Küçüktür…", () => AddCfRule(CfRuleKind.LessThan)));
+        highlight.Items.Add(MenuEntry("Arasında…", () => AddCfRule(CfRuleKind.Between)));
+        highlight.Items.Add(MenuEntry("Eşittir…", () => AddCfRule(CfRuleKind.EqualTo)));
+        highlight.Items.Add(MenuEntry("Metin içerir…", () => AddCfRule(CfRuleKind.Contains)));
+        highlight.Items.Add(MenuEntry("Yinelenen değerler…", () => AddCfRule(CfRuleKind.Duplicates)));
 
         var topLast = new MenuItem { Header = "İlk / son kuralları" };
-        topLast.Items.Add(Item("İlk öğeler…", () => AddCfRule(CfRuleKind.Top)));
-        topLast.Items.Add(Item("Son öğeler…", () => AddCfRule(CfRuleKind.Bottom)));
+        topLast.Items.Add(MenuEntry("İlk öğeler…", () => AddCfRule(CfRuleKind.Top)));
+        topLast.Items.Add(MenuEntry("Son öğeler…", () => AddCfRule(CfRuleKind.Bottom)));
 
         var bars = new MenuItem { Header = "Veri çubukları" };
         foreach (var (name, color) in CfPresets.BarColors)
@@ -68,9 +68,9 @@ public partial class SpreadsheetView
         }
 
         var clear = new MenuItem { Header = "Kuralları temizle" };
-        clear.Items.Add(Item("Seçili hücrelerden", () =>
+        clear.Items.Add(MenuEntry("Seçili hücrelerden", () =>
             ChangeConditional(r => r.Clear(XLClearOptions.ConditionalFormats))));
-        clear.Items.Add(Item("Tüm sayfadan", () =>
+        clear.Items.Add(MenuEntry("Tüm sayfadan", () =>
             ChangeConditional(r => r.Worksheet.ConditionalFormats.RemoveAll())));
 
         menu.Items.Add(highlight);
@@ -79,7 +79,7 @@ public partial class SpreadsheetView
         menu.Items.Add(scales);
         menu.Items.Add(new Separator());
         menu.Items.Add(clear);
-        menu.Items.Add(Item("Kuralları yönet…", ManageConditional));
+        menu.Items.Add(MenuEntry("Kuralları yönet…", ManageConditional));
         ConditionalButton.ContextMenu = menu;
     }
 
@@ -97,11 +97,11 @@ public partial class SpreadsheetView
         // that reach beyond the selection. Both snapshots must be taken around the single call to
         // change.
         tab.Do(new ActionStep(ws,
-            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in before) ws.AddConditionalFormat(f); },
-            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.AddConditionalFormat(f); }));
+            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in before) ws.ConditionalFormats.Add(f); },
+            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.ConditionalFormats.Add(f); }));
         // Remember stores the redo form of the edit, so a repeat command puts back the same final
         // rule set. It does not run change again on a new selection.
-        Remember(() => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.AddConditionalFormat(f); });
+        Remember(() => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.ConditionalFormats.Add(f); });
         FocusGrid();
     }
 
@@ -111,7 +111,7 @@ public partial class SpreadsheetView
         if (tab is null || SelectionBox() is null) return;
         // Varsayılanlar: Büyüktür → seçimin ortalaması; Arasında → aralığın çeyrekleri.
         var numbers = SelectedAddresses()
-            .Select(a => tab.ActiveWorksheet.Cell(a.row, a.column).Value)
+            .Select(a => tab.ActiveWorksheet.Cell(a.Row, a.Column).Value)
             .Where(v => v.IsNumber).Select(v => v.GetNumber()).ToList();
         // The mean becomes the suggested threshold for the single-value rules. If the selection
         // has no numbers, the dialog gets null.
@@ -135,8 +135,8 @@ public partial class SpreadsheetView
         if (!manager.Changed) return;
         var after = ws.ConditionalFormats.ToList();
         tab.Do(new ActionStep(ws,
-            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in before) ws.AddConditionalFormat(f); },
-            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.AddConditionalFormat(f); }));
+            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in before) ws.ConditionalFormats.Add(f); },
+            () => { ws.ConditionalFormats.RemoveAll(); foreach (var f in after) ws.ConditionalFormats.Add(f); }));
         FocusGrid();
     }
 
@@ -144,15 +144,15 @@ public partial class SpreadsheetView
     private void SetupDataMenu()
     {
         var menu = new ContextMenu();
-        menu.Items.Add(cec("Yinelenenleri kaldır…", RemoveDuplicates));
-        menu.Items.Add(cec("Metni sütunlara dönüştür…", TextToColumns));
-        menu.Items.Add(cec("Veri doğrulama (açılır liste, sınırlar)…", ShowDataValidation));
+        menu.Items.Add(ActionEntry("Yinelenenleri kaldır…", RemoveDuplicates));
+        menu.Items.Add(ActionEntry("Metni sütunlara dönüştür…", TextToColumns));
+        menu.Items.Add(ActionEntry("Veri doğrulama (açılır liste, sınırlar)…", ShowDataValidation));
         menu.Items.Add(new Separator());
-        menu.Items.Add(cec("Seçime ad ver…", DefineName));
-        menu.Items.Add(cec("Ad yöneticisi…", ShowNameManager, "Ctrl+F3"));
+        menu.Items.Add(ActionEntry("Seçime ad ver…", DefineName));
+        menu.Items.Add(ActionEntry("Ad yöneticisi…", ShowNameManager, "Ctrl+F3"));
         menu.Items.Add(new Separator());
-        menu.Items.Add(cec("Not ekle / düzenle…", EditNote, "Shift+F2"));
-        menu.Items.Add(cec("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns));
+        menu.Items.Add(ActionEntry("Not ekle / düzenle…", EditNote, "Shift+F2"));
+        menu.Items.Add(ActionEntry("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns));
         DataButton.ContextMenu = menu;
     }
 
@@ -229,7 +229,7 @@ public partial class SpreadsheetView
             // bottom end up fully empty and not just stripped of their values.
             ws.Range(first, left, bottom, right).Clear(XLClearOptions.Contents | XLClearOptions.NormalFormats
                 | XLClearOptions.ConditionalFormats | XLClearOptions.Comments | XLClearOptions.DataValidation
-                | XLClearOptions.Hyperlinks | XLClearOptions.MergedRanges);
+                | XLClearOptions.MergedRanges);
             // If no rows are kept, this copy is skipped because it would describe an inverted
             // range.
             if (keep.Count > 0) temp.Range(first, left, first + keep.Count - 1, right).CopyTo(ws.Cell(first, left));

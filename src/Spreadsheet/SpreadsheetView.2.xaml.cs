@@ -59,7 +59,7 @@ public partial class SpreadsheetView
 
         // Right-clicking inside an existing row selection keeps it, so a context menu acts on
         // every selected row.
-        if (CurrentHeaderPick == HeaderPick.Rows && SelectionBox() is { } s && row.Number >= s.R1 && row.Number <= s.R2)
+        if (CurrentHeaderPick == HeaderPick.Rows && SelectionBox() is { } s && row.Number >= s.Top && row.Number <= s.Bottom)
         {
             return;
         }
@@ -73,7 +73,7 @@ public partial class SpreadsheetView
         {
             // The same rule applies to columns: a right-click inside a whole-column selection
             // leaves it unchanged.
-            if (CurrentHeaderPick == HeaderPick.Columns && SelectionBox() is { } s && col.Number >= s.C1 && col.Number <= s.C2)
+            if (CurrentHeaderPick == HeaderPick.Columns && SelectionBox() is { } s && col.Number >= s.Left && col.Number <= s.Right)
             {
                 return;
             }
@@ -105,9 +105,9 @@ public partial class SpreadsheetView
         var columns = new List<int> { number };
         // When the clicked column lies inside a selection that spans whole columns, every selected
         // column is fitted together; with a plain cell range only the clicked one is.
-        if (SelectionBox() is { } box && FullColumnsSelected(tab, box) && number >= box.C1 && number <= box.C2)
+        if (SelectionBox() is { } box && FullColumnsSelected(tab, box) && number >= box.Left && number <= box.Right)
         {
-            columns = Enumerable.Range(box.C1, box.C2 - box.C1 + 1).ToList();
+            columns = Enumerable.Range(box.Left, box.Right - box.Left + 1).ToList();
         }
 
         // Deferred to background priority so the fit runs after the gripper's own mouse handling
@@ -116,14 +116,14 @@ public partial class SpreadsheetView
     }
 
     /// <summary>Yalnız tam dolu sütun(lar) seçiliyse (satır başlığı) hepsi; seçim hücre aralığıysa yalnız tıklanan sütun genişler.</summary>
-    private static bool FullColumnsSelected(WorkbookTab tab, (int R1, int C1, int R2, int C2) box) =>
-        box.R1 <= Math.Max(1, tab.ActiveWorksheet.SheetView.SplitRow + 1) && box.R2 >= Math.Max(tab.ActiveWorksheet.LastRowUsed()?.RowNumber() ?? 1, 1);
+    private static bool FullColumnsSelected(WorkbookTab tab, (int Top, int Left, int Bottom, int Right) box) =>
+        box.Top <= Math.Max(1, tab.ActiveWorksheet.SheetView.SplitRow + 1) && box.Bottom >= Math.Max(tab.ActiveWorksheet.LastRowUsed()?.RowNumber() ?? 1, 1);
 
     private void AutoFitSelectedColumns()
     {
         if (ActiveTab is { } tab && SelectionBox() is { } box)
         {
-            AutoFitColumns(tab, Enumerable.Range(box.C1, box.C2 - box.C1 + 1).ToList());
+            AutoFitColumns(tab, Enumerable.Range(box.Left, box.Right - box.Left + 1).ToList());
         }
     }
 
@@ -200,7 +200,7 @@ public partial class SpreadsheetView
     {
         if (ActiveTab is { } tab && SelectionBox() is { } box)
         {
-            AutoFitRows(tab, Enumerable.Range(box.R1, box.R2 - box.R1 + 1).ToList());
+            AutoFitRows(tab, Enumerable.Range(box.Top, box.Bottom - box.Top + 1).ToList());
         }
     }
 
@@ -258,7 +258,7 @@ public partial class SpreadsheetView
                 }
                 else
                 {
-                    comment.Text = note.New;
+                    comment.ClearText().AddText(note.New);
                 }
             }
         }, () =>
@@ -272,7 +272,7 @@ public partial class SpreadsheetView
                 }
                 else
                 {
-                    comment.Text = note.Old;
+                    comment.ClearText().AddText(note.Old);
                 }
             }
         }, false));
@@ -327,7 +327,8 @@ public partial class SpreadsheetView
             {
                 // While the cell is being edited the choice replaces the typed text; otherwise it
                 // is applied as an undoable edit from the earlier text.
-                tab.Apply(tab.ActiveGrid.IsCurrentCellInEditMode ? new TypeEdit(ws, cell.Row, cell.Column, chosen) : new CellEdit(ws, cell.Row, cell.Column, current, chosen));
+                if (tab.ActiveGrid.IsCurrentCellInEditMode) tab.Apply(new TypeEdit(ws, cell.Row, cell.Column, chosen));
+                else tab.Apply(new CellEdit(ws, cell.Row, cell.Column, current, chosen));
             }
 
             FocusGrid();
@@ -467,7 +468,7 @@ public partial class SpreadsheetView
         }
 
         // The rule is read from the current cell but written to the whole selected box.
-        var range = ws.Range(box.R1, box.C1, box.R2, box.C2);
+        var range = ws.Range(box.Top, box.Left, box.Bottom, box.Right);
         if (dialog.ClearRequested)
         {
             DataValidationDialog.ClearFrom(range);

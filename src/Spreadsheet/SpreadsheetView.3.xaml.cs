@@ -29,11 +29,11 @@ public partial class SpreadsheetView
         {
             // Filling up or left cannot pass row or column 1, so the count is clamped to the free
             // space; with the selection starting at row 3, an upward count of 5 becomes 2.
-            count = Math.Min(count, box.Value.row1 - 1);
+            count = Math.Min(count, box.Value.Top - 1);
         }
         if (direction == FillDirection.Left)
         {
-            count = Math.Min(count, box.Value.col1 - 1);
+            count = Math.Min(count, box.Value.Left - 1);
         }
         // Zero here means the selection already touches the first row or column, so there is
         // nothing to fill.
@@ -47,14 +47,14 @@ public partial class SpreadsheetView
         // selection span both.
         var (r1, c1, r2, c2) = direction switch
         {
-            FillDirection.Down => (box.Value.row1, box.Value.col1, box.Value.row2 + count, box.Value.col2),
-            FillDirection.Up => (box.Value.row1 - count, box.Value.col1, box.Value.row2, box.Value.col2),
-            FillDirection.Right => (box.Value.row1, box.Value.col1, box.Value.row2, box.Value.col2 + count),
-            _ => (box.Value.row1, box.Value.col1 - count, box.Value.row2, box.Value.col2)
+            FillDirection.Down => (box.Value.Top, box.Value.Left, box.Value.Bottom + count, box.Value.Right),
+            FillDirection.Up => (box.Value.Top - count, box.Value.Left, box.Value.Bottom, box.Value.Right),
+            FillDirection.Right => (box.Value.Top, box.Value.Left, box.Value.Bottom, box.Value.Right + count),
+            _ => (box.Value.Top, box.Value.Left - count, box.Value.Bottom, box.Value.Right)
         };
         // SeriesFill receives the original selection as its source, not the enlarged box.
         tab.Change(ws, r1, c1, r2, c2, () =>
-            SeriesFill.Fill(ws, box.Value.row1, box.Value.col1, box.Value.row2, box.Value.col2, direction, count, increment));
+            SeriesFill.Fill(ws, box.Value.Top, box.Value.Left, box.Value.Bottom, box.Value.Right, direction, count, increment));
         SelectRange(tab, r1, c1, r2, c2, false);
     }
 
@@ -69,22 +69,22 @@ public partial class SpreadsheetView
         var ws = tab.ActiveWorksheet;
         // The left neighbour is tried before the right; the first one holding data below the
         // selection's bottom row decides the fill depth.
-        foreach (var neighbor in (int[])[box.col1 - 1, box.col2 + 1])
+        foreach (var neighbor in (int[])[box.Left - 1, box.Right + 1])
         {
-            if (neighbor < 1 || ws.Cell(box.row2, neighbor).IsEmpty())
+            if (neighbor < 1 || ws.Cell(box.Bottom, neighbor).IsEmpty())
             {
                 continue;
             }
-            var r = box.row2;
+            var r = box.Bottom;
             while (!ws.Cell(r + 1, neighbor).IsEmpty())
             {
                 r++;
             }
             // If the neighbour's data stops at the bottom row there is nothing to extend, so the
             // right neighbour still gets a chance.
-            if (r > box.row2)
+            if (r > box.Bottom)
             {
-                FillTo(tab, FillDirection.Down, r - box.row2, increment: false);
+                FillTo(tab, FillDirection.Down, r - box.Bottom, increment: false);
                 return;
             }
         }
@@ -110,7 +110,7 @@ public partial class SpreadsheetView
     }
 
     /// <summary>Şu anki seçimin (1-tabanlı) sınırları.</summary>
-    internal (int row1, int col1, int row2, int col2)? CurrentSelectionBox => SelectionBox();
+    internal (int top, int left, int bottom, int right)? CurrentSelectionBox => SelectionBox();
     internal (int Row, int Column)? CurrentPosition =>
         CurrentCell is { } cell
             ? (cell.Row, cell.Column)
@@ -230,11 +230,11 @@ public partial class SpreadsheetView
     private (int row1, int col1, int row2, int col2)? SearchArea(SearchQuery q)
     {
         // A single selected cell is treated as no selection, so the search covers the whole sheet.
-        if (q.AllSheets || SelectionBox() is not { } box || (box.row1 == box.row2 && box.col1 == box.col2))
+        if (q.AllSheets || SelectionBox() is not { } box || (box.Top == box.Bottom && box.Left == box.Right))
         {
             return null;
         }
-        return (box.row1, box.col1, box.row2, box.col2);
+        return (box.Top, box.Left, box.Bottom, box.Right);
     }
 
     /// <summary>Bir sayfada, gizli satır ya da sütunda olmayan eşleşen hücreler; aramanın yönüne
@@ -492,7 +492,7 @@ public partial class SpreadsheetView
     {
         SizeBox.ItemsSource = FontSizes.Select(s => s.ToString(Turkish)).ToList();
         FontBox.ItemsSource = Fonts;
-        NumberFormatBox.ItemsSource = NumberFormats.Select(f => f.Label).ToList();
+        NumberFormatBox.ItemsSource = NumberFormats.Select(f => f.Name).ToList();
         ColorSwatches.ItemsSource = Palette;
         SetupBorderMenu();
     }
@@ -507,7 +507,7 @@ public partial class SpreadsheetView
         }
         var ws = tab.ActiveWorksheet;
         var cells = SelectedAddresses();
-        tab.Change(ws, box.row1, box.col1, box.row2, box.col2, () =>
+        tab.Change(ws, box.Top, box.Left, box.Bottom, box.Right, () =>
         {
             foreach (var (row, column) in cells)
             {
@@ -528,8 +528,8 @@ public partial class SpreadsheetView
             return;
         }
         var ws = tab.ActiveWorksheet;
-        tab.Change(ws, box.row1, box.col1, box.row2, box.col2, () =>
-            change(ws.Range(box.row1, box.col1, box.row2, box.col2)));
+        tab.Change(ws, box.Top, box.Left, box.Bottom, box.Right, () =>
+            change(ws.Range(box.Top, box.Left, box.Bottom, box.Right)));
         Remember(() => FormatRange(change));
         UpdateFormatButtons();
     }

@@ -501,8 +501,8 @@ public partial class SpreadsheetView : UserControl
         { arow = _arrowPoint!.Value.Item2; acol = _arrowPoint.Value.Item3; row = _arrowPoint.Value.Item4; column = _arrowPoint.Value.Item5; }
         else { row = cell.Row; column = cell.Column; acol = cell.Column; arow = cell.Row; }
         // The moving end stays inside the sheet's row and column limits.
-        row = Math.Clamp(row + dr, 1, XLHelperMaxRow);
-        column = Math.Clamp(column + dc, 1, XLHelperMaxColumn);
+        row = Math.Clamp(row + dr, 1, XLHelper.MaxRowNumber);
+        column = Math.Clamp(column + dc, 1, XLHelper.MaxColumnNumber);
         // A plain arrow, or a first press, moves the anchor with the end, which gives a
         // single-cell reference. Shift only stretches a reference already being continued.
         if (!extend || !continuing)

@@ -293,7 +293,7 @@ public partial class SpreadsheetView : UserControl
 
     // --- Izgara kurulumu ---
 
-    private DataGrid CreateGrid(WorkbookTab tab, bool top)
+    private SheetGrid CreateGrid(WorkbookTab tab, bool top)
     {
         var grid = new SheetGrid
         {

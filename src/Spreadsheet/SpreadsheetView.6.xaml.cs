@@ -116,7 +116,7 @@ public partial class SpreadsheetView : UserControl, IComponentConnector
         if (tab.SheetGrids.TryGetValue(worksheet, out var grids))
             return grids;
 
-        grids = new SheetGrids(CreateGrid(tab, frozen: true), CreateGrid(tab, frozen: false));
+        grids = new SheetGrids(CreateGrid(tab, top: true), CreateGrid(tab, top: false));
         tab.SheetGrids[worksheet] = grids;
 
         Grid.SetRow(grids.Main, 1);
@@ -444,7 +444,7 @@ public partial class SpreadsheetView : UserControl, IComponentConnector
 
     private List<(int Row, int Column)> SelectedAddresses() => Selection().Cells;
 
-    private (int FirstRow, int FirstColumn, int LastRow, int LastColumn)? SelectionBox() => Selection().Bounds;
+    private (int Top, int Left, int Bottom, int Right)? SelectionBox() => Selection().Bounds;
 
     private static bool IsEditing(DataGrid grid)
         => Keyboard.FocusedElement is TextBox textBox && IsInside(textBox, grid);
@@ -460,7 +460,7 @@ public partial class SpreadsheetView : UserControl, IComponentConnector
     /// <summary>
     /// Rows 1..SplitRow live in the top grid; all other rows live in the main grid.
     /// </summary>
-    private DataGrid GridForRow(WorkbookTab tab, int row)
+    private SheetGrid GridForRow(WorkbookTab tab, int row)
         => row <= Math.Max(0, tab.ActiveWorksheet.SheetView.SplitRow)
             ? tab.TopGrid
             : tab.Grid;

@@ -330,8 +330,8 @@ namespace Zenmetix.App.Modules.Spreadsheet
             var last = ws.LastCellUsed(XLCellsUsedOptions.Contents);
             // One row and column past the last cell with contents bounds every scan; on an empty
             // sheet both limits become 1.
-            int maxRow = Math.Min((last?.Address.RowNumber ?? 0) + 1, XLHelperMaxRow);
-            int maxColumn = Math.Min((last?.Address.ColumnNumber ?? 0) + 1, XLHelperMaxColumn);
+            int maxRow = Math.Min((last?.Address.RowNumber ?? 0) + 1, XLHelper.MaxRowNumber);
+            int maxColumn = Math.Min((last?.Address.ColumnNumber ?? 0) + 1, XLHelper.MaxColumnNumber);
             bool Filled(int r, int c) => r >= 1 && c >= 1 && r <= maxRow && c <= maxColumn && !ws.Cell(r, c).IsEmpty();
             bool RowHas(int r, int from, int to)
             {

@@ -449,8 +449,8 @@ public partial class SpreadsheetView : System.Windows.Controls.UserControl
             }
         }
 
-        // Everything is cleared except the data type.
-        ClosedXML.Excel.XLClearOptions clear = ClosedXML.Excel.XLClearOptions.All & ~ClosedXML.Excel.XLClearOptions.DataType;
+        // Everything is cleared.
+        ClosedXML.Excel.XLClearOptions clear = ClosedXML.Excel.XLClearOptions.All;
         ws.Range(box.Item1, box.Item2, box.Item3, box.Item4).Clear(clear);
         for (int r = 0; r < height; r++)
         {
@@ -474,7 +474,7 @@ public partial class SpreadsheetView : System.Windows.Controls.UserControl
     }
 
     /// <summary>Düzenlenen formüldeki referanslar ve renkleri (etkin sekmede formül düzenleniyorsa).</summary>
-    internal System.Collections.Generic.List<(System.ValueTuple<int, int, int, int> Box, System.Windows.Media.Color Color)> FormulaReferences(WorkbookTab tab)
+    internal System.Collections.Generic.List<((int top, int left, int bottom, int right) Box, System.Windows.Media.Color Color)> FormulaReferences(WorkbookTab tab)
     {
         System.Collections.Generic.List<(System.ValueTuple<int, int, int, int>, System.Windows.Media.Color)> result = [];
         if (ReferenceEquals(tab, ActiveTab) && FormulaEditor(tab) is { } editor)
@@ -496,7 +496,7 @@ public partial class SpreadsheetView : System.Windows.Controls.UserControl
     internal bool IsFormulaEditing(WorkbookTab tab) => FormulaEditor(tab) is not null || _painter is not null;
 
     /// <summary>Biçim boyacısının ya da panodaki kopyanın kaynak aralığı.</summary>
-    internal (int, int, int, int)? MarqueeFor(WorkbookTab tab)
+    internal (int top, int left, int bottom, int right)? MarqueeFor(WorkbookTab tab)
     {
         // The painter source takes precedence over the clipboard source. Each appears only on the
         // tab and sheet it was taken from.

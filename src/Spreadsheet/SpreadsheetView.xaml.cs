@@ -42,7 +42,7 @@ namespace Zenmetix.App.Modules.Spreadsheet
             var count = height * times;
             var at = below ? at0 + span : at0;
             // Nothing is inserted if the last new row would go past the sheet's row limit.
-            if (at + count - 1 > XLHelperMaxRow) return;
+            if (at + count - 1 > XLHelper.MaxRowNumber) return;
 
             var ws = tab.ActiveWorksheet;
             // The rows are first copied into a separate scratch workbook. The redo step then
@@ -244,98 +244,98 @@ namespace Zenmetix.App.Modules.Spreadsheet
             // menu from empty.
             if (e.OriginalSource is DependencyObject dependency && FindAncestor<DataGridColumnHeader>(dependency) != null)
             {
-                menu.Items.Add(Item("Kes", Cut, "Ctrl+X"));
-                menu.Items.Add(Item("Kopyala", Copy, "Ctrl+C"));
-                menu.Items.Add(Item("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
+                menu.Items.Add(MenuEntry("Kes", Cut, "Ctrl+X"));
+                menu.Items.Add(MenuEntry("Kopyala", Copy, "Ctrl+C"));
+                menu.Items.Add(MenuEntry("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Soluna sütun ekle", InsertColumns, "Ctrl++"));
-                menu.Items.Add(Item("Sağına sütun ekle", InsertColumnsRight));
-                menu.Items.Add(Item("Sütunları sil", DeleteColumns, "Ctrl+-"));
-                menu.Items.Add(Item("İçeriği temizle", ClearContents, "Delete"));
+                menu.Items.Add(MenuEntry("Soluna sütun ekle", InsertColumns, "Ctrl++"));
+                menu.Items.Add(MenuEntry("Sağına sütun ekle", InsertColumnsRight));
+                menu.Items.Add(MenuEntry("Sütunları sil", DeleteColumns, "Ctrl+-"));
+                menu.Items.Add(MenuEntry("İçeriği temizle", ClearContents, "Delete"));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Sütunları gizle", () => HideColumns(true), "Ctrl+0"));
-                menu.Items.Add(Item("Gizli sütunları göster", () => HideColumns(false), "Ctrl+Shift+0"));
-                menu.Items.Add(Item("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns));
+                menu.Items.Add(MenuEntry("Sütunları gizle", () => HideColumns(true), "Ctrl+0"));
+                menu.Items.Add(MenuEntry("Gizli sütunları göster", () => HideColumns(false), "Ctrl+Shift+0"));
+                menu.Items.Add(MenuEntry("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
+                menu.Items.Add(MenuEntry("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
                 return;
             }
 
             if (e.OriginalSource is DependencyObject rowDependency && FindAncestor<DataGridRowHeader>(rowDependency) != null)
             {
-                menu.Items.Add(Item("Kes", Cut, "Ctrl+X"));
-                menu.Items.Add(Item("Kopyala", Copy, "Ctrl+C"));
-                menu.Items.Add(Item("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
+                menu.Items.Add(MenuEntry("Kes", Cut, "Ctrl+X"));
+                menu.Items.Add(MenuEntry("Kopyala", Copy, "Ctrl+C"));
+                menu.Items.Add(MenuEntry("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Üstüne satır ekle", InsertRows, "Ctrl++"));
-                menu.Items.Add(Item("Altına satır ekle", InsertRowsBelow));
-                menu.Items.Add(Item("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true)));
+                menu.Items.Add(MenuEntry("Üstüne satır ekle", InsertRows, "Ctrl++"));
+                menu.Items.Add(MenuEntry("Altına satır ekle", InsertRowsBelow));
+                menu.Items.Add(MenuEntry("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true)));
                 // The menu items for inserting copied rows appear only while a copied area exists.
                 if (CopiedArea() != null)
                 {
-                    menu.Items.Add(Item("Kopyalanan satırları üstüne ekle", () => InsertCopiedRows(false), "Ctrl++"));
-                    menu.Items.Add(Item("Kopyalanan satırları altına ekle", () => InsertCopiedRows(true)));
+                    menu.Items.Add(MenuEntry("Kopyalanan satırları üstüne ekle", () => InsertCopiedRows(false), "Ctrl++"));
+                    menu.Items.Add(MenuEntry("Kopyalanan satırları altına ekle", () => InsertCopiedRows(true)));
                 }
-                menu.Items.Add(Item("Satırları sil", DeleteRows, "Ctrl+-"));
-                menu.Items.Add(Item("İçeriği temizle", ClearContents, "Delete"));
+                menu.Items.Add(MenuEntry("Satırları sil", DeleteRows, "Ctrl+-"));
+                menu.Items.Add(MenuEntry("İçeriği temizle", ClearContents, "Delete"));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Satırları gizle", () => HideRows(true), "Ctrl+9"));
-                menu.Items.Add(Item("Gizli satırları göster", () => HideRows(false), "Ctrl+Shift+9"));
-                menu.Items.Add(Item("Satır yüksekliğini otomatik ayarla", AutoFitRows));
-                menu.Items.Add(Item("Satır yüksekliği…", SetRowHeight));
+                menu.Items.Add(MenuEntry("Satırları gizle", () => HideRows(true), "Ctrl+9"));
+                menu.Items.Add(MenuEntry("Gizli satırları göster", () => HideRows(false), "Ctrl+Shift+9"));
+                menu.Items.Add(MenuEntry("Satır yüksekliğini otomatik ayarla", AutoFitRows));
+                menu.Items.Add(MenuEntry("Satır yüksekliği…", SetRowHeight));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
+                menu.Items.Add(MenuEntry("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
                 return;
             }
 
-            menu.Items.Add(Item("Kes", Cut, "Ctrl+X"));
-            menu.Items.Add(Item("Kopyala", Copy, "Ctrl+C"));
-            menu.Items.Add(Item("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
-            menu.Items.Add(Group("Özel yapıştır",
-                Item("Yalnızca değerler", () => Paste(PasteMode.Values), "Ctrl+Shift+V"),
-                Item("Yalnızca biçim", () => Paste(PasteMode.Formats)),
-                Item("Yalnızca formüller", () => Paste(PasteMode.Formulas)),
-                Item("Özel yapıştır…", PasteSpecial, "Ctrl+Alt+V")));
+            menu.Items.Add(MenuEntry("Kes", Cut, "Ctrl+X"));
+            menu.Items.Add(MenuEntry("Kopyala", Copy, "Ctrl+C"));
+            menu.Items.Add(MenuEntry("Yapıştır", () => Paste(PasteMode.All), "Ctrl+V"));
+            menu.Items.Add(SubMenu("Özel yapıştır",
+                MenuEntry("Yalnızca değerler", () => Paste(PasteMode.Values), "Ctrl+Shift+V"),
+                MenuEntry("Yalnızca biçim", () => Paste(PasteMode.Formats)),
+                MenuEntry("Yalnızca formüller", () => Paste(PasteMode.Formulas)),
+                MenuEntry("Özel yapıştır…", PasteSpecial, "Ctrl+Alt+V")));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item("Aşağı doldur", FillDown, "Ctrl+D"));
-            menu.Items.Add(Item("Sağa doldur", FillRight, "Ctrl+R"));
-            menu.Items.Add(Item("İçeriği temizle", ClearContents, "Delete"));
+            menu.Items.Add(MenuEntry("Aşağı doldur", FillDown, "Ctrl+D"));
+            menu.Items.Add(MenuEntry("Sağa doldur", FillRight, "Ctrl+R"));
+            menu.Items.Add(MenuEntry("İçeriği temizle", ClearContents, "Delete"));
             menu.Items.Add(new Separator());
             menu.Items.Add(CopiedArea() != null
-                ? Group("Satır ekle",
-                    Item("Üstüne satır ekle", InsertRows), Item("Altına satır ekle", InsertRowsBelow), Item("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true)), new Separator(),
-                    Item("Kopyalanan satırları üstüne ekle", () => InsertCopiedRows(false), "Ctrl++"), Item("Kopyalanan satırları altına ekle", () => InsertCopiedRows(true)))
-                : Group("Satır ekle",
-                    Item("Üstüne satır ekle", InsertRows, "Ctrl++"), Item("Altına satır ekle", InsertRowsBelow), Item("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true))));
-            menu.Items.Add(Group("Sütun ekle", Item("Soluna sütun ekle", InsertColumns), Item("Sağına sütun ekle", InsertColumnsRight)));
-            menu.Items.Add(Group("Sil", Item("Satırları sil", DeleteRows, "Ctrl+-"), Item("Sütunları sil", DeleteColumns)));
-            menu.Items.Add(Group("Gizle / göster",
-                Item("Satırları gizle", () => HideRows(true), "Ctrl+9"),
-                Item("Gizli satırları göster", () => HideRows(false), "Ctrl+Shift+9"),
-                Item("Sütunları gizle", () => HideColumns(true), "Ctrl+0"),
-                Item("Gizli sütunları göster", () => HideColumns(false), "Ctrl+Shift+0")));
-            menu.Items.Add(Group("Boyut",
-                Item("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns),
-                Item("Satır yüksekliğini otomatik ayarla", AutoFitRows),
-                Item("Satır yüksekliği…", SetRowHeight)));
+                ? SubMenu("Satır ekle",
+                    MenuEntry("Üstüne satır ekle", InsertRows), MenuEntry("Altına satır ekle", InsertRowsBelow), MenuEntry("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true)), new Separator(),
+                    MenuEntry("Kopyalanan satırları üstüne ekle", () => InsertCopiedRows(false), "Ctrl++"), MenuEntry("Kopyalanan satırları altına ekle", () => InsertCopiedRows(true)))
+                : SubMenu("Satır ekle",
+                    MenuEntry("Üstüne satır ekle", InsertRows, "Ctrl++"), MenuEntry("Altına satır ekle", InsertRowsBelow), MenuEntry("Satırları çoğalt (içeriğiyle altına ekle)", () => DuplicateRows(true))));
+            menu.Items.Add(SubMenu("Sütun ekle", MenuEntry("Soluna sütun ekle", InsertColumns), MenuEntry("Sağına sütun ekle", InsertColumnsRight)));
+            menu.Items.Add(SubMenu("Sil", MenuEntry("Satırları sil", DeleteRows, "Ctrl+-"), MenuEntry("Sütunları sil", DeleteColumns)));
+            menu.Items.Add(SubMenu("Gizle / göster",
+                MenuEntry("Satırları gizle", () => HideRows(true), "Ctrl+9"),
+                MenuEntry("Gizli satırları göster", () => HideRows(false), "Ctrl+Shift+9"),
+                MenuEntry("Sütunları gizle", () => HideColumns(true), "Ctrl+0"),
+                MenuEntry("Gizli sütunları göster", () => HideColumns(false), "Ctrl+Shift+0")));
+            menu.Items.Add(SubMenu("Boyut",
+                MenuEntry("Sütun genişliğini otomatik sığdır", AutoFitSelectedColumns),
+                MenuEntry("Satır yüksekliğini otomatik ayarla", AutoFitRows),
+                MenuEntry("Satır yüksekliği…", SetRowHeight)));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Group("Sırala",
-                Item("Küçükten büyüğe (A → Z)", () => Sort(XLSortOrder.Ascending)),
-                Item("Büyükten küçüğe (Z → A)", () => Sort(XLSortOrder.Descending))));
-            menu.Items.Add(Item((ActiveTab?.ActiveWorksheet.AutoFilter.IsEnabled ?? false) ? "Filtreyi kaldır" : "Filtre ekle", ToggleFilter, "Ctrl+Shift+L"));
+            menu.Items.Add(SubMenu("Sırala",
+                MenuEntry("Küçükten büyüğe (A → Z)", () => Sort(XLSortOrder.Ascending)),
+                MenuEntry("Büyükten küçüğe (Z → A)", () => Sort(XLSortOrder.Descending))));
+            menu.Items.Add(MenuEntry((ActiveTab?.ActiveWorksheet.AutoFilter.IsEnabled ?? false) ? "Filtreyi kaldır" : "Filtre ekle", ToggleFilter, "Ctrl+Shift+L"));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
+            menu.Items.Add(MenuEntry("Hücre türü ve biçimi…", ShowCellFormat, "Ctrl+1"));
             var hasNote = CurrentCell?.HasNote ?? false;
-            menu.Items.Add(Item(hasNote ? "Notu düzenle…" : "Not ekle…", EditNote, "Shift+F2"));
+            menu.Items.Add(MenuEntry(hasNote ? "Notu düzenle…" : "Not ekle…", EditNote, "Shift+F2"));
             if (SelectedAddresses().Any(a => ActiveTab?.ActiveWorksheet.Cell(a.Row, a.Column).HasComment ?? false))
-                menu.Items.Add(Item("Notu sil", DeleteNotes));
+                menu.Items.Add(MenuEntry("Notu sil", DeleteNotes));
             if (CurrentCell?.HasDropDown ?? false)
-                menu.Items.Add(Item("Açılır listeden seç…", OpenDropDown, "Alt+↓"));
-            menu.Items.Add(Item("Seçime ad ver…", DefineName));
+                menu.Items.Add(MenuEntry("Açılır listeden seç…", OpenDropDown, "Alt+↓"));
+            menu.Items.Add(MenuEntry("Seçime ad ver…", DefineName));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Group("Kenarlıklar", BorderMenuItems().ToArray()));
-            menu.Items.Add(Item("Birleştir ve ortala", () => Merge_Click(this, new RoutedEventArgs())));
-            menu.Items.Add(Item("Metni kaydır", () => Wrap_Click(this, new RoutedEventArgs())));
+            menu.Items.Add(SubMenu("Kenarlıklar", BorderMenuItems().ToArray()));
+            menu.Items.Add(MenuEntry("Birleştir ve ortala", () => Merge_Click(this, new RoutedEventArgs())));
+            menu.Items.Add(MenuEntry("Metni kaydır", () => Wrap_Click(this, new RoutedEventArgs())));
         }
 
         private void SheetTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
