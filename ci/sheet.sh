@@ -1,0 +1,3 @@
+#!/bin/bash
+# Tablo (spreadsheet) tests need no server: nothing to install or start.
+exit 0
