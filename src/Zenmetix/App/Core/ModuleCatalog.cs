@@ -18,5 +18,6 @@ public static class ModuleCatalog
         new Modules.ImageProcessing.ImageProcessingModule(),
         new Modules.TextEditor.TextEditorModule(),
         new Modules.Database.DatabaseModule(),
+        new Zenmetix.App.Modules.Spreadsheet.SpreadsheetModule(),
     ];
 }
