@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
-using Zenmetix.App.Services;
 
 namespace Zenmetix.App.Modules.Presentation.Model;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using Zenmetix.App.Services;
 
 namespace Zenmetix.App.Modules.Presentation.Model;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;

@@ -9,4 +9,4 @@ public sealed record TemplateEntry(
     string Name,
     string Group,
     [property: JsonPropertyName("design")] TemplateDesign? Design,
-    string File);
+    string? File = null);

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
-using Zenmetix.App.Modules.Presentation.Editor;
 
 namespace Zenmetix.App.Modules.Presentation.Model;
 
@@ -92,7 +91,7 @@ public static class Templates
             // The first layout Build emits is the title slide layout, so the new deck opens with a
             // title slide.
             var (layout, _) = doc.Layouts.First();
-            doc.AddSlide(layout);
+            doc.AddSlide(layout, 0);
             // The history is cleared so that the opening slide cannot be undone as if it were a
             // user edit.
             doc.ClearHistory();
@@ -103,7 +102,7 @@ public static class Templates
         // are none and at least one layout exists to base it on.
         if (file.Slides.Count == 0 && file.Layouts.Count > 0)
         {
-            file.AddSlide(file.Layouts[0].Item1);
+            file.AddSlide(file.Layouts[0].Item1, 0);
             file.ClearHistory();
         }
         return file;

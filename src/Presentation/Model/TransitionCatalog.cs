@@ -13,7 +13,7 @@ public static class TransitionCatalog
         /// a timer. When duration is null, the entry's default is used.
         /// </summary>
         public SlideTransition Create(Choice? choice = null, double? duration = null)
-            => new(Kind, Namespace, choice?.Options ?? Choices.FirstOrDefault()?.Options ?? new Dictionary<string, string>(), duration ?? Duration, AdvanceClick: true, AdvanceAfterMs: null);
+            => new(Kind, Namespace, choice?.Options ?? Choices.FirstOrDefault()?.Options ?? new Dictionary<string, string>(), duration ?? Duration, OnClick: true, After: null);
     }
 
     /// <summary>

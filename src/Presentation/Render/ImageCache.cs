@@ -1,3 +1,5 @@
+using System.IO;
+using System.Xml.Linq;
 using System.Windows.Media.Imaging;
 using DocumentFormat.OpenXml.Packaging;
 using Zenmetix.App.Modules.Presentation.Model;

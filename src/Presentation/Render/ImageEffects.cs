@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using static Zenmetix.App.Modules.Presentation.Model.Ooxml;
@@ -29,8 +30,8 @@ public static class ImageEffects
             switch (effect.Name.LocalName)
             {
                 case "clrChange":
-                    var from = colors.FromContainer(Child(effect, "clrFrom"), placeholder);
-                    var to = colors.FromContainer(Child(effect, "clrTo"), placeholder);
+                    var from = colors.FromContainer(effect.Child("clrFrom"), placeholder);
+                    var to = colors.FromContainer(effect.Child("clrTo"), placeholder);
                     if (from is not { } f || to is not { } t) break;
                     // A pixel matches when each of B, G and R is within 10 of the source colour;
                     // the target's alpha scales the existing alpha, e.g. 200 with A 128 becomes
@@ -45,8 +46,8 @@ public static class ImageEffects
                 case "lum":
                     // Brightness and contrast come in 1/100000 units, so 50000 means 0.5; a
                     // missing attribute is 0, which leaves the channel unchanged.
-                    double brightness = (AttrDouble(effect, "bright") ?? 0) / 100000d;
-                    double contrast = (AttrDouble(effect, "contrast") ?? 0) / 100000d;
+                    double brightness = (effect.AttrDouble("bright") ?? 0) / 100000d;
+                    double contrast = (effect.AttrDouble("contrast") ?? 0) / 100000d;
                     var toned = new byte[256];
                     for (int v = 0; v < 256; v++)
                     {
@@ -71,7 +72,7 @@ public static class ImageEffects
                     break;
                 case "biLevel":
                     // The threshold defaults to 50000, i.e. half scale, about 127.5 in byte terms.
-                    double threshold = (AttrDouble(effect, "thresh") ?? 50000) / 100000d * 255;
+                    double threshold = (effect.AttrDouble("thresh") ?? 50000) / 100000d * 255;
                     for (int i = 0; i < pixels.Length; i += 4)
                     {
                         byte y = Luma(pixels, i) >= threshold ? (byte)255 : (byte)0;

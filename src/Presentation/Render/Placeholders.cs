@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 namespace Zenmetix.App.Modules.Presentation.Render;
 
 using static Zenmetix.App.Modules.Presentation.Model.Ooxml;

@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using System.Windows;
 using System.Windows.Media;
 using DocumentFormat.OpenXml.Packaging;

@@ -170,7 +170,7 @@ public static class TableRenderer
         defaultStyles.Add(ctx.MasterRoot?.Element(Ooxml.P + "txStyles")?.Element(Ooxml.P + "otherStyle"));
         // The chain's order is priority: cell lstStyle, conditional text styles in part order,
         // presentation defaults, then the master's otherStyle.
-        var chain = new TextStyleChain(defaultStyles, defaultStyles.Count);
+        var chain = new TextStyleChain(defaultStyles, defaultStyles.Count, null, null);
         var body = new BodyProps
         {
             Left = Ooxml.Px(Ooxml.AttrLong(tcPr, "marL") ?? 91440), Right = Ooxml.Px(Ooxml.AttrLong(tcPr, "marR") ?? 91440),

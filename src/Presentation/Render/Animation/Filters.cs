@@ -260,8 +260,8 @@ public sealed class Behavior
     public string Attr { get; init; } = "";
 
     public double Repeat { get; init; } = 1; // infinity for indefinite
-    /// <summary>(offset 0-1, to, formula-or-empty).</summary>
-    public List<(double Offset, string To, string Formula)> Keys { get; init; } = new();
+    /// <summary>(time 0-1, value, formula applied to the value or null).</summary>
+    public List<(double Time, string Value, string? Xform)> Keys { get; init; } = new();
     /// <summary>Discrete keyframes.</summary>
     public bool Discrete { get; init; }
 

@@ -34,7 +34,7 @@ public sealed class SlideAnimator
 			// Only shapes from this slide's own document tree are mapped. Inherited layout or
 			// master shapes are ignored.
 			if (tag.Element.Document != slideRoot.Document) continue;
-			if (!ShapeOps.Tree(slideRoot).Drawables().Contains(tag.Element)) continue;
+			if (!Ooxml.Drawables(ShapeOps.Tree(slideRoot)).Contains(tag.Element)) continue;
 			_shapes[(uint)ShapeOps.Id(tag.Element)] = child;
 		}
 	}
