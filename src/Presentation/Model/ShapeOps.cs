@@ -17,7 +17,7 @@ public static class ShapeOps
     #region Geometry
 
     /// <summary>a:xfrm — in a:spPr for shapes, p:xfrm for graphic frames/groups.</summary>
-    public static XElement? Xfrm(XElement shape, bool create)
+    public static XElement? Xfrm(XElement shape, bool create = false)
     {
         if (shape.Name.LocalName == "graphicFrame")
         {
@@ -107,7 +107,7 @@ public static class ShapeOps
     public static XElement NonVisual(XElement shape) =>
         shape.Elements().First(e => e.Name.LocalName.StartsWith("nv")).Elements().First();
 
-    public static int Id(XElement shape) => Ooxml.AttrInt(NonVisual(shape), "id") ?? 0;
+    public static int Id(this XElement shape) => Ooxml.AttrInt(NonVisual(shape), "id") ?? 0;
     public static string Name(XElement shape) => Ooxml.Attr(NonVisual(shape), "name") ?? "";
 
     /// <summary>Renumber a subtree's ids starting at <paramref name="next"/> (group paste).</summary>
@@ -433,6 +433,87 @@ public static class ShapeOps
         return children;
     }
 
+
+    /// <summary>
+    /// Grouping: a new p:grpSp takes the shapes' place (at the first one's position) and holds
+    /// them in their tree order. The frame is the union of their bounds and chOff/chExt equal
+    /// the frame, so the children keep their coordinates. A shape without its own xfrm gets its
+    /// drawn (raw) bounds written.
+    /// </summary>
+    public static XElement Group(XElement slideRoot, IReadOnlyList<XElement> shapes, IReadOnlyList<Rect> rawBounds)
+    {
+        var frame = Rect.Empty;
+        for (var i = 0; i < shapes.Count; i++)
+        {
+            var xfrm = Xfrm(shapes[i]);
+            var off = Ooxml.Child(xfrm, "off");
+            var ext = Ooxml.Child(xfrm, "ext");
+            Rect b;
+            if (off is not null && ext is not null)
+                b = new Rect(Ooxml.Px(Ooxml.AttrLong(off, "x") ?? 0), Ooxml.Px(Ooxml.AttrLong(off, "y") ?? 0),
+                    Ooxml.Px(Ooxml.AttrLong(ext, "cx") ?? 0), Ooxml.Px(Ooxml.AttrLong(ext, "cy") ?? 0));
+            else
+            {
+                b = i < rawBounds.Count ? rawBounds[i] : Rect.Empty;
+                if (b.IsEmpty) continue;
+                var own = Xfrm(shapes[i], true)!;
+                own.RemoveNodes();
+                own.Add(XfrmOf(b).Elements());
+            }
+            frame.Union(b);
+        }
+        if (frame.IsEmpty) frame = new Rect(0, 0, 0, 0);
+
+        var ordered = shapes.OrderBy(s => s, XNode.DocumentOrderComparer).ToList();
+        var id = NextId(slideRoot);
+        var gxfrm = XfrmOf(frame);
+        gxfrm.Add(new XElement(Ooxml.A + "chOff", new XAttribute("x", Ooxml.Emu(frame.X)), new XAttribute("y", Ooxml.Emu(frame.Y))),
+            new XElement(Ooxml.A + "chExt", new XAttribute("cx", Ooxml.Emu(frame.Width)), new XAttribute("cy", Ooxml.Emu(frame.Height))));
+        var group = new XElement(Ooxml.P + "grpSp",
+            Nv("grpSp", id, $"Grup {id - 1}"),
+            new XElement(Ooxml.P + "grpSpPr", gxfrm));
+        ordered[0].AddBeforeSelf(group);
+        foreach (var shape in ordered)
+        {
+            shape.Remove();
+            group.Add(shape);
+        }
+        return group;
+    }
+
+    /// <summary>
+    /// Z-order within each shape's parent tree: +1/-1 one step forward/backward past the next
+    /// drawable sibling; int.MaxValue/int.MinValue to the front/back. Selected shapes keep their
+    /// order among themselves.
+    /// </summary>
+    public static void Reorder(IReadOnlyList<XElement> shapes, int delta)
+    {
+        if (delta == 0) return;
+        var selected = shapes.Where(s => s.Parent is not null).ToHashSet();
+        var ordered = selected.OrderBy(s => s, XNode.DocumentOrderComparer).ToList();
+        bool forward = delta > 0;
+        bool all = delta is int.MaxValue or int.MinValue;
+        // Front moves go in document order and back moves in reverse, so each moved shape lands
+        // beside the previous one in the same relative order.
+        if (forward != all) ordered.Reverse();
+        foreach (var shape in ordered)
+        {
+            var siblings = shape.Parent!.Elements().Where(IsDrawable).ToList();
+            var index = siblings.IndexOf(shape);
+            if (all)
+            {
+                var edge = forward ? siblings[^1] : siblings[0];
+                if (edge == shape) continue;
+                shape.Remove();
+                if (forward) edge.AddAfterSelf(shape); else edge.AddBeforeSelf(shape);
+                continue;
+            }
+            var target = forward ? index + 1 : index - 1;
+            if (target < 0 || target >= siblings.Count || selected.Contains(siblings[target])) continue;
+            shape.Remove();
+            if (forward) siblings[target].AddAfterSelf(shape); else siblings[target].AddBeforeSelf(shape);
+        }
+    }
     #endregion
 
     #region Line support
@@ -458,7 +539,7 @@ public static class ShapeOps
         if (anchor is not null) anchor.AddAfterSelf(fill); else pr.AddFirst(fill);
     }
 
-    public static void SetLine(XElement shape, XElement? colorElement, double? widthPt = null, string? dash = null)
+    public static void SetLine(XElement shape, XElement? colorElement = null, double? widthPt = null, string? dash = null)
     {
         var pr = Ooxml.Child(shape, "spPr") ?? Xfrm(shape, true)!.Parent!;
         var ln = pr.Element(Ooxml.A + "ln");
@@ -506,7 +587,7 @@ public static class ShapeOps
     #region Text formatting
 
     /// <summary>a:txBody under a shape — its own, the table cells' ones, or the ones inside a group.</summary>
-    public static IEnumerable<XElement> TextBodies(XElement shape) =>
+    public static IEnumerable<XElement> TextBodies(this XElement shape) =>
         shape.Name.LocalName == "graphicFrame"
             ? shape.Descendants(Ooxml.A + "tc").Select(tc => tc.Element(Ooxml.A + "txBody")).OfType<XElement>()
             : shape.Name.LocalName == "grpSp"
