@@ -7,10 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DocumentFormat.OpenXml.Packaging;
-using ICSharpCode.AvalonEdit.Highlighting;
-using Zenmetix.App.Modules.Office.Editor;
 using Zenmetix.App.Modules.Presentation.Model;
-using AvalonEditor = ICSharpCode.AvalonEdit.TextEditor;
 
 namespace Zenmetix.App.Modules.Presentation.Editor;
 
@@ -256,7 +253,7 @@ public sealed partial class PresentationView : DockPanel
         foreach (var group in new[] { "entr", "emph", "exit", "path" }.Where(g => cls == null || g == cls))
         {
             if (cls == null) menu.Items.Add(new MenuItem { Header = AnimationPresets.ClassName(group), IsEnabled = false, FontWeight = FontWeights.SemiBold });
-            foreach (var (pg, p) in AnimationPresets.Gallery.Where(r => r.Group == group))
+            foreach (var (pg, p) in AnimationPresets.Gallery.Where(r => r.cls == group))
             {
                 var preset = AnimationPresets.Find(pg, p);
                 if (preset != null) menu.Items.Add(EffectItem(preset, add));
@@ -264,8 +261,8 @@ public sealed partial class PresentationView : DockPanel
             // Every animation of the class that the effect library has, one per preset,
             // sorted by name in a submenu.
             var rest = new MenuItem { Header = "Diğer " + AnimationPresets.ClassName(group).ToLower(Turkish) + " efektleri" };
-            foreach (var preset in AnimationPresets.All.Where(p => p.Group == group)
-                .GroupBy(p => p.Preset).Select(g => g.First()).OrderBy(p => p.Name, StringComparer.Create(Turkish, true)))
+            foreach (var preset in AnimationPresets.All.Where(p => p.Class == group)
+                .GroupBy(p => p.Id).Select(g => g.First()).OrderBy(p => p.Name, StringComparer.Create(Turkish, true)))
                 rest.Items.Add(EffectItem(preset, add));
             menu.Items.Add(rest);
             if (cls == null) menu.Items.Add(new Separator());

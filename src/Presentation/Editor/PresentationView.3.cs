@@ -8,8 +8,6 @@ using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Win32;
 using Zenmetix.App.Modules.Presentation.Model;
 using Zenmetix.App.Modules.Presentation.Render;
-using Zenmetix.App.Modules.Presentation.Ui;
-using static Zenmetix.App.Ui.Icons;
 using P = DocumentFormat.OpenXml.Presentation;
 
 namespace Zenmetix.App.Modules.Presentation.Editor;

@@ -267,7 +267,7 @@ public sealed partial class PresentationView : DockPanel
             // New run properties are created only when a colour is set. Removing a colour does not
             // add empty elements. ToList is needed because the elements are modified while
             // iterating.
-            foreach (var rpr in ShapeOps.RunProperties(shape, add: element is not null).ToList())
+            foreach (var rpr in ShapeOps.RunProperties(shape, create: element is not null).ToList())
             {
                 if (element is null) rpr.Elements().Where(e => e.Name.LocalName is "solidFill" or "gradFill" or "noFill").Remove();
                 else ShapeOps.SetChild(rpr, new XElement(Ooxml.A + "solidFill", new XElement(element)), "solidFill", "gradFill", "noFill", "pattFill");
@@ -277,7 +277,7 @@ public sealed partial class PresentationView : DockPanel
     private void ApplyHighlight(XElement? element, Color? color) =>
         FormatText("Vurgu", session => session.Apply(TextElement.BackgroundProperty, color is { } c ? TextRenderer.Frozen(c) : null), shape =>
         {
-            foreach (var rpr in ShapeOps.RunProperties(shape, add: element is not null).ToList())
+            foreach (var rpr in ShapeOps.RunProperties(shape, create: element is not null).ToList())
             {
                 if (element is null) rpr.Element(Ooxml.A + "highlight")?.Remove();
                 else ShapeOps.SetChild(rpr, new XElement(Ooxml.A + "highlight", new XElement(element)), "highlight");
@@ -287,7 +287,7 @@ public sealed partial class PresentationView : DockPanel
     private void ClearFormatting() =>
         FormatText("Biçimi temizle", session => session.Box.Selection.ClearAllProperties(), shape =>
         {
-            foreach (var rpr in ShapeOps.RunProperties(shape, add: false).ToList())
+            foreach (var rpr in ShapeOps.RunProperties(shape, create: false).ToList())
             {
                 // Setting an attribute to null removes it, so the run falls back to inherited
                 // formatting.

@@ -9,9 +9,7 @@ using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Zenmetix.App.Infrastructure;
 using Zenmetix.App.Modules.Presentation.Model;
-using Zenmetix.App.Shell;
 
 namespace Zenmetix.App.Modules.Presentation.Editor;
 

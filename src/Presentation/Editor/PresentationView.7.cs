@@ -150,7 +150,7 @@ public sealed partial class PresentationView : DockPanel
                     Ribbon.Small("\uE7A7", "Geri al", "Geri al (Ctrl+Z)", Undo))),
             Ribbon.Group("Slaytlar",
                 Ribbon.Menu(Ribbon.Large("\uE710", "Yeni slayt", "Yeni slayt (Ctrl+M): düzen seçin", () => { }), LayoutMenu),
-                Ribbon.Column(Ribbon.Menu(Ribbon.Small("\uE8A9", "Düzen", "Slaydın düzenini değiştir", () => { }), () => LayoutMenu(forThis: true)),
+                Ribbon.Column(Ribbon.Menu(Ribbon.Small("\uE8A9", "Düzen", "Slaydın düzenini değiştir", () => { }), () => LayoutMenu(change: true)),
                     Ribbon.Small("\uE8C8", "Çoğalt", "Slaydı çoğalt (Ctrl+D)", DuplicateSlide),
                     Ribbon.Small("\uE8FD", "Bölüm…", "Bu slayttan başlayan bir bölüm ekle", () => AddSection(Active?.Current)))),
             Ribbon.Group("Yazı Tipi",

@@ -1,3 +1,6 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using P = Zenmetix.App.Modules.Presentation.Model.ShapeOps;
@@ -21,7 +24,7 @@ public sealed partial class PresentationView : DockPanel
         if (_animationPane is null || Doc is null || _editor.Slide is null) return;
 
         UpdateChartState();
-        RefreshDesignPane(clear: false);
+        RefreshDesignPane(force: false);
         var effects = CurrentEffects();
         // Shape ids can repeat in a slide tree, so they are grouped and the first shape's name is
         // kept. A plain ToDictionary would throw on a duplicate id.

@@ -328,20 +328,20 @@ public sealed partial class PresentationView : DockPanel
         _masterList?.Rebuild();
         _editor.Refresh();
     }
-    private readonly ColumnDefinition _paneColumn;
-    private readonly Border _sidePane;
+    private readonly ColumnDefinition _paneColumn = new() { Width = new GridLength(0) };
+    private readonly Border _sidePane = new() { BorderBrush = Ribbon.Line, BorderThickness = new Thickness(1, 0, 0, 0), Background = Brushes.White };
     private readonly PresentationModule _module;
-    private readonly List<PresentationSession> _sessions;
-    private readonly StackPanel _tabStrip;
-    private readonly SlideList _slides;
-    private readonly SlideEditor _editor;
-    private readonly TextBox _notes;
-    private readonly RowDefinition _notesRow;
-    private readonly Grid _work;
-    private readonly Grid _content;
-    private readonly TextBlock _statusText;
-    private readonly TextBlock _zoomText;
-    private readonly Slider _zoomSlider;
+    private readonly List<PresentationSession> _sessions = [];
+    private readonly StackPanel _tabStrip = new() { Orientation = Orientation.Horizontal };
+    private readonly SlideList _slides = new();
+    private readonly SlideEditor _editor = new();
+    private readonly TextBox _notes = new() { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Padding = new Thickness(12, 6, 12, 6), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    private readonly RowDefinition _notesRow = new() { Height = new GridLength(110) };
+    private readonly Grid _work = new();
+    private readonly Grid _content = new();
+    private readonly TextBlock _statusText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0), Foreground = Ribbon.Muted };
+    private readonly TextBlock _zoomText = new() { Text = "%100", Width = 44, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right };
+    private readonly Slider _zoomSlider = new() { Minimum = 10, Maximum = 400, Value = 100, Width = 110, VerticalAlignment = VerticalAlignment.Center };
     private StartScreen _start;
     private TabControl _ribbon;
     private string _notesLoaded;
@@ -363,7 +363,7 @@ public sealed partial class PresentationView : DockPanel
         Grid.SetColumn(_sidePane, 3);
         _work.Children.Add(_sidePane);
         _animationPane.CloseRequested += () => ToggleAnimationPane(false);
-        _animationPane.PlayRequested += () => Preview(loop: false);
+        _animationPane.PlayRequested += () => Preview(false);
         _animationPane.SelectionChangedByUser += () =>
         {
             if (Doc == null || _editor.Slide == null) return;

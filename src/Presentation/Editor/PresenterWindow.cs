@@ -182,7 +182,7 @@ internal sealed class PresenterWindow : Window
         int r = _show.RemainingSteps;
         _position.Text = _show.AtEnd
             ? "Son"
-            : $"Slayt {_show.Current.Num} / {_show.Total}" + (r > 0 ? $"  ·  {r} animasyon" : "");
+            : $"Slayt {_show.Current.Number} / {_show.Total}" + (r > 0 ? $"  ·  {r} animasyon" : "");
 
         // Sonraki slayt yalnız slayt değişince yeniden çizilir.
         int key = _show.AtEnd ? -2 : f.Index;
@@ -196,7 +196,7 @@ internal sealed class PresenterWindow : Window
                 // The preview is rendered at the pixel width it will occupy: the column width,
                 // capped by the 320 px height limit, times the DPI scale. Before layout, width is
                 // 0 and null is passed.
-                _next.Source = _show.Image(n.Slide, n.Num, w <= 0 ? null : Math.Min(w, 320 / ratio) * VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                _next.Source = _show.Image(n.Part, n.Number, w <= 0 ? null : Math.Min(w, 320 / ratio) * VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 _nextLabel.Text = "Sonraki slayt";
             }
             else

@@ -110,7 +110,7 @@ public sealed class SlideEditor : Grid
 
     // ---- Content -----------------------------------------------------
 
-    public void Show(PptxDocument doc, ImageCache images, OpenXmlPart slide, int number)
+    public void Show(PptxDocument doc, ImageCache images, OpenXmlPart slide, int number = 1)
     {
         // Showing the part that is already on screen keeps the selection
         // and the open group.
@@ -1069,7 +1069,7 @@ public sealed class SlideEditor : Grid
         SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public void EndTextEdit(bool commit)
+    public void EndTextEdit(bool commit = true)
     {
         var session = TextSession;
         if (session == null) return;

@@ -472,7 +472,7 @@ namespace Zenmetix.App.Modules.Presentation.Editor
 
         /// <summary>Slaydı çizip verilen genişlikte küçük resme dönüştürür.</summary>
         public static BitmapSource Thumbnail(PptxDocument doc, ImageCache images, OpenXmlPart sheet, int number, double width) =>
-            Snapshot(SlideRenderer.Render(RenderContext.For(doc, images, sheet, number, fromGallery: false)), doc.SlideSize, width);
+            Snapshot(SlideRenderer.Render(RenderContext.For(doc, images, sheet, number)), doc.SlideSize, width);
 
         /// <summary>Kanvası ölçekleyip donmuş bir bitmap olarak çizer.</summary>
         public static BitmapSource Snapshot(FrameworkElement canvas, Size size, double width)

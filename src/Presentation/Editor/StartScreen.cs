@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using System.IO;
 using System.IO.Compression;
 using System.Windows;
