@@ -19,5 +19,6 @@ public static class ModuleCatalog
         new Modules.TextEditor.TextEditorModule(),
         new Modules.Database.DatabaseModule(),
         new Zenmetix.App.Modules.Spreadsheet.SpreadsheetModule(),
+        new Zenmetix.App.Modules.Presentation.PresentationModule(),
     ];
 }
