@@ -31,6 +31,21 @@ public sealed class CalendarView : UserControl
 
     public void Attach(IModuleHost host) => _moduleHost = host;
 
+    public CalendarView(CalendarService calendar)
+    {
+        _calendar = calendar;
+        _title = new TextBlock { FontSize = 18, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
+        // Bir dakikalık saat: şimdi çizgisi ve durum çubuğu; yalnız görünürken çalışır.
+        _clock = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _clock.Tick += OnClockTick;
+        _calendar.Changed += OnCalendarChanged;
+        IsVisibleChanged += OnIsVisibleChanged;
+        // Seçili takvim oturumlar arasında korunur; hesabı artık yoksa seçici "Tüm takvimler"e düşer.
+        CalendarAccountId = MailService.Shared.Settings.SelectedCalendarAccountId;
+        Focusable = true;
+        Content = new DockPanel { Children = { Toolbar(), _host } };
+    }
+
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     private static readonly Brush Accent = Frozen(Color.FromRgb(0, 103, 192));
     private static readonly Brush Line = Frozen(Color.FromRgb(227, 227, 227));
@@ -745,7 +760,7 @@ public sealed class CalendarView : UserControl
     private Window Owner => Window.GetWindow(this);
 
     /// <summary>Yeni toplantı: aç, kaydına özel sunucu odası (Video toplantı) oluştur, davet gönder.</summary>
-    public void NewEvent(DateTime? start, bool allDay = false)
+    public void NewEvent(DateTime? start = null, bool allDay = false)
     {
         // With no start given and today in view, the start is the next half-hour boundary. For
         // example, at 10:07 → ceil(607 / 30) × 30 = 630 minutes, so 10:30. Exactly 10:00 stays at

@@ -7,14 +7,15 @@ namespace Zenmetix.App.Modules.Mail;
 /// <summary>Security used for the outgoing SMTP connection.</summary>
 public enum SecurityMode
 {
+    // The first three follow AccountDialog's list (SSL/TLS, STARTTLS, Yok), which casts the list
+    // index to this enum.
+    SslOnConnect,
+    StartTls,
+    None,
     /// <summary>
-    /// Auto is the default for ImapSecurity, which has no initializer; SmtpSecurity starts at
-    /// StartTls instead.
+    /// Auto is the default for ImapSecurity; SmtpSecurity starts at StartTls instead.
     /// </summary>
     Auto,
-    StartTls,
-    SslOnConnect,
-    None,
 }
 
 /// <summary>Account authentication method.</summary>
@@ -22,8 +23,10 @@ public enum AuthMethod
 {
     /// <summary>Password / application password (Basic SMTP/IMAP auth).</summary>
     Password,
-    /// <summary>OAuth 2.0 (Microsoft / Google).</summary>
-    OAuth2,
+    /// <summary>OAuth 2.0 with Google.</summary>
+    OAuthGoogle,
+    /// <summary>OAuth 2.0 with Microsoft.</summary>
+    OAuthMicrosoft,
 }
 
 /// <summary>Which provider the account belongs to.</summary>
@@ -34,7 +37,7 @@ public enum MailProvider
     /// </summary>
     Other,
     Microsoft,
-    Google,
+    Gmail,
 }
 
 /// <summary>A configured mail account. The password or OAuth refresh token is stored DPAPI-protected.</summary>
@@ -63,7 +66,7 @@ public sealed class MailAccount
     /// <summary>IMAP port.</summary>
     public int ImapPort { get; set; } = 993;
     /// <summary>IMAP security mode. Microsoft/Google use SslOnConnect (993).</summary>
-    public SecurityMode ImapSecurity { get; set; }
+    public SecurityMode ImapSecurity { get; set; } = SecurityMode.Auto;
     /// <summary>SMTP server (sending).</summary>
     public string SmtpHost { get; set; } = "";
     /// <summary>SMTP port.</summary>

@@ -193,7 +193,7 @@ public sealed class MailModule : IModule
             // first sync; push starts only after that sync completes, so StartPush never runs if
             // the sync throws.
             await Task.Delay(1500);
-            await _service.SyncAllAsync(force: false);
+            await _service.SyncAllAsync(inboxOnly: false);
             _service.StartPush();
         }, DispatcherPriority.ApplicationIdle);
         // Refreshes the account count each time the mail view becomes visible again.

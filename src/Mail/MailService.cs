@@ -153,7 +153,7 @@ public sealed class MailService : IDisposable
 
     // ---------------------------------------------------------------- Eşitleme
 
-    public async Task SyncAllAsync(bool inboxOnly)
+    public async Task SyncAllAsync(bool inboxOnly = false)
     {
         // This flag keeps manual and timer syncs from overlapping. It is read and set on the
         // dispatcher thread only, so it needs no lock.

@@ -985,7 +985,7 @@ public partial class MailView : UserControl
             _service.AccountById(folder.AccountId) is { } account)
             _ = _service.SyncFolderAsync(account, folder.Path);
         else if ((FolderTree.SelectedItem as TreeViewItem)?.Tag is MailAccount acc)
-            _ = _service.SyncAccountAsync(acc, force: false);
+            _ = _service.SyncAccountAsync(acc, inboxOnly: false);
     }
 
     void Settings_Click(object sender, RoutedEventArgs e)

@@ -148,7 +148,7 @@ public static class MeetingClient
 
     /// Katılımcının sesini kapatır; sunucunun bildirdiği sessize alınan sayısını
     /// (bildirmezse 0) verir.
-    public static async Task<int> MuteAsync(CalendarEvent e, string identity)
+    public static async Task<int> MuteAsync(CalendarEvent e, string? identity)
     {
         var link = KnownLink(e);
         var response = await SendAsync<JsonElement>(

@@ -1,0 +1,9 @@
+namespace Zenmetix.App.Modules.Calendar;
+
+/// <summary>Takvim görünümü: gün, hafta veya ay.</summary>
+public enum CalendarMode
+{
+    Day,
+    Week,
+    Month,
+}
