@@ -157,8 +157,9 @@ public static class MeetingClient
             new { anahtar = link.Key, epostalar = MyEmails(e), kim = identity },
             null,
             link.Server);
-        // GetInt32 throws if the server sends "muted" as a non-integer.
-        return response.TryGetProperty("muted", out var n) ? n.GetInt32() : 0;
+        // GetInt32 throws if the server sends "muted" as a non-integer. A 204 answer has no body
+        // (default element), which reads as 0.
+        return response.ValueKind == JsonValueKind.Object && response.TryGetProperty("muted", out var n) ? n.GetInt32() : 0;
     }
 
     /// Sohbet hesabının e-postası; toplantı katılımında kendi e-postalarıma eklenir.

@@ -8,5 +8,6 @@ public static class ModuleCatalog
 {
     public static IReadOnlyList<IModule> Create() =>
     [
+        new Modules.Mail.MailModule(),
     ];
 }
