@@ -20,5 +20,6 @@ public static class ModuleCatalog
         new Modules.Database.DatabaseModule(),
         new Zenmetix.App.Modules.Spreadsheet.SpreadsheetModule(),
         new Zenmetix.App.Modules.Presentation.PresentationModule(),
+        new Modules.Mail.MailModule(),
     ];
 }
