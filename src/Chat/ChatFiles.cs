@@ -178,7 +178,7 @@ public sealed class ChatFiles
     /// here yet. Only the sender of the message is asked.
     /// </summary>
     public async Task<string> GetAsync(ChatMessage message, IProgress<double>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var attachment = message.Attachment ?? throw new InvalidOperationException("Mesajda dosya yok.");
         var local = _chat.History.FilePath(attachment.Id);

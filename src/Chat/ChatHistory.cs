@@ -51,7 +51,7 @@ public sealed class ChatHistory : IDisposable
     }
 
     /// <summary>Mesaj ekler ya da durum günceller (onay geri dönünce). true = yeni mesajdı.</summary>
-    public bool AddMessage(ChatMessage message, bool unread)
+    public bool AddMessage(ChatMessage message, bool countUnread = false)
     {
         lock (_gate)
         {
@@ -72,7 +72,7 @@ public sealed class ChatHistory : IDisposable
             // zaman and zaman <= comparison depends on that.
             cmd.Parameters.AddWithValue("$z", message.Time.UtcDateTime.ToString("O"));
             cmd.Parameters.AddWithValue("$d", (int)message.State);
-            cmd.Parameters.AddWithValue("$o", unread ? 1 : 0);
+            cmd.Parameters.AddWithValue("$o", countUnread ? 1 : 0);
             cmd.Parameters.AddWithValue("$e", (object?)message.Attachment?.ToJson().ToJsonString() ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$ei", (object?)message.Attachment?.Id ?? DBNull.Value);
             // Existence is checked before the upsert runs, because afterwards a new row and an

@@ -24,6 +24,9 @@ public sealed record ChatAttachment(
     int Width,
     int Height)
 {
+    /// <summary>Tam boy dosyanın bu bilgisayardaki yolu (panel doldurur; mesajla gitmez).</summary>
+    public string? LocalFull { get; init; }
+
     /// <summary>
     /// Any type other than "resim" is treated as a plain file.
     /// </summary>

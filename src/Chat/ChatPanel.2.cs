@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ClosedXML.Excel;
-using Emoji.Wpf;
 using Microsoft.Win32;
 
 namespace Zenmetix.App.Modules.Chat;
@@ -268,7 +267,7 @@ public sealed partial class ChatPanel : Grid
         body.Children.Add(head);
         body.Children.Add(error);
         var mute = new CheckBox { Content = "Sessize al (bildirim gelmez; @ile anıldığınızda gelir)", IsChecked = _chat.IsMuted(key), Margin = new Thickness(0, 6, 0, 4) };
-        mute.Click += async (_, _) => { if (await RunAsync(() => _chat.SetMutedAsync(key, mute.IsChecked == true), error)) RenderPeers(); };
+        mute.Click += (_, _) => { _chat.SetMuted(key, mute.IsChecked == true); RenderPeers(); };
         body.Children.Add(mute);
 
         var memberButtons = new DockPanel { Margin = new Thickness(0, 16, 0, 6) };
@@ -285,13 +284,13 @@ public sealed partial class ChatPanel : Grid
         foreach (var member in group.Members.OrderBy(m => m.Role switch { "owner" => 0, "admin" => 1, _ => 2 }).ThenBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             var actions = new List<(string, Func<Task>)>();
-            if (member.Id != _chat.Me.Id) actions.Add(("Mesaj gönder", () => { _chat.OpenDirect(member.Id); Open(member.Id); return Task.CompletedTask; }));
+            var (open, toggleAdmin, remove) = GroupMemberActions(member, key, error);
+            if (member.Id != _chat.Me.Id) actions.Add(("Mesaj gönder", open));
             // Admin actions are never offered for the user's own row or for the owner.
             if (group.IAmAdmin && member.Id != _chat.Me.Id && member.Role != "owner")
             {
-                actions.Add((member.Role == "admin" ? "Yöneticilikten al" : "Yönetici yap",
-                    () => _chat.SetGroupRoleAsync(key, member.Id, member.Role != "admin")));
-                actions.Add(("Gruptan çıkar", () => _chat.KickGroupMemberAsync(key, member.Id)));
+                actions.Add((member.Role == "admin" ? "Yöneticilikten al" : "Yönetici yap", toggleAdmin));
+                actions.Add(("Gruptan çıkar", remove));
             }
             body.Children.Add(MemberRow(member, actions));
         }
@@ -302,7 +301,7 @@ public sealed partial class ChatPanel : Grid
         leave.Click += async (_, _) =>
         {
             if (System.Windows.MessageBox.Show(Window.GetWindow(this), $"\"{group.Name}\" grubundan ayrılmak istiyor musunuz? Konuşma geçmişi bu bilgisayarda kalır.",
-                    "Alnera Talk", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+                    "Zenmetix", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             // After leaving, the view switches to `Open(0)` rather than the group that was just
             // left.
             if (await RunAsync(() => _chat.LeaveGroupAsync(key))) Open(0);

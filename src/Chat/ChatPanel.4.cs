@@ -10,12 +10,12 @@ namespace Zenmetix.App.Modules.Chat;
 public sealed partial class ChatPanel : Grid
 {
     // ── Grup bilgisi ──────────────────────────────────────────────────
-    private void WireGroupLeave(Button leave, string key)
+    private void WireGroupLeave(Button leave, long key)
     {
         leave.Click += async (_, _) => await LeaveGroupAsync(_chat.FindConversation(key));
     }
 
-    private void WireGroupRename(Button save, TextBox name, string key, TextBlock error)
+    private void WireGroupRename(Button save, TextBox name, long key, TextBlock error)
     {
         save.Click += async (_, _) =>
         {
@@ -28,7 +28,7 @@ public sealed partial class ChatPanel : Grid
     }
 
     // Grup üyesi satırının eylemleri: profil, yöneticilik, gruptan çıkarma.
-    private (Func<Task> Open, Func<Task> ToggleAdmin, Func<Task> Remove) GroupMemberActions(ChatMember member, string key, TextBlock error) =>
+    private (Func<Task> Open, Func<Task> ToggleAdmin, Func<Task> Remove) GroupMemberActions(ChatMember member, long key, TextBlock error) =>
     (
         () =>
         {
@@ -147,7 +147,7 @@ public sealed partial class ChatPanel : Grid
         // ordinally, both ignoring case.
         bool Match(string name, string email) =>
             filter.Length == 0 || name.Contains(filter, StringComparison.CurrentCultureIgnoreCase) || email.Contains(filter, StringComparison.OrdinalIgnoreCase);
-        return (_chat.Peers().Where(p => Match(p.Name, p.Email)),
+        return (_chat.Conversations().Where(p => Match(p.Name, p.Email)),
             m => m.Id != _chat.Me.Id && Match(m.Name, m.Email));
     }
 }

@@ -236,7 +236,7 @@ public sealed partial class ChatPanel : Grid
         return frame;
     }
 
-    private static FrameworkElement Avatar(long id, string name, double size, bool online, string? picture = null)
+    private static FrameworkElement Avatar(long id, string name, double size, bool online = false, string? picture = null)
     {
         // Takes the first letter of at most two words with Turkish casing, so "ismail yılmaz"
         // becomes "İY"; an empty or all-space name yields no letters and falls back to "?".
@@ -304,11 +304,11 @@ public sealed partial class ChatPanel : Grid
         // row just stays.
         accept.Click += async (_, _) =>
         {
-            try { await _chat.AcceptInviteAsync(invite); }
+            try { await _chat.AcceptInviteAsync(invite.Id); }
             catch (Exception e) { MessageBox.Show(Window.GetWindow(this), e.Message, "Zenmetix", MessageBoxButton.OK, MessageBoxImage.Warning); }
         };
         var decline = SecondaryButton("Reddet");
-        decline.Click += async (_, _) => { try { await _chat.DeclineInviteAsync(invite); } catch { } };
+        decline.Click += async (_, _) => { try { await _chat.DeclineInviteAsync(invite.Id); } catch { } };
         buttons.Children.Add(accept);
         buttons.Children.Add(decline);
         content.Children.Add(buttons);

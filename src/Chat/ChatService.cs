@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Zenmetix.App.Modules.Calendar;
 using Zenmetix.App.Modules.Meeting;
-using Zenmetix.App.Platform;
 namespace Zenmetix.App.Modules.Chat;
 
 /// <summary>Sohbeti çalıştıran servis: mesajlar yerel geçmişe yazılır,
