@@ -53,7 +53,7 @@ public sealed class AssistantClient
     /// <summary>
     /// Sunucudaki asistanın durumunu sorar.
     /// </summary>
-    public async Task<AssistantStatus> StatusAsync(CancellationToken cancellation)
+    public async Task<AssistantStatus> StatusAsync(CancellationToken cancellation = default)
     {
         using var request = Request(HttpMethod.Get, "/api/asistan/durum");
         try
@@ -72,7 +72,7 @@ public sealed class AssistantClient
         }
         catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException && !cancellation.IsCancellationRequested)
         {
-            throw new AssistantServerException("Asistan sunucusuna ulaşılamadı. İnternet bağlantınızı kontrol edin.");
+            throw new AssistantOffline();
         }
     }
 
@@ -100,7 +100,7 @@ public sealed class AssistantClient
         }
         catch (HttpRequestException)
         {
-            throw new AssistantServerException("Asistan sunucusuna ulaşılamadı. İnternet bağlantınızı kontrol edin.");
+            throw new AssistantOffline();
         }
 
         using (response)
@@ -110,7 +110,7 @@ public sealed class AssistantClient
                 var body = await response.Content.ReadAsStringAsync(cancellation);
                 // The code from the body lets the UI tell specific refusals apart from the
                 // readable message.
-                throw new AssistantServerException(ErrorText(body, response.StatusCode), ErrorCode(body));
+                throw new AssistantServerException(ErrorText(body, response.StatusCode), ErrorCode(body), ErrorCode(body, "url"));
             }
 
             var stream = await response.Content.ReadAsStreamAsync(cancellation);
@@ -138,7 +138,9 @@ public sealed class AssistantClient
                 if (line.Length == 0) continue;
                 var asistanOlayı = Parse(line);
                 if (asistanOlayı is null) continue;
-                if (asistanOlayı.Type is "bitti" or "hata") completed = true;
+                // A "hata" event is the server's refusal in mid-stream.
+                if (asistanOlayı.Type == "hata") throw new AssistantServerException(asistanOlayı.Text);
+                if (asistanOlayı.Type is "bitti") completed = true;
                 yield return asistanOlayı;
                 // The terminal event is yielded first, then reading stops without waiting for the
                 // server to close.
@@ -162,7 +164,8 @@ public sealed class AssistantClient
             var data = root.TryGetProperty("d", out var d) ? d.GetString() ?? "" : "";
             var n = root.TryGetProperty("n", out var ni) ? ni.GetInt32()
                 : root.TryGetProperty("kalan", out var ki) ? ki.GetInt32() : 0;
-            return type.Length == 0 || type == "bekle" ? null : new AssistantEvent(type, data, n);
+            return type.Length == 0 || type == "bekle" ? null
+                : new AssistantEvent(type, data, n) { Tool = root.TryGetProperty("ad", out var a) ? a.GetString() ?? "" : "" };
         }
         catch (JsonException)
         {
@@ -171,14 +174,14 @@ public sealed class AssistantClient
     }
 
     /// <summary>
-    /// Returns an empty string when the body is not JSON or has no "kod".
+    /// Returns an empty string when the body is not JSON or has no "kod" (or the named field).
     /// </summary>
-    private static string ErrorCode(string body)
+    private static string ErrorCode(string body, string name = "kod")
     {
         try
         {
             using var document = JsonDocument.Parse(body);
-            return document.RootElement.TryGetProperty("kod", out var code) ? code.GetString() ?? "" : "";
+            return document.RootElement.TryGetProperty(name, out var code) ? code.GetString() ?? "" : "";
         }
         catch (JsonException)
         {
@@ -211,15 +214,24 @@ public sealed class AssistantClient
 }
 
 /// <summary>Sunucu bir YZ hatası verdi (örn. günlük sınır).</summary>
-public sealed class AssistantServerException : Exception
+public class AssistantServerException : Exception
 {
     /// <summary>
     /// An empty code means the server gave no machine-readable reason.
     /// </summary>
-    public AssistantServerException(string message, string code = "") : base(message)
+    public AssistantServerException(string message, string code = "", string upgradeUrl = "") : base(message)
     {
         Code = code;
+        UpgradeUrl = upgradeUrl;
     }
 
     public string Code { get; }
+
+    /// <summary>Kota dolduğunda sunucunun verdiği yükseltme adresi ("url").</summary>
+    public string UpgradeUrl { get; }
+
+    public AssistantError Why => Code switch { "kota" => AssistantError.Quota, "yetkisiz" => AssistantError.Unauthorized, _ => AssistantError.Other };
 }
+
+/// <summary>Asistan sunucusuna ulaşılamadı.</summary>
+public sealed class AssistantOffline() : AssistantServerException("Asistan sunucusuna ulaşılamadı. İnternet bağlantınızı kontrol edin.");

@@ -17,4 +17,19 @@ public sealed record AssistantStatus(
     AssistantClaudeInfo? Claude = null);
 
 /// <summary>Akış olayı: tür, metin parçası ve sayı.</summary>
-public sealed record AssistantEvent(string Type, string Text = "", int Number = 0);
+public sealed record AssistantEvent(string Type, string Text = "", int Number = 0)
+{
+    /// <summary>"metin" yanıt parçası, "arac" araç satırı, "bitti" yanıtın sonu.</summary>
+    public AssistantEventKind Kind => Type switch { "arac" => AssistantEventKind.Tool, "bitti" => AssistantEventKind.End, _ => AssistantEventKind.Text };
+
+    /// <summary>Araç olayında aracın adı ("ad").</summary>
+    public string Tool { get; init; } = "";
+
+    /// <summary>Yanıtın tamamını taşıyan olay; parçalardan kurulan yanıtın yerine geçmez.</summary>
+    public ChatTurn? AssistantMessage { get; init; }
+}
+
+public enum AssistantEventKind { Text, Tool, End }
+
+/// <summary>Sunucunun ret nedeni ("kod"): kota doldu, yetki yok ya da başka bir hata.</summary>
+public enum AssistantError { Other, Quota, Unauthorized }

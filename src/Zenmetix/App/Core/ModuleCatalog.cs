@@ -8,5 +8,7 @@ public static class ModuleCatalog
 {
     public static IReadOnlyList<IModule> Create() =>
     [
+        new Modules.Chat.ChatModule(),
+        new Modules.Assistant.AssistantModule(),
     ];
 }
