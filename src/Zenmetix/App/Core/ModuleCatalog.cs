@@ -21,5 +21,7 @@ public static class ModuleCatalog
         new Zenmetix.App.Modules.Spreadsheet.SpreadsheetModule(),
         new Zenmetix.App.Modules.Presentation.PresentationModule(),
         new Modules.Mail.MailModule(),
+        new Modules.Chat.ChatModule(),
+        new Modules.Assistant.AssistantModule(),
     ];
 }
