@@ -9,19 +9,19 @@ public static class ModuleCatalog
     public static IReadOnlyList<IModule> Create() =>
     [
         new Modules.DocumentEditor.DocumentEditorModule(),
-        new Modules.Remote.RemoteModule(),
-        new Modules.Remote.FtpModule(),
-        new Modules.DataRecovery.DataRecoveryModule(),
+        new Modules.Spreadsheet.SpreadsheetModule(),
+        new Modules.Presentation.PresentationModule(),
         new Modules.PdfTools.PdfToolsModule(),
         new Modules.TextTools.TextToolsModule(),
+        new Modules.TextEditor.TextEditorModule(),
         new Modules.Conversion.ConversionModule(),
         new Modules.ImageProcessing.ImageProcessingModule(),
-        new Modules.TextEditor.TextEditorModule(),
         new Modules.Database.DatabaseModule(),
-        new Zenmetix.App.Modules.Spreadsheet.SpreadsheetModule(),
-        new Zenmetix.App.Modules.Presentation.PresentationModule(),
         new Modules.Mail.MailModule(),
         new Modules.Chat.ChatModule(),
         new Modules.Assistant.AssistantModule(),
+        new Modules.Remote.RemoteModule(),
+        new Modules.Remote.FtpModule(),
+        new Modules.DataRecovery.DataRecoveryModule(),
     ];
 }
