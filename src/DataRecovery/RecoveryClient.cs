@@ -93,7 +93,10 @@ public sealed class RecoveryClient : IDisposable
                        catch (Exception) { /* boru kapanmış */ }
                    }))
             {
-                return await pending.Result.Task;
+                var result = await pending.Result.Task;
+                // Durdurma, yardımcı bitirmek üzereyken gelmiş olabilir: istek yine durdurulmuş sayılır.
+                ct.ThrowIfCancellationRequested();
+                return result;
             }
         }
         finally

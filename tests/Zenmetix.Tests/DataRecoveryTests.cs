@@ -168,7 +168,7 @@ public sealed class DataRecoveryTests : IDisposable
     public async Task StoppedScanEndsAsCancelledAndTheClientKeepsWorking()
     {
         var image = Path.Combine(_dir, "buyuk.img");
-        File.WriteAllBytes(image, new byte[64 << 20]);
+        using (var f = File.Create(image)) f.SetLength(256 << 20);
         using var client = Client();
         using var stop = new CancellationTokenSource();
         var scan = client.ScanAsync(image, true, _ => { }, (_, _, _) => stop.Cancel(), stop.Token, false);

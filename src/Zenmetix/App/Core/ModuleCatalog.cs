@@ -23,5 +23,6 @@ public static class ModuleCatalog
         new Modules.Remote.RemoteModule(),
         new Modules.Remote.FtpModule(),
         new Modules.DataRecovery.DataRecoveryModule(),
+        new Modules.PcHealth.PcHealthModule(),
     ];
 }
