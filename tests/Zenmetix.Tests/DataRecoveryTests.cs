@@ -180,6 +180,22 @@ public sealed class DataRecoveryTests : IDisposable
     }
 
     [Fact]
+    public async Task HelperLeavesWhenThePipeClosesOrTheAppIsGone()
+    {
+        foreach (var parent in new[] { Environment.ProcessId, int.MaxValue })
+        {
+            var name = "zenmetix-test-" + Guid.NewGuid().ToString("N");
+            using var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut, 1,
+                System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+            var helper = Task.Run(() => RecoveryHost.Run(name, parent));
+            await pipe.WaitForConnectionAsync();
+            // Uygulama açıksa boru kapanınca, uygulama yoksa kendiliğinden biter.
+            if (parent == Environment.ProcessId) pipe.Dispose();
+            Assert.Equal(0, await helper.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
+
+    [Fact]
     public void RecycleBinInfoFilesOfBothVersionsAreParsed()
     {
         var time = new DateTime(2024, 5, 17, 9, 30, 0, DateTimeKind.Utc);
