@@ -41,7 +41,7 @@ public sealed class RdpAxControl : AxHost
 public static class RdpControlPool
 {
     private static readonly List<Entry> Idle = [];
-    private static readonly HashSet<object> Hooked = new(ReferenceEqualityComparer.Instance);
+    private static readonly Dictionary<object, AxHost.ConnectionPointCookie> Hooked = new(ReferenceEqualityComparer.Instance);
 
     public sealed class Entry(RdpAxControl control, string clsid)
     {
@@ -73,26 +73,47 @@ public static class RdpControlPool
     {
         Idle.Remove(entry);
         entry.Owner = null;
-        if (entry.Control.Ocx is { } ocx) Hooked.Remove(ocx);
+        if (entry.Control.Ocx is { } ocx && Hooked.Remove(ocx, out var cookie)) cookie.Disconnect();
         try { entry.Control.Dispose(); } catch (Exception) { }
     }
 
     /// <summary>ActiveX olaylarını her denetime bir kez bağlar; olay o an kaydın sahibine gider.</summary>
     public static void HookEvents(Entry entry, object ocx)
     {
-        if (!Hooked.Add(ocx)) return;
-        dynamic events = ocx;
-        events.OnConnected += (Action)(() => entry.Owner?.OnConnectedEvent());
-        events.OnLoginComplete += (Action)(() => entry.Owner?.OnLoginCompleteEvent());
-        events.OnDisconnected += (Action<int>)(reason =>
+        if (Hooked.ContainsKey(ocx)) return;
+        // Bağlantı noktası çerezi denetim yaşadıkça tutulur; bırakılırsa olaylar kesilir.
+        Hooked[ocx] = new AxHost.ConnectionPointCookie(ocx, new Events(entry), typeof(IMsTscAxEvents));
+    }
+
+    /// <summary>Denetimin olay arabiriminden kullanılanlar (DISPID'leriyle).</summary>
+    [ComImport, Guid("336D5562-EFA8-482E-8CB3-C5C0FC7A7DB6"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IMsTscAxEvents
+    {
+        [DispId(2)] void OnConnected();
+        [DispId(3)] void OnLoginComplete();
+        [DispId(4)] void OnDisconnected(int reason);
+        [DispId(5)] void OnEnterFullScreenMode();
+        [DispId(6)] void OnLeaveFullScreenMode();
+        [DispId(10)] void OnFatalError(int code);
+    }
+
+    /// <summary>COM olay alıcısı: Windows çağırabilsin diye açık (public) tür.</summary>
+    [ClassInterface(ClassInterfaceType.None)]
+    public sealed class Events(Entry entry) : IMsTscAxEvents
+    {
+        public void OnConnected() => entry.Owner?.OnConnectedEvent();
+        public void OnLoginComplete() => entry.Owner?.OnLoginCompleteEvent();
+
+        public void OnDisconnected(int reason)
         {
             // Havuza dönmüş ve kesilmesi beklenen denetim artık yeniden verilebilir.
             entry.Disconnecting = false;
             entry.Owner?.OnDisconnectedEvent(reason);
-        });
-        events.OnFatalError += (Action<int>)(code => entry.Owner?.OnFatalErrorEvent(code));
-        events.OnEnterFullScreenMode += (Action)(() => entry.Owner?.OnFullScreenEvent(true));
-        events.OnLeaveFullScreenMode += (Action)(() => entry.Owner?.OnFullScreenEvent(false));
+        }
+
+        public void OnEnterFullScreenMode() => entry.Owner?.OnFullScreenEvent(true);
+        public void OnLeaveFullScreenMode() => entry.Owner?.OnFullScreenEvent(false);
+        public void OnFatalError(int code) => entry.Owner?.OnFatalErrorEvent(code);
     }
 }
 
