@@ -332,10 +332,13 @@ public static class DocxReader
             // A known style brings its own look; otherwise the document's style chain and defaults count.
             var levels = known != null ? ParagraphLevels(properties, null, false) : ParagraphLevels(properties, styleId ?? _defaultParagraphStyle, true);
 
+            // Without a known style the paragraph starts from the document default (0 before, 8 pt after).
+            var margin = known != null ? paragraph.Margin : new Thickness(0, 0, 0, DocumentDefaults.PtToPx(8));
             if (First(levels, e => e.GetFirstChild<SpacingBetweenLines>()?.Before?.Value) is { } before)
-                paragraph.Margin = WithTop(paragraph.Margin, Twips(before));
+                margin.Top = Twips(before);
             if (First(levels, e => e.GetFirstChild<SpacingBetweenLines>()?.After?.Value) is { } after)
-                paragraph.Margin = WithBottom(paragraph.Margin, Twips(after));
+                margin.Bottom = Twips(after);
+            paragraph.Margin = margin;
             var spacing = levels.Select(e => e.GetFirstChild<SpacingBetweenLines>()).FirstOrDefault(s => s?.Line?.Value != null);
             if (spacing != null && (spacing.LineRule == null || spacing.LineRule.Value == LineSpacingRuleValues.Auto)
                 && double.TryParse(spacing.Line!.Value, out var line) && Math.Abs(line / 240 - 1) > 0.01)
@@ -795,10 +798,6 @@ public static class DocxReader
         // ------------------------------------------------------------ yardımcılar
 
         private static double Twips(string value) => double.TryParse(value, out var twips) ? twips / 15.0 : 0;
-        private static double Twips(int value) => value / 15.0;
-
-        private static Thickness WithTop(Thickness t, double top) => new(t.Left, top, t.Right, t.Bottom);
-        private static Thickness WithBottom(Thickness t, double bottom) => new(t.Left, t.Top, t.Right, bottom);
 
         /// <summary>A solid shading fill; "auto" and missing fills give none.</summary>
         private static Media.Color? Fill(Shading? shading) => ParseColor(shading?.Fill?.Value);
