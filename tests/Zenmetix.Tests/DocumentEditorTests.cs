@@ -51,6 +51,19 @@ public class DocumentEditorTests
     }
 
     [Fact]
+    public void TheEditorTakesOverWordAndRtfFilesButNotPlainText()
+    {
+        var module = new DocumentEditorModule();
+        Assert.True(module.CanOpen(@"C:\belgeler\Rapor.DOCX"));
+        Assert.True(module.CanOpen("makro.docm"));
+        Assert.True(module.CanOpen("eski.doc"));
+        Assert.True(module.CanOpen("metin.rtf"));
+        // .txt opens only through the editor's own Open dialog; the shell does not hand it here.
+        Assert.False(module.CanOpen("notlar.txt"));
+        Assert.False(module.CanOpen("belge.pdf"));
+    }
+
+    [Fact]
     public void RecoveryOffersOnlyCompleteSnapshotsOfEndedRuns()
     {
         var folder = Path.Combine(Root, "Kurtarma");
