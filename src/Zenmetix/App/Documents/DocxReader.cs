@@ -102,9 +102,9 @@ public static class DocxReader
         private void ReadDocumentFont()
         {
             var levels = RunLevels(null, null, _defaultParagraphStyle);
-            if (First(levels, e => e.GetFirstChild<RunFonts>() is { } f ? f.Ascii?.Value ?? f.HighAnsi?.Value : null) is { } font)
+            if (First(levels, e => e.GetFirstChild<RunFonts>() is { } f ? f.Ascii?.Value ?? f.HighAnsi?.Value : null) is { Length: > 0 } font)
                 _document.FontFamily = new Media.FontFamily(font);
-            if (First(levels, e => e.GetFirstChild<FontSize>()?.Val?.Value) is { } size && double.TryParse(size, out var half))
+            if (First(levels, e => e.GetFirstChild<FontSize>()?.Val?.Value) is { } size && double.TryParse(size, out var half) && half > 0)
                 _document.FontSize = DocumentDefaults.PtToPx(half / 2);
         }
 
@@ -335,13 +335,13 @@ public static class DocxReader
             // Without a known style the paragraph starts from the document default (0 before, 8 pt after).
             var margin = known != null ? paragraph.Margin : new Thickness(0, 0, 0, DocumentDefaults.PtToPx(8));
             if (First(levels, e => e.GetFirstChild<SpacingBetweenLines>()?.Before?.Value) is { } before)
-                margin.Top = Twips(before);
+                margin.Top = Math.Max(0, Twips(before));
             if (First(levels, e => e.GetFirstChild<SpacingBetweenLines>()?.After?.Value) is { } after)
-                margin.Bottom = Twips(after);
+                margin.Bottom = Math.Max(0, Twips(after));
             paragraph.Margin = margin;
             var spacing = levels.Select(e => e.GetFirstChild<SpacingBetweenLines>()).FirstOrDefault(s => s?.Line?.Value != null);
             if (spacing != null && (spacing.LineRule == null || spacing.LineRule.Value == LineSpacingRuleValues.Auto)
-                && double.TryParse(spacing.Line!.Value, out var line) && Math.Abs(line / 240 - 1) > 0.01)
+                && double.TryParse(spacing.Line!.Value, out var line) && line > 0 && Math.Abs(line / 240 - 1) > 0.01)
                 _lineSpacing.Add((paragraph, line / 240));
 
             var justification = FirstValue(levels, e => e.GetFirstChild<Justification>()?.Val?.Value);
@@ -381,10 +381,11 @@ public static class DocxReader
             var known = KnownStyle(styleId) != null;
             var levels = known ? ParagraphLevels(source.ParagraphProperties, null, false) : ParagraphLevels(source.ParagraphProperties, styleId ?? _defaultParagraphStyle, true);
             var margin = paragraph.Margin;
+            // A block's margin cannot be negative in WPF, so Word's outdents stop at the text edge.
             if (First(levels, e => e.GetFirstChild<Indentation>() is { } i ? i.Left?.Value ?? i.Start?.Value : null) is { } left)
-                margin.Left = Twips(left);
+                margin.Left = Math.Max(0, Twips(left));
             if (First(levels, e => e.GetFirstChild<Indentation>() is { } i ? i.Right?.Value ?? i.End?.Value : null) is { } right)
-                margin.Right = Twips(right);
+                margin.Right = Math.Max(0, Twips(right));
             paragraph.Margin = margin;
             if (First(levels, e => e.GetFirstChild<Indentation>()?.FirstLine?.Value) is { } firstLine)
                 paragraph.TextIndent = Twips(firstLine);
@@ -582,7 +583,7 @@ public static class DocxReader
             var levels = levelsIn.OfType<OpenXmlElement>().ToList();
             if (levels.Count == 0)
                 return;
-            if (First(levels, e => e.GetFirstChild<RunFonts>() is { } f ? f.Ascii?.Value ?? f.HighAnsi?.Value : null) is { } font)
+            if (First(levels, e => e.GetFirstChild<RunFonts>() is { } f ? f.Ascii?.Value ?? f.HighAnsi?.Value : null) is { Length: > 0 } font)
                 element.FontFamily = new Media.FontFamily(font);
             if (HalfPointSize(levels) is { } size)
                 element.FontSize = DocumentDefaults.PtToPx(size);
@@ -623,7 +624,7 @@ public static class DocxReader
         };
 
         private static double? HalfPointSize(IEnumerable<OpenXmlElement> levels) =>
-            First(levels.ToList(), e => e.GetFirstChild<FontSize>()?.Val?.Value) is { } text && double.TryParse(text, out var half)
+            First(levels.ToList(), e => e.GetFirstChild<FontSize>()?.Val?.Value) is { } text && double.TryParse(text, out var half) && half > 0
                 ? half / 2
                 : null;
 
