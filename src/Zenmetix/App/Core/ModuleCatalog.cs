@@ -8,6 +8,7 @@ public static class ModuleCatalog
 {
     public static IReadOnlyList<IModule> Create() =>
     [
+        new Modules.DocumentEditor.DocumentEditorModule(),
         new Modules.PdfTools.PdfToolsModule(),
         new Modules.TextTools.TextToolsModule(),
         new Modules.Conversion.ConversionModule(),
