@@ -225,8 +225,11 @@ public partial class PdfToolsView : UserControl
     {
         var selected = Selected();
         if (selected.Count == 0) return;
+        int first = _pages.IndexOf(selected[0]);
         foreach (var item in selected) _pages.Remove(item);
         Changed();
+        // Önizleme silinen sayfada kalmasın: yerine gelen sayfa seçilir.
+        if (_pages.Count > 0) PageList.SelectedIndex = Math.Min(first, _pages.Count - 1);
     }
 
     private void Changed()
