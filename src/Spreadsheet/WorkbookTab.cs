@@ -24,6 +24,7 @@ public sealed class WorkbookTab : ObservableObject
     private readonly ObservableCollection<string> _sheetNames = [];
     private readonly List<Action> _onClose = [];
     private XLWorkbook? _store;
+    private Dictionary<IXLWorksheet, SheetGrids>? _sheetGrids;
     private int _activeSheetIndex;
     private bool _dirty;
     private bool _touched;
@@ -104,10 +105,10 @@ public sealed class WorkbookTab : ObservableObject
 
     // ---- parts the view keeps here ----------------------------------------------------------
 
-    public SheetGrid Grid { get; set; } = null!;
-    public SheetGrid TopGrid { get; set; } = null!;
-    public SheetGrid ActiveGrid { get; set; } = null!;
-    public Dictionary<IXLWorksheet, SheetGrids> SheetGrids { get; } = new();
+    public SheetGrid Grid { get; set; }
+    public SheetGrid TopGrid { get; set; }
+    public SheetGrid ActiveGrid { get; set; }
+    public Dictionary<IXLWorksheet, SheetGrids> SheetGrids => _sheetGrids ??= new();
     public TabItem? Item { get; set; }
     public double Zoom { get; set; } = 1;
 

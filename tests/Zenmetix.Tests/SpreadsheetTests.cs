@@ -34,6 +34,86 @@ public sealed class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void Xlsx_is_opened_edited_undone_redone_saved_and_reopened()
+    {
+        var source = Path.Combine(_folder, "kaynak.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Veri");
+            ws.Cell(1, 1).Value = 2;
+            ws.Cell(2, 1).FormulaA1 = "A1*10";
+            wb.SaveAs(source);
+        }
+
+        var tab = WorkbookTab.Open(source, 0);
+        Assert.Equal("kaynak.xlsx", tab.Name);
+        Assert.False(tab.IsDirty);
+        var sheet = tab.ActiveWorksheet;
+        tab.Apply(new CellEdit(sheet, 1, 1, "2", "1.234,5"));
+        Assert.True(tab.IsDirty);
+        Assert.Equal(12345d, sheet.Cell(2, 1).Value.GetNumber());
+        tab.Undo();
+        Assert.Equal(20d, sheet.Cell(2, 1).Value.GetNumber());
+        Assert.True(tab.CanRedo);
+        tab.Redo();
+        Assert.Equal(1234.5, sheet.Cell(1, 1).Value.GetNumber());
+
+        var target = Path.Combine(_folder, "kayit.xlsx");
+        tab.Save(target);
+        Assert.False(tab.IsDirty);
+        Assert.Equal(target, tab.Path);
+        tab.Close();
+
+        var again = WorkbookTab.Open(target, 0);
+        Assert.Equal(1234.5, again.ActiveWorksheet.Cell(1, 1).Value.GetNumber());
+        Assert.Equal("A1*10", again.ActiveWorksheet.Cell(2, 1).FormulaA1);
+        again.Close();
+    }
+
+    [Fact]
+    public void Csv_is_read_with_semicolons_and_Turkish_values_and_written_back()
+    {
+        var source = Path.Combine(_folder, "liste.csv");
+        File.WriteAllText(source, "Ad;Tutar\r\nElma;1.234,5\r\n\"a;b\";%25\r\n", new UTF8Encoding(true));
+
+        var tab = WorkbookTab.Open(source, 0);
+        var ws = tab.ActiveWorksheet;
+        Assert.Equal("Ad", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(1234.5, ws.Cell(2, 2).Value.GetNumber());
+        Assert.Equal("a;b", ws.Cell(3, 1).Value.GetText());
+        Assert.Equal(0.25, ws.Cell(3, 2).Value.GetNumber());
+
+        tab.Apply(new CellEdit(ws, 2, 1, "Elma", "Armut"));
+        var target = Path.Combine(_folder, "cikti.csv");
+        tab.Save(target);
+        var lines = File.ReadAllLines(target);
+        Assert.Equal("Ad;Tutar", lines[0]);
+        Assert.StartsWith("Armut;", lines[1]);
+        Assert.Equal("\"a;b\";25%", lines[2]);
+        tab.Close();
+    }
+
+    [Fact]
+    public void Box_change_is_undone_and_redone()
+    {
+        var tab = WorkbookTab.CreateNew(1);
+        var ws = tab.ActiveWorksheet;
+        ws.Cell(1, 1).Value = "a";
+        tab.Change(ws, 1, 1, 2, 2, () =>
+        {
+            ws.Cell(1, 1).Value = "b";
+            ws.Cell(2, 2).Style.Fill.BackgroundColor = XLColor.Red;
+        });
+        tab.Undo();
+        Assert.Equal("a", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(XLFillPatternValues.None, ws.Cell(2, 2).Style.Fill.PatternType);
+        tab.Redo();
+        Assert.Equal("b", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(XLColor.Red, ws.Cell(2, 2).Style.Fill.BackgroundColor);
+        tab.Close();
+    }
+
+    [Fact]
     public void Cell_input_follows_Turkish_rules()
     {
         using var wb = NewBook(out var ws);
