@@ -114,6 +114,24 @@ public sealed class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void Legacy_xls_opens_with_values_formats_widths_and_merges()
+    {
+        var tab = WorkbookTab.Open(Path.Combine(AppContext.BaseDirectory, "Data", "Spreadsheet", "kucuk.xls"), 0);
+        Assert.Equal(LegacyXls.Notice, tab.LegacyNotice);
+        var ws = tab.ActiveWorksheet;
+        Assert.Equal("Satışlar", ws.Name);
+        Assert.Equal("Çay", ws.Cell(2, 1).Value.GetText());
+        Assert.Equal(1234.5, ws.Cell(2, 2).Value.GetNumber());
+        Assert.Equal("1.234,50", CellDisplay.Format(ws.Cell(2, 2)));
+        // A formula arrives as its last result.
+        Assert.False(ws.Cell(3, 2).HasFormula);
+        Assert.Equal(2469d, ws.Cell(3, 2).Value.GetNumber());
+        Assert.Single(ws.MergedRanges);
+        Assert.True(ws.Column(1).Width > 15);
+        tab.Close();
+    }
+
+    [Fact]
     public void Cell_input_follows_Turkish_rules()
     {
         using var wb = NewBook(out var ws);
