@@ -34,13 +34,19 @@ public sealed class SheetGrid : DataGrid
         UnselectAllCells();
         if (addRegion is not null)
         {
-            addRegion.Invoke(cells, [firstRowIndex, firstColumnIndex, rowCount, columnCount]);
+            // The change is announced once, as DataGrid does for its own region selections.
+            Batch("BeginUpdateSelectedCells");
+            try { addRegion.Invoke(cells, [firstRowIndex, firstColumnIndex, rowCount, columnCount]); }
+            finally { Batch("EndUpdateSelectedCells"); }
             return;
         }
         for (var r = firstRowIndex; r < firstRowIndex + rowCount && r < Items.Count; r++)
             for (var c = firstColumnIndex; c < firstColumnIndex + columnCount && c < Columns.Count; c++)
                 SelectedCells.Add(new DataGridCellInfo(Items[r], Columns[c]));
     }
+
+    private void Batch(string name)
+        => typeof(DataGrid).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
 
     /// <summary>Whether the current cell's editor is open.</summary>
     public bool IsCurrentCellInEditMode =>

@@ -323,6 +323,12 @@ public partial class SpreadsheetView
                 using var scratch = new XLWorkbook();
                 var temp = scratch.AddWorksheet("x");
                 source.Range(clip.Top, clip.Left, clip.Bottom, clip.Right).CopyTo(temp.Cell(clip.Top, clip.Left));
+                // Values are read where their formulas can be calculated: on the source sheet.
+                var values = new XLCellValue[height, width];
+                if (mode == PasteMode.Values)
+                    for (var r = 0; r < height; r++)
+                        for (var c = 0; c < width; c++)
+                            values[r, c] = SafeCell.Value(source.Cell(clip.Top + r, clip.Left + c));
                 for (var r = 0; r < height; r++)
                     for (var c = 0; c < width; c++)
                     {
@@ -334,7 +340,7 @@ public partial class SpreadsheetView
                                 from.CopyTo(to);
                                 break;
                             case PasteMode.Values:
-                                to.Value = SafeCell.Value(source.Cell(clip.Top + r, clip.Left + c));
+                                to.Value = values[r, c];
                                 break;
                             case PasteMode.Formats:
                                 to.Style = from.Style;
