@@ -308,11 +308,28 @@ public partial class SpreadsheetView
         if (!AcceptLostEdits(tab, ws, bottom, right)) return;
         var source = clip.Sheet;
         var sameSheet = ReferenceEquals(source, ws);
+        var cut = clip.IsCut && mode == PasteMode.All;
+        // Pictures anchored in the copied cells go along with them (undone with the cells).
+        var pictures = new PastedPictures();
+        var floating = mode == PasteMode.All ? PastedPictures.Floating(source, clip.Top, clip.Left, clip.Bottom, clip.Right) : [];
+        var foreign = mode == PasteMode.All && !ReferenceEquals(source.Workbook, ws.Workbook)
+            ? PastedPictures.InCellAsFloating(source, clip.Top, clip.Left, clip.Bottom, clip.Right) : [];
 
-        if (clip.IsCut && mode == PasteMode.All && sameSheet)
+        void CarryPictures()
+        {
+            foreach (var (name, item) in floating)
+            {
+                if (cut && sameSheet) pictures.Remove(source, name, item);
+                pictures.Add(ws, item.Shifted(top - clip.Top, left - clip.Left));
+            }
+            foreach (var item in foreign) pictures.Add(ws, item.Shifted(top - clip.Top, left - clip.Left));
+        }
+
+        if (cut && sameSheet)
         {
             tab.Change(ws, Math.Min(clip.Top, top), Math.Min(clip.Left, left), Math.Max(clip.Bottom, bottom), Math.Max(clip.Right, right),
-                () => MoveCells(ws, (clip.Top, clip.Left, clip.Bottom, clip.Right), top, left));
+                () => { MoveCells(ws, (clip.Top, clip.Left, clip.Bottom, clip.Right), top, left); CarryPictures(); },
+                pictures.Undo, pictures.Redo);
             _clip = null;
         }
         else
@@ -357,13 +374,18 @@ public partial class SpreadsheetView
                         InCellPictures.CopyPictures(source.Range(clip.Top, clip.Left, clip.Bottom, clip.Right), ws.Cell(top, left));
                     else
                         InCellPictures.ClearForeign(source.Range(clip.Top, clip.Left, clip.Bottom, clip.Right), ws.Cell(top, left));
+                    CarryPictures();
                 }
-            });
-            if (clip.IsCut && mode == PasteMode.All)
+            }, pictures.Undo, pictures.Redo);
+            if (cut)
             {
-                // Cut from another sheet: the source is emptied as its own step.
-                clip.Tab.Change(source, clip.Top, clip.Left, clip.Bottom, clip.Right,
-                    () => source.Range(clip.Top, clip.Left, clip.Bottom, clip.Right).Clear());
+                // Cut from another sheet: the source (and its pictures) is emptied as its own step.
+                var removed = new PastedPictures();
+                clip.Tab.Change(source, clip.Top, clip.Left, clip.Bottom, clip.Right, () =>
+                {
+                    source.Range(clip.Top, clip.Left, clip.Bottom, clip.Right).Clear();
+                    foreach (var (name, item) in floating) removed.Remove(source, name, item);
+                }, removed.Undo, removed.Redo);
                 _clip = null;
             }
         }
