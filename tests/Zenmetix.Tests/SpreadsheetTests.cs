@@ -231,6 +231,25 @@ public sealed class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void Conditional_rules_and_presets_are_described_in_Turkish()
+    {
+        using var wb = NewBook(out var ws);
+        var range = ws.Range("A1:A10");
+        var between = range.AddConditionalFormat().WhenBetween(1234.5, 2000);
+        CfPresets.ApplyLook(between, CfPresets.Looks[0]);
+        range.AddConditionalFormat().WhenIsTop(3, XLTopBottomType.Items);
+        CfPresets.AddColorScale(range, CfPresets.Scales[0].Colors);
+        CfPresets.AddDataBar(range, CfPresets.BarColors[0].Hex);
+
+        var rules = ws.ConditionalFormats.ToList();
+        Assert.Equal("Hücre değeri 1.234,5 ile 2.000 arasında", CfPresets.Describe(rules[0]));
+        Assert.Equal(XLColor.FromHtml("#FFC7CE"), rules[0].Style.Fill.BackgroundColor);
+        Assert.Equal("İlk 3 öğe", CfPresets.Describe(rules[1]));
+        Assert.Equal("Renk ölçeği", CfPresets.Describe(rules[2]));
+        Assert.Equal("Veri çubuğu", CfPresets.Describe(rules[3]));
+    }
+
+    [Fact]
     public void Validation_rules_accept_only_matching_entries()
     {
         using var wb = NewBook(out var ws);
