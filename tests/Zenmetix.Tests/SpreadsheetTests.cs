@@ -34,6 +34,104 @@ public sealed class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void Xlsx_is_opened_edited_undone_redone_saved_and_reopened()
+    {
+        var source = Path.Combine(_folder, "kaynak.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Veri");
+            ws.Cell(1, 1).Value = 2;
+            ws.Cell(2, 1).FormulaA1 = "A1*10";
+            wb.SaveAs(source);
+        }
+
+        var tab = WorkbookTab.Open(source, 0);
+        Assert.Equal("kaynak.xlsx", tab.Name);
+        Assert.False(tab.IsDirty);
+        var sheet = tab.ActiveWorksheet;
+        tab.Apply(new CellEdit(sheet, 1, 1, "2", "1.234,5"));
+        Assert.True(tab.IsDirty);
+        Assert.Equal(12345d, sheet.Cell(2, 1).Value.GetNumber());
+        tab.Undo();
+        Assert.Equal(20d, sheet.Cell(2, 1).Value.GetNumber());
+        Assert.True(tab.CanRedo);
+        tab.Redo();
+        Assert.Equal(1234.5, sheet.Cell(1, 1).Value.GetNumber());
+
+        var target = Path.Combine(_folder, "kayit.xlsx");
+        tab.Save(target);
+        Assert.False(tab.IsDirty);
+        Assert.Equal(target, tab.Path);
+        tab.Close();
+
+        var again = WorkbookTab.Open(target, 0);
+        Assert.Equal(1234.5, again.ActiveWorksheet.Cell(1, 1).Value.GetNumber());
+        Assert.Equal("A1*10", again.ActiveWorksheet.Cell(2, 1).FormulaA1);
+        again.Close();
+    }
+
+    [Fact]
+    public void Csv_is_read_with_semicolons_and_Turkish_values_and_written_back()
+    {
+        var source = Path.Combine(_folder, "liste.csv");
+        File.WriteAllText(source, "Ad;Tutar\r\nElma;1.234,5\r\n\"a;b\";%25\r\n", new UTF8Encoding(true));
+
+        var tab = WorkbookTab.Open(source, 0);
+        var ws = tab.ActiveWorksheet;
+        Assert.Equal("Ad", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(1234.5, ws.Cell(2, 2).Value.GetNumber());
+        Assert.Equal("a;b", ws.Cell(3, 1).Value.GetText());
+        Assert.Equal(0.25, ws.Cell(3, 2).Value.GetNumber());
+
+        tab.Apply(new CellEdit(ws, 2, 1, "Elma", "Armut"));
+        var target = Path.Combine(_folder, "cikti.csv");
+        tab.Save(target);
+        var lines = File.ReadAllLines(target);
+        Assert.Equal("Ad;Tutar", lines[0]);
+        Assert.StartsWith("Armut;", lines[1]);
+        Assert.Equal("\"a;b\";25%", lines[2]);
+        tab.Close();
+    }
+
+    [Fact]
+    public void Box_change_is_undone_and_redone()
+    {
+        var tab = WorkbookTab.CreateNew(1);
+        var ws = tab.ActiveWorksheet;
+        ws.Cell(1, 1).Value = "a";
+        tab.Change(ws, 1, 1, 2, 2, () =>
+        {
+            ws.Cell(1, 1).Value = "b";
+            ws.Cell(2, 2).Style.Fill.BackgroundColor = XLColor.Red;
+        });
+        tab.Undo();
+        Assert.Equal("a", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(XLFillPatternValues.None, ws.Cell(2, 2).Style.Fill.PatternType);
+        tab.Redo();
+        Assert.Equal("b", ws.Cell(1, 1).Value.GetText());
+        Assert.Equal(XLColor.Red, ws.Cell(2, 2).Style.Fill.BackgroundColor);
+        tab.Close();
+    }
+
+    [Fact]
+    public void Legacy_xls_opens_with_values_formats_widths_and_merges()
+    {
+        var tab = WorkbookTab.Open(Path.Combine(AppContext.BaseDirectory, "Data", "Spreadsheet", "kucuk.xls"), 0);
+        Assert.Equal(LegacyXls.Notice, tab.LegacyNotice);
+        var ws = tab.ActiveWorksheet;
+        Assert.Equal("Satışlar", ws.Name);
+        Assert.Equal("Çay", ws.Cell(2, 1).Value.GetText());
+        Assert.Equal(1234.5, ws.Cell(2, 2).Value.GetNumber());
+        Assert.Equal("1.234,50", CellDisplay.Format(ws.Cell(2, 2)));
+        // A formula arrives as its last result.
+        Assert.False(ws.Cell(3, 2).HasFormula);
+        Assert.Equal(2469d, ws.Cell(3, 2).Value.GetNumber());
+        Assert.Single(ws.MergedRanges);
+        Assert.True(ws.Column(1).Width > 15);
+        tab.Close();
+    }
+
+    [Fact]
     public void Cell_input_follows_Turkish_rules()
     {
         using var wb = NewBook(out var ws);
@@ -130,6 +228,25 @@ public sealed class SpreadsheetTests : IDisposable
         Assert.Equal("not", ws.Cell(2, 1).GetComment().Text);
         Assert.Equal("A2*2", ws.Cell(5, 1).FormulaA1);
         Assert.Equal(8d, ws.Cell(5, 1).Value.GetNumber());
+    }
+
+    [Fact]
+    public void Conditional_rules_and_presets_are_described_in_Turkish()
+    {
+        using var wb = NewBook(out var ws);
+        var range = ws.Range("A1:A10");
+        var between = range.AddConditionalFormat().WhenBetween(1234.5, 2000);
+        CfPresets.ApplyLook(between, CfPresets.Looks[0]);
+        range.AddConditionalFormat().WhenIsTop(3, XLTopBottomType.Items);
+        CfPresets.AddColorScale(range, CfPresets.Scales[0].Colors);
+        CfPresets.AddDataBar(range, CfPresets.BarColors[0].Hex);
+
+        var rules = ws.ConditionalFormats.ToList();
+        Assert.Equal("Hücre değeri 1.234,5 ile 2.000 arasında", CfPresets.Describe(rules[0]));
+        Assert.Equal(XLColor.FromHtml("#FFC7CE"), rules[0].Style.Fill.BackgroundColor);
+        Assert.Equal("İlk 3 öğe", CfPresets.Describe(rules[1]));
+        Assert.Equal("Renk ölçeği", CfPresets.Describe(rules[2]));
+        Assert.Equal("Veri çubuğu", CfPresets.Describe(rules[3]));
     }
 
     [Fact]
