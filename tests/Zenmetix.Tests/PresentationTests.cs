@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using Zenmetix.App.Modules.Presentation.Editor;
 using Zenmetix.App.Modules.Presentation.Model;
 using Zenmetix.App.Modules.Presentation.Render;
 using Zenmetix.App.Modules.Presentation.Render.Animation;
@@ -287,5 +288,54 @@ public class PresentationModelTests
         Assert.Equal("buFont", style.BulletChild("buFont")!.Name.LocalName);
         Assert.Equal("2400", style.RunAttr(null, "sz"));
         Assert.Equal("1200", style.RunAttr(new XElement(A + "rPr", new XAttribute("sz", "1200")), "sz"));
+    }
+}
+
+/// <summary>Both stores live under ZENMETIX_PRESENTATION_ROOT, so they share one class (no parallel runs).</summary>
+public class PresentationStoreTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "zenmetix-sunum-test-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _previous = Environment.GetEnvironmentVariable("ZENMETIX_PRESENTATION_ROOT");
+
+    public PresentationStoreTests()
+    {
+        Directory.CreateDirectory(_root);
+        Environment.SetEnvironmentVariable("ZENMETIX_PRESENTATION_ROOT", _root);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ZENMETIX_PRESENTATION_ROOT", _previous);
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public void RecentFilesKeepTwelveNewestExistingWithoutDuplicates()
+    {
+        var files = Enumerable.Range(1, 14).Select(i => Path.Combine(_root, $"sunu{i}.pptx")).ToList();
+        foreach (var f in files) { File.WriteAllText(f, ""); RecentFiles.Add(f); }
+        var list = RecentFiles.List();
+        Assert.Equal(files.AsEnumerable().Reverse().Take(12), list);
+
+        // Re-opening a listed file moves it to the top instead of adding it twice.
+        RecentFiles.Add(files[5]);
+        list = RecentFiles.List();
+        Assert.Equal(12, list.Count);
+        Assert.Equal(files[5], list[0]);
+        Assert.Single(list, files[5]);
+
+        File.Delete(files[13]);
+        Assert.DoesNotContain(files[13], RecentFiles.List());
+    }
+
+    [Fact]
+    public void ShowSettingsPersistUnderTheRoot()
+    {
+        Assert.Equal(-1, ShowSettings.Screen);
+        Assert.True(ShowSettings.UsePresenterView);
+        ShowSettings.Screen = 1;
+        ShowSettings.UsePresenterView = false;
+        Assert.Equal((1, false), (ShowSettings.Screen, ShowSettings.UsePresenterView));
+        Assert.True(File.Exists(Path.Combine(_root, "gosteri.txt")));
     }
 }
