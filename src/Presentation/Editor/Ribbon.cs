@@ -17,12 +17,7 @@ public static class Ribbon
     /// <summary>Simge yazı tipi (Segoe MDL2 / Fluent simgeleri).</summary>
     public static readonly FontFamily Icons = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
-    public static SolidColorBrush Frozen(Color color)
-    {
-        var brush = new SolidColorBrush(color);
-        brush.Freeze();
-        return brush;
-    }
+    public static SolidColorBrush Frozen(Color color) => Render.TextRenderer.Frozen(color);
 
     /// <summary>Şerit sekmeleri; başlıklar TextBlock'tur (sekme adıyla aranır).</summary>
     public static TabControl Tabs(IReadOnlyList<(string Header, UIElement Content)> tabs)
