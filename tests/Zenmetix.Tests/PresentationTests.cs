@@ -339,3 +339,129 @@ public class PresentationStoreTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_root, "gosteri.txt")));
     }
 }
+
+public class PresentationDocumentTests : IDisposable
+{
+    private static readonly XNamespace P = Ooxml.P, A = Ooxml.A, R = Ooxml.R;
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "zenmetix-pptx-test-" + Guid.NewGuid().ToString("N"));
+
+    public PresentationDocumentTests() => Directory.CreateDirectory(_dir);
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static XElement Root(string name, params object[] content) => new(P + name,
+        new XAttribute(XNamespace.Xmlns + "p", P.NamespaceName), new XAttribute(XNamespace.Xmlns + "a", A.NamespaceName),
+        new XAttribute(XNamespace.Xmlns + "r", R.NamespaceName), content);
+
+    private static XElement Tree(params object[] shapes) => new(P + "cSld", new XElement(P + "spTree",
+        new XElement(P + "nvGrpSpPr", new XElement(P + "cNvPr", new XAttribute("id", 1), new XAttribute("name", "")), new XElement(P + "cNvGrpSpPr"), new XElement(P + "nvPr")),
+        new XElement(P + "grpSpPr"), shapes));
+
+    private static XElement Shape(int id) => new(P + "sp",
+        new XElement(P + "nvSpPr", new XElement(P + "cNvPr", new XAttribute("id", id), new XAttribute("name", "Şekil " + id)), new XElement(P + "cNvSpPr"), new XElement(P + "nvPr")),
+        new XElement(P + "spPr"), new XElement(P + "txBody", new XElement(A + "bodyPr"), new XElement(A + "p", new XElement(A + "r", new XElement(A + "t", "metin")))));
+
+    private static void Feed(DocumentFormat.OpenXml.Packaging.OpenXmlPart part, XElement root)
+    {
+        using var stream = part.GetStream(FileMode.Create, FileAccess.Write);
+        new XDocument(root).Save(stream);
+    }
+
+    /// <summary>Two listed slides (the first animates a shape that is not there), an unlisted slide and a layout the master does not list.</summary>
+    private string Deck()
+    {
+        var path = Path.Combine(_dir, "deste.pptx");
+        using var pkg = DocumentFormat.OpenXml.Packaging.PresentationDocument.Create(path, DocumentFormat.OpenXml.PresentationDocumentType.Presentation);
+        var pres = pkg.AddPresentationPart();
+        var master = pres.AddNewPart<DocumentFormat.OpenXml.Packaging.SlideMasterPart>("rIdM");
+        var theme = master.AddNewPart<DocumentFormat.OpenXml.Packaging.ThemePart>("rIdT");
+        pres.AddPart(theme, "rIdT");
+        Feed(theme, new XElement(A + "theme", new XAttribute(XNamespace.Xmlns + "a", A.NamespaceName), new XAttribute("name", "t"), new XElement(A + "themeElements")));
+        var layout = master.AddNewPart<DocumentFormat.OpenXml.Packaging.SlideLayoutPart>("rIdL1");
+        layout.AddPart(master, "rIdM");
+        Feed(layout, Root("sldLayout", Tree()));
+        var unused = master.AddNewPart<DocumentFormat.OpenXml.Packaging.SlideLayoutPart>("rIdL2");
+        unused.AddPart(master, "rIdM");
+        Feed(unused, Root("sldLayout", Tree()));
+        Feed(master, Root("sldMaster", Tree(), new XElement(P + "clrMap", new XAttribute("bg1", "lt1"), new XAttribute("tx1", "dk1")),
+            new XElement(P + "sldLayoutIdLst", new XElement(P + "sldLayoutId", new XAttribute("id", 2147483649u), new XAttribute(R + "id", "rIdL1")))));
+        var fade = AnimationPresets.Find("entr", 10)!;
+        for (int i = 1; i <= 3; i++)
+        {
+            var slide = pres.AddNewPart<DocumentFormat.OpenXml.Packaging.SlidePart>("rIdS" + i);
+            slide.AddPart(layout, "rIdL");
+            var root = Root("sld", Tree(Shape(2)));
+            if (i == 1) Animations.Write(root, [Animations.Create(fade, 2), Animations.Create(fade, 9)]);
+            Feed(slide, root);
+        }
+        Feed(pres, Root("presentation",
+            new XElement(P + "sldMasterIdLst", new XElement(P + "sldMasterId", new XAttribute("id", 2147483648u), new XAttribute(R + "id", "rIdM"))),
+            new XElement(P + "sldIdLst", new XElement(P + "sldId", new XAttribute("id", 256), new XAttribute(R + "id", "rIdS1")),
+                new XElement(P + "sldId", new XAttribute("id", 257), new XAttribute(R + "id", "rIdS2"))),
+            new XElement(P + "sldSz", new XAttribute("cx", 12192000), new XAttribute("cy", 6858000))));
+        return path;
+    }
+
+    [Fact]
+    public void SaveAsShowPurgesOrphansAndSanitizesAnimations()
+    {
+        using var doc = PptxDocument.Open(Deck());
+        Assert.Equal(2, doc.Slides.Count);
+        var target = Path.Combine(_dir, "gosteri.ppsx");
+        doc.Save(target);
+
+        Assert.False(File.Exists(target + ".zenmetix-kayit"));
+        using var saved = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(target, false);
+        Assert.Equal(DocumentFormat.OpenXml.PresentationDocumentType.Slideshow, saved.DocumentType);
+        var main = saved.PresentationPart!;
+        Assert.Equal(2, main.SlideParts.Count());
+        Assert.Single(main.SlideMasterParts.Single().SlideLayoutParts);
+        var effects = main.SlideParts.Select(s => Animations.Read(XDocument.Load(s.GetStream()).Root!)).Single(e => e.Count > 0);
+        Assert.Equal(2u, effects.Single().ShapeId);
+        // The open deck keeps its own kind and its unlisted parts (undo may need them).
+        Assert.Equal(DocumentFormat.OpenXml.PresentationDocumentType.Slideshow, doc.Kind);
+    }
+
+    [Fact]
+    public void SlideEditsUndoAndRedo()
+    {
+        using var doc = PptxDocument.Open(Deck());
+        var layout = doc.Layouts[0].Part;
+        var added = doc.AddSlide(layout, 1);
+        Assert.Equal(3, doc.Slides.Count);
+        Assert.Equal(1, doc.IndexOf(added));
+        Assert.True(doc.IsDirty);
+        doc.DeleteSlides([doc.Slides[0].Part]);
+        Assert.Equal(2, doc.Slides.Count);
+
+        Assert.True(doc.Undo());
+        Assert.Equal(3, doc.Slides.Count);
+        Assert.True(doc.Undo());
+        Assert.Equal(2, doc.Slides.Count);
+        Assert.True(doc.Redo());
+        Assert.Equal(1, doc.IndexOf(added));
+    }
+
+    [Fact]
+    public void NotesCreateTheNotesMasterOnFirstUse()
+    {
+        using var doc = PptxDocument.Open(Deck());
+        var slide = doc.Slides[1].Part;
+        Assert.Equal("", doc.NotesText(slide));
+        doc.SetNotesText(slide, "Birinci satır\nİkinci satır");
+        Assert.Equal("Birinci satır\nİkinci satır", doc.NotesText(slide).Replace("\r\n", "\n"));
+        Assert.NotNull(doc.Main.NotesMasterPart);
+        doc.Undo();
+        Assert.Equal("", doc.NotesText(slide));
+    }
+
+    [Theory]
+    [InlineData("eski.ppt", "eski biçiminde")]
+    [InlineData("bozuk.pptx", "geçerli bir PowerPoint")]
+    public void UnreadableFilesAreRefusedWithAMessage(string name, string message)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllText(path, "bu bir sunu değil");
+        var ex = Assert.Throws<InvalidOperationException>(() => PptxDocument.Open(path));
+        Assert.Contains(message, ex.Message);
+    }
+}
