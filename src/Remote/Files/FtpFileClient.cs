@@ -115,9 +115,9 @@ public sealed class FtpFileClient : IFileClient
     {
         var info = await Client.GetObjectInfo(path, true, ct);
         if (info != null) return ToEntry(info);
-        // A server with MLSD answers GetObjectInfo reliably, so a null result means the path is
+        // A server with MLST answers GetObjectInfo reliably, so a null result means the path is
         // absent and the slower existence probes are skipped.
-        if (Client.HasFeature(FtpCapability.MLSD)) return null;
+        if (Client.HasFeature(FtpCapability.MLST)) return null;
         if (await Client.FileExists(path, ct))
             return new FileEntry(RemotePath.Name(path), path, false, await Client.GetFileSize(path, -1, ct), null, "", -1, false);
         return await Client.DirectoryExists(path, ct)
@@ -138,7 +138,7 @@ public sealed class FtpFileClient : IFileClient
     {
         // A resume appends to the remote file, so it relies on the remote length equalling
         // resumeFrom; the local offset is not passed on.
-        var mode = resumeFrom > 0 ? FtpRemoteExists.AddToEnd : FtpRemoteExists.Overwrite;
+        var mode = resumeFrom > 0 ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite;
         FtpStatus status;
         try { status = await Client.UploadFile(localPath, remotePath, mode, false, FtpVerify.None, Wrap(progress), ct); }
         catch (Exception ex) when (ex is not OperationCanceledException && ct.IsCancellationRequested == false && Client.IsConnected) { status = FtpStatus.Failed; }
