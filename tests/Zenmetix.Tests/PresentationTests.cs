@@ -158,6 +158,24 @@ public class PresentationModelTests
     }
 
     [Fact]
+    public void ParagraphFanSharesOneGroupAndTimingScales()
+    {
+        var slide = Slide(2);
+        var wipe = AnimationPresets.Find("entr", 22)!;
+        var first = Animations.Create(wipe, 2, paragraph: 0);
+        Assert.Equal(500, first.Duration);
+        first.Duration = 1500;
+        first.Delay = 250;
+        Animations.Write(slide, [first, Animations.Create(wipe, 2, paragraph: 1, start: "after"), Animations.Create(AnimationPresets.Find("emph", 8)!, 2)]);
+
+        var read = Animations.Read(slide);
+        Assert.Equal((1500d, 250d), (read[0].Duration, read[0].Delay));
+        var groups = read.Select(e => e.Par.Descendants(P + "cTn").First().Attr("grpId")).ToList();
+        Assert.Equal(["0", "0", "1"], groups);
+        Assert.Equal(["0:p", "1:"], slide.Descendants(P + "bldP").Select(b => b.Attr("grpId") + ":" + b.Attr("build")));
+    }
+
+    [Fact]
     public void SanitizeDropsEffectsOfDeletedShapes()
     {
         var slide = Slide(2, 3);
