@@ -10,7 +10,7 @@ using System.Text.Json;
 namespace Zenmetix.App.Modules.Mail;
 
 /// <summary>
-/// Microsoft ve Google için OAuth 2.0 oturumu: tarayıcıda giriş, yerel (127.0.0.1) yönlendirme
+/// Microsoft ve Google için OAuth 2.0 oturumu: tarayıcıda giriş, yerel (localhost) yönlendirme
 /// ve PKCE ile kodun anahtara çevrilmesi, anahtar yenileme. Sağlayıcı adresleri gerçek
 /// adreslerdir; ZENMETIX_OAUTH_MICROSOFT ve ZENMETIX_OAUTH_GOOGLE ortam değişkenleri bunların
 /// kök adresini (şema, sunucu, port) başka bir sunucuyla değiştirir.
@@ -66,7 +66,9 @@ public static class OAuthFlow
             port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
         }
-        var redirect = $"http://127.0.0.1:{port}/";
+        // "localhost" is what both providers take for a desktop app, and the only host Windows lets
+        // an ordinary user listen on without a URL reservation.
+        var redirect = $"http://localhost:{port}/";
         using var listener = new HttpListener();
         listener.Prefixes.Add(redirect);
         listener.Start();
