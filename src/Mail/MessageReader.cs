@@ -97,8 +97,8 @@ public sealed class MessageReader : UserControl
             ? Visibility.Visible : Visibility.Collapsed;
         try
         {
-            await EnsureBrowserAsync();
             _body.Visibility = Visibility.Visible;
+            await EnsureBrowserAsync();
             _body.CoreWebView2.NavigateToString(MailHtml.ForDisplay(message));
         }
         catch (Exception ex)

@@ -207,6 +207,19 @@ public class MailServerTests
     }
 
     [Fact]
+    public void RepairMarkerMovesTheDatabaseAside()
+    {
+        // Runs in this class so no other test opens the shared mail.db meanwhile.
+        var db = Path.Combine(MailStore.Root, "mail.db");
+        using (var first = new MailCache()) first.SaveFolders("onarim", [("INBOX", "Gelen Kutusu", "inbox")]);
+        File.WriteAllText(db + ".onar", "bozuk");
+        using var fresh = new MailCache();
+        Assert.False(File.Exists(db + ".onar"));
+        Assert.Contains(Directory.GetFiles(MailStore.Root), f => Path.GetFileName(f).StartsWith("mail.db.bozuk-") && !f.EndsWith("-wal") && !f.EndsWith("-shm"));
+        Assert.Empty(fresh.GetFolders("onarim"));
+    }
+
+    [Fact]
     public async Task PushReportsNewMailInTheInbox()
     {
         var (account, connection, cache) = await MailTestEnv.ConnectAsync();
