@@ -10,6 +10,8 @@ namespace Zenmetix.App.Modules.Chat;
 public sealed partial class ChatPanel : Grid
 {
     // ── Grup bilgisi ──────────────────────────────────────────────────
+    // ChatPanel.2 bu düğmeleri kendisi bağlar: derlemeye alınmaz.
+#if CHAT_PANEL_VARIANTS
     private void WireGroupLeave(Button leave, long key)
     {
         leave.Click += async (_, _) => await LeaveGroupAsync(_chat.FindConversation(key));
@@ -26,6 +28,7 @@ public sealed partial class ChatPanel : Grid
                 ShowGroupInfo(key);
         };
     }
+#endif
 
     // Grup üyesi satırının eylemleri: profil, yöneticilik, gruptan çıkarma.
     private (Func<Task> Open, Func<Task> ToggleAdmin, Func<Task> Remove) GroupMemberActions(ChatMember member, long key, TextBlock error) =>
@@ -51,6 +54,8 @@ public sealed partial class ChatPanel : Grid
     );
 
     // ── Şirket bilgisi ────────────────────────────────────────────────
+    // ChatPanel.3 bu düğmeleri ChatPanel.Core.cs'teki yardımcılarla bağlar: derlemeye alınmaz.
+#if CHAT_PANEL_VARIANTS
     private void WireWorkspaceActions(long id, WorkspaceInfo workspace, TextBlock error, Button createGroup, Button leave)
     {
         createGroup.Click += (_, _) => ShowCreateGroup(id);
@@ -97,6 +102,7 @@ public sealed partial class ChatPanel : Grid
             send.IsEnabled = true;
         };
     }
+#endif
 
     // Bekleyen davetin "İptal" düğmesi.
     private RoutedEventHandler CancelInviteHandler(long id, WorkspaceInviteInfo invite, TextBlock error) =>

@@ -142,6 +142,8 @@ public sealed partial class ChatPanel : Grid
         internal bool nba() => input.Focus();
     }
 
+    // Eşdeğerleri ChatPanel.cs, .2 ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
+#if CHAT_PANEL_VARIANTS
     private sealed class bfd
     {
         public TextBlock status;
@@ -351,4 +353,5 @@ public sealed partial class ChatPanel : Grid
 
         internal async Task ncz() => key = await ncy.ncq._chat.CreateGroupAsync(ncy.name.Text.Trim(), ncy.selected(), ncy.chosen);
     }
+#endif
 }
