@@ -148,7 +148,7 @@ public static class MeetingClient
 
     /// Katılımcının sesini kapatır; sunucunun bildirdiği sessize alınan sayısını
     /// (bildirmezse 0) verir.
-    public static async Task<int> MuteAsync(CalendarEvent e, string identity)
+    public static async Task<int> MuteAsync(CalendarEvent e, string? identity)
     {
         var link = KnownLink(e);
         var response = await SendAsync<JsonElement>(
@@ -157,8 +157,9 @@ public static class MeetingClient
             new { anahtar = link.Key, epostalar = MyEmails(e), kim = identity },
             null,
             link.Server);
-        // GetInt32 throws if the server sends "muted" as a non-integer.
-        return response.TryGetProperty("muted", out var n) ? n.GetInt32() : 0;
+        // GetInt32 throws if the server sends "muted" as a non-integer. A 204 answer has no body
+        // (default element), which reads as 0.
+        return response.ValueKind == JsonValueKind.Object && response.TryGetProperty("muted", out var n) ? n.GetInt32() : 0;
     }
 
     /// Sohbet hesabının e-postası; toplantı katılımında kendi e-postalarıma eklenir.
