@@ -226,6 +226,22 @@ public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatSer
     }
 
     [Fact]
+    public async Task DeclinedCallIsToldToTheCallerAndKeptWithTheInvitation()
+    {
+        var (aliClient, ali) = await fixture.SignedInAsync("Ali");
+        var (ayseClient, ayse) = await fixture.SignedInAsync("Ayse");
+        await using var aliChat = await fixture.StartAsync(aliClient, ali);
+        await using var ayseChat = await fixture.StartAsync(ayseClient, ayse);
+
+        await aliChat.SendAsync(ayse.Id, ChatService.MeetingInviteTitle + "\nhttp://127.0.0.1:1/t/abcdefgh?k=0123456789abcdef");
+        await ChatServerFixture.Until(() => ayseChat.History.Messages(ali.Id).Count == 1);
+        var invite = ayseChat.History.Messages(ali.Id).Single();
+        await ayseChat.DeclineCallAsync(ali.Id, invite.Id);
+        Assert.Equal("reddedildi", ayseChat.CallState(invite.Id));
+        await ChatServerFixture.Until(() => aliChat.History.Messages(ayse.Id).Any(m => m.Text == ChatService.CallDeclinedText));
+    }
+
+    [Fact]
     public async Task WorkspaceInvitationIsAcceptedAndUnknownAddressesAreNotMailed()
     {
         var (aliClient, ali) = await fixture.SignedInAsync("Ali");
@@ -350,5 +366,37 @@ public class ChatHistoryTests
         Assert.Equal([2L, 3L], peers.Select(p => p.Id));
         Assert.Equal(("Ayşe Y.", false, "📷 Resim", 1, "http://resim/2"), (peers[0].Name, peers[0].IsContact, peers[0].Preview, peers[0].Unread, peers[0].Picture));
         Assert.Equal((2L, 2L), history.AttachmentOwner("e1"));
+    }
+}
+
+[Collection("ZENMETIX_MEETING_SERVER")]
+public sealed class ChatMeetingTests : IDisposable
+{
+    private readonly Zenmetix.Stubs.MeetingServer.MeetingServerStub _server = new();
+    private readonly string? _previous = Environment.GetEnvironmentVariable("ZENMETIX_MEETING_SERVER");
+
+    public ChatMeetingTests() => Environment.SetEnvironmentVariable("ZENMETIX_MEETING_SERVER", _server.BaseUrl);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ZENMETIX_MEETING_SERVER", _previous);
+        _server.Dispose();
+    }
+
+    [Fact]
+    public async Task OnlyAnInvitationWithAMeetingLinkRings()
+    {
+        // StartMeetingAsync'in kurduğu toplantı: sunucudan gelen bağlantı davet mesajına yazılır.
+        var meeting = new Zenmetix.App.Modules.Calendar.CalendarEvent
+        {
+            Title = "Sohbet: Ali – Ayşe", Start = DateTimeOffset.Now, End = DateTimeOffset.Now.AddHours(1),
+            OrganizerEmail = "ali@ornek.test", OrganizerName = "Ali", IsOrganizer = true, VideoMeeting = true,
+            Attendees = [new Zenmetix.App.Modules.Calendar.Attendee { Email = "ayse@ornek.test", Name = "Ayşe" }],
+        };
+        await Zenmetix.App.Modules.Meeting.MeetingClient.SyncAsync(meeting);
+
+        Assert.Equal(meeting.MeetingUrl, ChatService.MeetingUrlIn(ChatService.MeetingInviteTitle + "\n" + meeting.MeetingUrl));
+        Assert.Null(ChatService.MeetingUrlIn("Şuna bakın:\n" + meeting.MeetingUrl));
+        Assert.Null(ChatService.MeetingUrlIn(ChatService.MeetingInviteTitle + "\nhttps://ornek.test/sayfa"));
     }
 }
