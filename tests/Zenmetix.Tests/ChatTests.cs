@@ -96,6 +96,18 @@ public class ChatAccountTests(ChatServerFixture fixture) : IClassFixture<ChatSer
         var devices = await client.DevicesAsync();
         Assert.True(Assert.Single(devices).IsThisDevice);
 
+        // Profil resmi çok parçalı yüklenir; hesap resmin adresini taşır.
+        var picture = Path.Combine(ChatServerFixture.TempRoot(), "ben.png");
+        await File.WriteAllBytesAsync(picture, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+        var withPicture = await client.UploadPictureAsync(picture);
+        using (var http = new HttpClient())
+        {
+            var served = await http.GetAsync(withPicture.Picture);
+            Assert.Equal("image/png", served.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(await File.ReadAllBytesAsync(picture), await served.Content.ReadAsByteArrayAsync());
+        }
+        Assert.Null((await client.DeletePictureAsync()).Picture);
+
         // Sunucu çıkışı kabul edince oturum yerelde de kapanır; eski bilet artık 401 alır.
         await client.LogoutAsync();
         Assert.False(client.HasSession);
