@@ -133,6 +133,59 @@ public class ChatAccountTests(ChatServerFixture fixture) : IClassFixture<ChatSer
     }
 }
 
+public class ChatConnectionTests
+{
+    /// <summary>A ticket endpoint that records each request; the hub it names is a closed port.</summary>
+    private static (HttpListener Listener, List<DateTime> Requests, AccountClient Client) TicketDesk(bool refuse)
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var requests = new List<DateTime>();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                lock (requests) requests.Add(DateTime.UtcNow);
+                var body = System.Text.Encoding.UTF8.GetBytes(refuse ? """{"message":"Unauthenticated."}""" : """{"bilet":"b","sunucu":"ws://127.0.0.1:9/sohbet/ws"}""");
+                context.Response.StatusCode = refuse ? 401 : 200;
+                context.Response.OutputStream.Write(body);
+                context.Response.Close();
+            }
+        });
+        var client = new AccountClient($"http://127.0.0.1:{port}/", ChatServerFixture.TempRoot());
+        typeof(AccountClient).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, "t");
+        return (listener, requests, client);
+    }
+
+    [Fact]
+    public async Task FailedConnectsWaitLongerEachTimeAndARefusedTicketStopsTheLoop()
+    {
+        var (failing, tries, failingClient) = TicketDesk(refuse: false);
+        var (refusing, refusals, refusedClient) = TicketDesk(refuse: true);
+        await using (var connection = new ChatConnection(failingClient))
+        await using (var refused = new ChatConnection(refusedClient))
+        {
+            connection.Start();
+            refused.Start();
+            await ChatServerFixture.Until(() => { lock (tries) return tries.Count >= 3; }, 15);
+            Assert.InRange((tries[1] - tries[0]).TotalSeconds, 1.8, 3.5);
+            Assert.InRange((tries[2] - tries[1]).TotalSeconds, 3.8, 5.5);
+            Assert.False(connection.IsConnected);
+            Assert.Single(refusals);
+        }
+        failing.Stop();
+        refusing.Stop();
+    }
+}
+
 public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatServerFixture>
 {
     [Fact]
