@@ -96,6 +96,18 @@ public class ChatAccountTests(ChatServerFixture fixture) : IClassFixture<ChatSer
         var devices = await client.DevicesAsync();
         Assert.True(Assert.Single(devices).IsThisDevice);
 
+        // Profil resmi çok parçalı yüklenir; hesap resmin adresini taşır.
+        var picture = Path.Combine(ChatServerFixture.TempRoot(), "ben.png");
+        await File.WriteAllBytesAsync(picture, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+        var withPicture = await client.UploadPictureAsync(picture);
+        using (var http = new HttpClient())
+        {
+            var served = await http.GetAsync(withPicture.Picture);
+            Assert.Equal("image/png", served.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(await File.ReadAllBytesAsync(picture), await served.Content.ReadAsByteArrayAsync());
+        }
+        Assert.Null((await client.DeletePictureAsync()).Picture);
+
         // Sunucu çıkışı kabul edince oturum yerelde de kapanır; eski bilet artık 401 alır.
         await client.LogoutAsync();
         Assert.False(client.HasSession);
@@ -118,6 +130,59 @@ public class ChatAccountTests(ChatServerFixture fixture) : IClassFixture<ChatSer
         var rejected = await Assert.ThrowsAsync<AccountException>(() => client.RefreshAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, rejected.Status);
         Assert.False(client.HasSession);
+    }
+}
+
+public class ChatConnectionTests
+{
+    /// <summary>A ticket endpoint that records each request; the hub it names is a closed port.</summary>
+    private static (HttpListener Listener, List<DateTime> Requests, AccountClient Client) TicketDesk(bool refuse)
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var requests = new List<DateTime>();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                lock (requests) requests.Add(DateTime.UtcNow);
+                var body = System.Text.Encoding.UTF8.GetBytes(refuse ? """{"message":"Unauthenticated."}""" : """{"bilet":"b","sunucu":"ws://127.0.0.1:9/sohbet/ws"}""");
+                context.Response.StatusCode = refuse ? 401 : 200;
+                context.Response.OutputStream.Write(body);
+                context.Response.Close();
+            }
+        });
+        var client = new AccountClient($"http://127.0.0.1:{port}/", ChatServerFixture.TempRoot());
+        typeof(AccountClient).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, "t");
+        return (listener, requests, client);
+    }
+
+    [Fact]
+    public async Task FailedConnectsWaitLongerEachTimeAndARefusedTicketStopsTheLoop()
+    {
+        var (failing, tries, failingClient) = TicketDesk(refuse: false);
+        var (refusing, refusals, refusedClient) = TicketDesk(refuse: true);
+        await using (var connection = new ChatConnection(failingClient))
+        await using (var refused = new ChatConnection(refusedClient))
+        {
+            connection.Start();
+            refused.Start();
+            await ChatServerFixture.Until(() => { lock (tries) return tries.Count >= 3; }, 15);
+            Assert.InRange((tries[1] - tries[0]).TotalSeconds, 1.8, 3.5);
+            Assert.InRange((tries[2] - tries[1]).TotalSeconds, 3.8, 5.5);
+            Assert.False(connection.IsConnected);
+            Assert.Single(refusals);
+        }
+        failing.Stop();
+        refusing.Stop();
     }
 }
 
@@ -223,6 +288,22 @@ public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatSer
         await aliChat.RemoveGroupMemberAsync(key, can.Id);
         await ChatServerFixture.Until(() => canChat.Group(key) is null);
         await Assert.ThrowsAsync<InvalidOperationException>(() => canChat.SendAsync(key, "Hâlâ burada mıyım?"));
+    }
+
+    [Fact]
+    public async Task DeclinedCallIsToldToTheCallerAndKeptWithTheInvitation()
+    {
+        var (aliClient, ali) = await fixture.SignedInAsync("Ali");
+        var (ayseClient, ayse) = await fixture.SignedInAsync("Ayse");
+        await using var aliChat = await fixture.StartAsync(aliClient, ali);
+        await using var ayseChat = await fixture.StartAsync(ayseClient, ayse);
+
+        await aliChat.SendAsync(ayse.Id, ChatService.MeetingInviteTitle + "\nhttp://127.0.0.1:1/t/abcdefgh?k=0123456789abcdef");
+        await ChatServerFixture.Until(() => ayseChat.History.Messages(ali.Id).Count == 1);
+        var invite = ayseChat.History.Messages(ali.Id).Single();
+        await ayseChat.DeclineCallAsync(ali.Id, invite.Id);
+        Assert.Equal("reddedildi", ayseChat.CallState(invite.Id));
+        await ChatServerFixture.Until(() => aliChat.History.Messages(ayse.Id).Any(m => m.Text == ChatService.CallDeclinedText));
     }
 
     [Fact]
@@ -350,5 +431,37 @@ public class ChatHistoryTests
         Assert.Equal([2L, 3L], peers.Select(p => p.Id));
         Assert.Equal(("Ayşe Y.", false, "📷 Resim", 1, "http://resim/2"), (peers[0].Name, peers[0].IsContact, peers[0].Preview, peers[0].Unread, peers[0].Picture));
         Assert.Equal((2L, 2L), history.AttachmentOwner("e1"));
+    }
+}
+
+[Collection("ZENMETIX_MEETING_SERVER")]
+public sealed class ChatMeetingTests : IDisposable
+{
+    private readonly Zenmetix.Stubs.MeetingServer.MeetingServerStub _server = new();
+    private readonly string? _previous = Environment.GetEnvironmentVariable("ZENMETIX_MEETING_SERVER");
+
+    public ChatMeetingTests() => Environment.SetEnvironmentVariable("ZENMETIX_MEETING_SERVER", _server.BaseUrl);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ZENMETIX_MEETING_SERVER", _previous);
+        _server.Dispose();
+    }
+
+    [Fact]
+    public async Task OnlyAnInvitationWithAMeetingLinkRings()
+    {
+        // StartMeetingAsync'in kurduğu toplantı: sunucudan gelen bağlantı davet mesajına yazılır.
+        var meeting = new Zenmetix.App.Modules.Calendar.CalendarEvent
+        {
+            Title = "Sohbet: Ali – Ayşe", Start = DateTimeOffset.Now, End = DateTimeOffset.Now.AddHours(1),
+            OrganizerEmail = "ali@ornek.test", OrganizerName = "Ali", IsOrganizer = true, VideoMeeting = true,
+            Attendees = [new Zenmetix.App.Modules.Calendar.Attendee { Email = "ayse@ornek.test", Name = "Ayşe" }],
+        };
+        await Zenmetix.App.Modules.Meeting.MeetingClient.SyncAsync(meeting);
+
+        Assert.Equal(meeting.MeetingUrl, ChatService.MeetingUrlIn(ChatService.MeetingInviteTitle + "\n" + meeting.MeetingUrl));
+        Assert.Null(ChatService.MeetingUrlIn("Şuna bakın:\n" + meeting.MeetingUrl));
+        Assert.Null(ChatService.MeetingUrlIn(ChatService.MeetingInviteTitle + "\nhttps://ornek.test/sayfa"));
     }
 }
