@@ -168,7 +168,7 @@ public sealed class DataRecoveryTests : IDisposable
     public async Task StoppedScanEndsAsCancelledAndTheClientKeepsWorking()
     {
         var image = Path.Combine(_dir, "buyuk.img");
-        File.WriteAllBytes(image, new byte[64 << 20]);
+        using (var f = File.Create(image)) f.SetLength(256 << 20);
         using var client = Client();
         using var stop = new CancellationTokenSource();
         var scan = client.ScanAsync(image, true, _ => { }, (_, _, _) => stop.Cancel(), stop.Token, false);
@@ -177,6 +177,22 @@ public sealed class DataRecoveryTests : IDisposable
         // Aynı yardımcı sonraki istekleri de karşılar.
         var small = new FoundFile { Name = "a.bin", Size = 3, Extents = [new Extent(-1, 4096)] };
         Assert.Equal(new byte[3], await ReadAsync(client, image, small));
+    }
+
+    [Fact]
+    public async Task HelperLeavesWhenThePipeClosesOrTheAppIsGone()
+    {
+        foreach (var parent in new[] { Environment.ProcessId, int.MaxValue })
+        {
+            var name = "zenmetix-test-" + Guid.NewGuid().ToString("N");
+            using var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut, 1,
+                System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+            var helper = Task.Run(() => RecoveryHost.Run(name, parent));
+            await pipe.WaitForConnectionAsync();
+            // Uygulama açıksa boru kapanınca, uygulama yoksa kendiliğinden biter.
+            if (parent == Environment.ProcessId) pipe.Dispose();
+            Assert.Equal(0, await helper.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
     }
 
     [Fact]
