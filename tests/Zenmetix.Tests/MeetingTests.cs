@@ -5,10 +5,7 @@ using Zenmetix.Stubs.MeetingServer;
 namespace Zenmetix.Tests;
 
 /// <summary>ZENMETIX_MEETING_SERVER'ı değiştiren testler bu koleksiyonda sırayla çalışır.</summary>
-[CollectionDefinition("Toplantı sunucusu", DisableParallelization = true)]
-public class MeetingServerCollection;
-
-[Collection("Toplantı sunucusu")]
+[Collection("ZENMETIX_MEETING_SERVER")]
 public sealed class MeetingClientTests : IDisposable
 {
     private readonly MeetingServerStub _server = new();
