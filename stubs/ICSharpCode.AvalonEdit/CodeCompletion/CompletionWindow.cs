@@ -167,6 +167,8 @@ public class CompletionWindow : Window
             case Key.Up: CompletionList.Move(-1); break;
             case Key.PageDown: CompletionList.Move(10); break;
             case Key.PageUp: CompletionList.Move(-10); break;
+            // With nothing chosen the key goes on to the text (a new line or a tab).
+            case Key.Enter or Key.Tab when Keyboard.Modifiers == ModifierKeys.None && CompletionList.SelectedItem is null: Close(); return;
             case Key.Enter or Key.Tab when Keyboard.Modifiers == ModifierKeys.None: CompletionList.RequestInsertion(e); break;
             case Key.Escape: Close(); break;
             default: return;
