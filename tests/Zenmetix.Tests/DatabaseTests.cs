@@ -287,6 +287,10 @@ public class DbStoreTests
         Assert.Contains("\"PostgreSql\"", File.ReadAllText(Path.Combine(DbStore.Folder, "baglantilar.json")));
         var loaded = Assert.Single(DbStore.LoadConnections());
         Assert.Equal((profile.Id, DbKind.PostgreSql, "Ana"), (loaded.Id, loaded.Kind, loaded.Name));
+        // The connection dialog edits a copy with the same Id; the stored profile stays until it is replaced.
+        var copy = loaded.Clone();
+        copy.Name = "Yedek";
+        Assert.Equal((loaded.Id, "Ana"), (copy.Id, loaded.Name));
 
         var history = Enumerable.Range(0, 600)
             .Select(i => new QueryHistoryEntry(DateTime.Now.AddSeconds(-i), "Ana", "db", $"SELECT {i}", i, 5, null)).ToList();
