@@ -337,6 +337,8 @@ public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatSer
         var (ayseClient, ayse) = await fixture.SignedInAsync("Ayse");
         var aliChat = await fixture.StartAsync(aliClient, ali);
         await using var ayseChat = await fixture.StartAsync(ayseClient, ayse);
+        // Ali, Ayşe'nin çevrimiçi olup olmadığını izler (aşağıda sunucunun ayrılışı gördüğü bununla anlaşılır).
+        await aliChat.AddContactAsync(ayse.Email);
         var source = Path.Combine(ChatServerFixture.TempRoot(), "rapor.txt");
         var content = string.Concat(Enumerable.Repeat("Zenmetix sohbet dosyası satırı\n", 9000));
         await File.WriteAllTextAsync(source, content);
@@ -359,7 +361,11 @@ public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatSer
             await ayseChat.SendFileAsync(ali.Id, source);
             await ChatServerFixture.Until(() => aliChat.History.Messages(ayse.Id).Count(m => m.Attachment is not null) == 2);
             var fromAyse = aliChat.History.Messages(ayse.Id).Single(m => m.From == ayse.Id);
+            await ChatServerFixture.Until(() => aliChat.IsOnline(ayse.Id));
             await ayseChat.DisposeAsync();
+            // Sunucu kapanan bağlantıyı bir an sonra görür; ondan önce sorulursa istek Ayşe'nin
+            // ölü oturumuna gider ve 30 sn "Gönderen yanıt vermedi" beklenir.
+            await ChatServerFixture.Until(() => !aliChat.IsOnline(ayse.Id));
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => aliChat.Files.GetAsync(fromAyse, null));
             Assert.Contains("çevrimiçi değil", error.Message);
         }
