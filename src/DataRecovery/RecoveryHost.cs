@@ -30,7 +30,9 @@ public static class RecoveryHost
             {
                 if (frame.Kind == RecoveryPipe.Cancel)
                 {
-                    if (running.TryGetValue(frame.Id, out var c)) c.Cancel();
+                    // İstek tam o an bitip kaynağını atmış olabilir: geç gelen durdurma yok sayılır.
+                    try { if (running.TryGetValue(frame.Id, out var c)) c.Cancel(); }
+                    catch (ObjectDisposedException) { }
                     continue;
                 }
                 var cts = new CancellationTokenSource();
