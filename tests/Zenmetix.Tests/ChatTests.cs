@@ -146,12 +146,13 @@ public class ChatConnectionTests
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         var requests = new List<DateTime>();
-        _ = Task.Run(async () =>
+        // Kendi iş parçacığında: yüklü makinede meşgul iş havuzu isteğin saatini geciktirmesin.
+        new Thread(() =>
         {
             while (listener.IsListening)
             {
                 HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
+                try { context = listener.GetContext(); }
                 catch (Exception) { return; }
                 lock (requests) requests.Add(DateTime.UtcNow);
                 var body = System.Text.Encoding.UTF8.GetBytes(refuse ? """{"message":"Unauthenticated."}""" : """{"bilet":"b","sunucu":"ws://127.0.0.1:9/sohbet/ws"}""");
@@ -159,7 +160,7 @@ public class ChatConnectionTests
                 context.Response.OutputStream.Write(body);
                 context.Response.Close();
             }
-        });
+        }) { IsBackground = true }.Start();
         var client = new AccountClient($"http://127.0.0.1:{port}/", ChatServerFixture.TempRoot());
         typeof(AccountClient).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, "t");
         return (listener, requests, client);
@@ -175,9 +176,11 @@ public class ChatConnectionTests
         {
             connection.Start();
             refused.Start();
-            await ChatServerFixture.Until(() => { lock (tries) return tries.Count >= 3; }, 15);
-            Assert.InRange((tries[1] - tries[0]).TotalSeconds, 1.8, 3.5);
-            Assert.InRange((tries[2] - tries[1]).TotalSeconds, 3.8, 5.5);
+            await ChatServerFixture.Until(() => { lock (tries) return tries.Count >= 3; }, 20);
+            // Bilet isteği ve başarısız bağlanma yüklü makinede bir saniyeyi aşabilir; üst sınırlar
+            // bir sonraki beklemenin (4 sn, 8 sn) altında kalır, her aralık hangi beklemenin olduğunu gösterir.
+            Assert.InRange((tries[1] - tries[0]).TotalSeconds, 1.8, 3.7);
+            Assert.InRange((tries[2] - tries[1]).TotalSeconds, 3.8, 7.5);
             Assert.False(connection.IsConnected);
             Assert.Single(refusals);
         }
