@@ -13,7 +13,7 @@ public static class ICalendar
 {
     private const string ZenmetixLine = "Zenmetix görüntülü toplantısı: ";
 
-    private const string ZENMETIX_DOWNLOAD_URL = "https://downloads.example/zenmetix/ZenmetixApp-win-Setup.exe";
+    private const string ZENMETIX_DOWNLOAD_URL = Meeting.MeetingClient.DownloadUrl;
 
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 

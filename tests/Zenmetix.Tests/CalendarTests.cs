@@ -42,6 +42,8 @@ public class CalendarTests
         Assert.Equal(e.Title, mail.Subject);
         Assert.Equal(["mehmet@zenmetix.test", "zeynep@zenmetix.test"], mail.To.Mailboxes.Select(m => m.Address));
         Assert.Contains(mail.Attachments.OfType<MimePart>(), p => p.FileName == "davet.ics");
+        // Zenmetix'i olmayan katılımcıya indirme bağlantısı gider.
+        Assert.Contains(Zenmetix.App.Modules.Meeting.MeetingClient.DownloadUrl, mail.TextBody);
 
         var invitation = ICalendar.FromMessage(mail);
         Assert.Equal("REQUEST", invitation.Method);
