@@ -81,6 +81,14 @@ public sealed class MeetingClientTests : IDisposable
 
 public class MeetingLinkTests
 {
+    [Fact]
+    public void PagesLieBesideTheExeWhereTheWindowsLoadThem()
+    {
+        // MeetingWindow ve AssistantView sayfalarını exe'nin yanındaki Toplanti/ ve Asistan/ klasörlerinden açar.
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Toplanti", "toplanti.html")));
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Asistan", "asistan.html")));
+    }
+
     [Theory]
     [InlineData("https://toplanti.example/t/abcdefgh12?k=0123456789abcdefXYZ", "https://toplanti.example", "abcdefgh12")]
     [InlineData("http://127.0.0.1:8790/t/a_b-c_d-e/?x=1&k=0123456789abcdef", "http://127.0.0.1:8790", "a_b-c_d-e")]
