@@ -291,6 +291,26 @@ public class ChatServiceTests(ChatServerFixture fixture) : IClassFixture<ChatSer
     }
 
     [Fact]
+    public async Task TypingIsShownToThePeerAndNamedInGroups()
+    {
+        var (aliClient, ali) = await fixture.SignedInAsync("Ali");
+        var (ayseClient, ayse) = await fixture.SignedInAsync("Ayse");
+        await using var aliChat = await fixture.StartAsync(aliClient, ali);
+        await using var ayseChat = await fixture.StartAsync(ayseClient, ayse);
+
+        await aliChat.TypingAsync(ayse.Id);
+        await ChatServerFixture.Until(() => ayseChat.IsTyping(ali.Id));
+        Assert.False(aliChat.IsTyping(ayse.Id));
+
+        // Grupta yazan, grup biletiyle bildirilir ve ilk adıyla görünür.
+        var key = await aliChat.CreateGroupAsync("Ekip", [ayse.Id], null);
+        await ChatServerFixture.Until(() => ayseChat.Group(key) is not null);
+        await ayseChat.TypingAsync(key);
+        await ChatServerFixture.Until(() => aliChat.IsTyping(key));
+        Assert.Equal(["Ayse"], aliChat.TypingNames(key));
+    }
+
+    [Fact]
     public async Task DeclinedCallIsToldToTheCallerAndKeptWithTheInvitation()
     {
         var (aliClient, ali) = await fixture.SignedInAsync("Ali");
