@@ -133,6 +133,50 @@ public sealed class DataRecoveryTests : IDisposable
     }
 
     [Fact]
+    public async Task ExFatDeletedFileInAFolderComesBackWithItsNameAndBytes()
+    {
+        var image = Path.Combine(_dir, "exsil.img");
+        using (var f = File.Create(image)) f.SetLength(16 << 20);
+        Tool("mkfs.exfat", image);
+        // Elle yazılan kayıtlar: kökte "Belgeler" klasörü, içinde silinmiş (0x05) "rapor.txt";
+        // ikisi de FAT zinciri olmadan (NoFatChain) heap'in son kümelerinde.
+        var bytes = File.ReadAllBytes(image);
+        var sector = 1 << bytes[108];
+        var cluster = sector << bytes[109];
+        long heap = BitConverter.ToUInt32(bytes, 88) * (long)sector;
+        var count = BitConverter.ToUInt32(bytes, 92);
+        long Offset(long c) => heap + (c - 2) * cluster;
+        var data = Enumerable.Range(0, cluster + 100).Select(i => (byte)(i % 253)).ToArray();
+        uint folder = count - 1, first = count;   // dosya first ve first+1 kümelerinde
+        void Set(long at, byte type, string name, uint firstCluster, long length, ushort attributes)
+        {
+            bytes[at] = type;
+            bytes[at + 1] = 2;   // ikincil kayıt sayısı: akış + ad
+            BitConverter.GetBytes(attributes).CopyTo(bytes, at + 4);
+            bytes[at + 32] = (byte)(type & 0x80 | 0x40);
+            bytes[at + 33] = 0x03;
+            bytes[at + 35] = (byte)name.Length;
+            BitConverter.GetBytes(firstCluster).CopyTo(bytes, at + 52);
+            BitConverter.GetBytes(length).CopyTo(bytes, at + 56);
+            bytes[at + 64] = (byte)(type & 0x80 | 0x41);
+            Encoding.Unicode.GetBytes(name).CopyTo(bytes, at + 66);
+        }
+        var root = Offset(BitConverter.ToUInt32(bytes, 96));
+        while (bytes[root] != 0) root += 32;
+        Set(root, 0x85, "Belgeler", folder, cluster, 0x10);
+        Set(Offset(folder), 0x05, "rapor.txt", first, data.Length, 0x20);
+        data.CopyTo(bytes, Offset(first));
+        File.WriteAllBytes(image, bytes);
+
+        using var client = Client();
+        var (mode, files) = await ScanAsync(client, image, deep: false);
+        Assert.Equal("exFAT", mode);
+        var found = Assert.Single(files);
+        Assert.Equal(("rapor.txt", "Belgeler", RecoverState.Good, (long)data.Length), (found.Name, found.Folder, found.State, found.Size));
+        Assert.Equal(data, await ReadAsync(client, image, found));
+    }
+
+    [Fact]
     public async Task ExFatFreeSpaceIsCarvedAndRawImagesNeedADeepScan()
     {
         var image = Path.Combine(_dir, "ex.img");
