@@ -88,7 +88,10 @@ public sealed class TextEditorModule : IModule, IFileOpener
         // An untouched empty new tab gives its place to the opened file.
         var blank = _view.ActiveTab is { Path: null, IsDirty: false } active && active.Editor.Document.TextLength == 0 ? active : null;
         _view.AddTab(tab);
-        if (blank is not null) _view.RemoveTab(blank);
+        if (blank is null) return;
+        // Removing the blank tab selects its neighbour; the opened file stays the shown tab.
+        _view.RemoveTab(blank);
+        _view.Activate(tab);
     }
 
     private void NewTab()

@@ -93,6 +93,14 @@ public sealed class TextEditorView : UserControl
         _tabControl = new TabControl { BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0) };
         _tabControl.Items.Add(_plusTab);
         _tabControl.SelectionChanged += Tabs_SelectionChanged;
+        // The tab control's own Ctrl+Tab takes the key before the window's shortcut and stops at
+        // the "+" tab; CycleTab goes round the file tabs only.
+        _tabControl.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Tab || !Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) return;
+            CycleTab(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? -1 : 1);
+            e.Handled = true;
+        };
 
         // Files dropped anywhere on the editor open as tabs; the text box would take them as text.
         AllowDrop = true;
