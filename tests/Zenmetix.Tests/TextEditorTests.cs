@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Zenmetix.App.Core;
 using Zenmetix.App.Modules.TextEditor;
 
 namespace Zenmetix.Tests;
@@ -76,5 +77,19 @@ public class TextFilesTests
         Assert.Equal("bir\nki\nüç\ndört", File.ReadAllText(path));
         Assert.Equal("CRLF", TextFiles.NewLineName("tek satır"));
         Assert.Equal("CR", TextFiles.NewLineName("a\rb\nc"));
+    }
+}
+
+public class TextEditorOpenerTests
+{
+    [Fact]
+    public void TextFilesTheProgramRegistersOpenInTheEditor()
+    {
+        // TextEditorModule.CanOpen takes what TextFiles.Extensions holds (the module itself needs WPF).
+        var text = FileAssociations.ProgIds.Where(p => p.Value == "Zenmetix.Metin").Select(p => p.Key).ToList();
+        Assert.NotEmpty(text);
+        Assert.All(text, extension => Assert.Contains(extension.ToUpperInvariant(), TextFiles.Extensions));
+        Assert.DoesNotContain(".docx", TextFiles.Extensions);
+        Assert.DoesNotContain(".pdf", TextFiles.Extensions);
     }
 }
