@@ -136,6 +136,22 @@ public class PresentationModelTests
                 new XElement(P + "txBody", new XElement(A + "bodyPr"), new XElement(A + "p", new XElement(A + "r", new XElement(A + "t", "a")))))))));
 
     [Fact]
+    public void ZOrderMovesWithinTheTreeKeepingTheSelectionsOrder()
+    {
+        var tree = Slide(2, 3, 4, 5).Descendants(P + "spTree").Single();
+        int[] Order() => [.. Ooxml.Drawables(tree).Select(s => s.Id())];
+        XElement S(int id) => Ooxml.Drawables(tree).Single(s => s.Id() == id);
+        ShapeOps.Reorder([S(2), S(3)], int.MaxValue);
+        Assert.Equal([4, 5, 2, 3], Order());
+        ShapeOps.Reorder([S(2), S(3)], int.MinValue);
+        Assert.Equal([2, 3, 4, 5], Order());
+        ShapeOps.Reorder([S(3)], +1);
+        Assert.Equal([2, 4, 3, 5], Order());
+        ShapeOps.Reorder([S(3), S(5)], -1);
+        Assert.Equal([2, 3, 5, 4], Order());
+    }
+
+    [Fact]
     public void AnimationsRoundTripWithBuildList()
     {
         var slide = Slide(2, 3);
@@ -470,6 +486,20 @@ public class PresentationDocumentTests : IDisposable
         Assert.NotNull(doc.Main.NotesMasterPart);
         doc.Undo();
         Assert.Equal("", doc.NotesText(slide));
+    }
+
+    [Fact]
+    public void ShowSetupIsWrittenToThePropertiesPartAndSaved()
+    {
+        var path = Deck();
+        using (var doc = PptxDocument.Open(path))
+        {
+            Assert.Equal(new ShowProperties(), ShowProperties.Read(doc));
+            doc.Edit("Gösteri ayarları", () => (ShowProperties.Read(doc) with { Loop = true, Kiosk = true, From = 2, To = 2 }).Write(doc));
+            doc.Save(path);
+        }
+        using var reopened = PptxDocument.Open(path);
+        Assert.Equal(new ShowProperties(Loop: true, Kiosk: true, From: 2, To: 2), ShowProperties.Read(reopened));
     }
 
     [Theory]
