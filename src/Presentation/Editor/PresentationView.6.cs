@@ -293,6 +293,8 @@ public sealed partial class PresentationView : DockPanel
         // Notes of the slide being left are saved before Current moves to the new one, since
         // SaveNotes writes to Active.Current.
         SaveNotes();
+        // A preview still playing belongs to the slide being left.
+        AnimationPreview.StopAll();
         session.Current = slide;
         if (slide == null)
         {
