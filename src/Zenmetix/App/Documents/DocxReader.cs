@@ -255,6 +255,9 @@ public static class DocxReader
                 open.List.ListItems.Add(open.Item);
                 open.Item.Blocks.Add(paragraph);
                 _numbered[(numId, level)] = _numbered.GetValueOrDefault((numId, level)) + 1;
+                // As in Word, an item restarts the numbering of the levels below it.
+                foreach (var key in _numbered.Keys.Where(k => k.Item1 == numId && k.Item2 > level).ToList())
+                    _numbered.Remove(key);
                 return;
             }
 
