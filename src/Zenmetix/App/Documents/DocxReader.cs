@@ -61,6 +61,8 @@ public static class DocxReader
         /// <summary>Items already numbered per (numId, level), so a list interrupted by a table continues.</summary>
         private readonly Dictionary<(int, int), int> _numbered = new();
         private bool _pageBreakPending;
+        /// <summary>Paragraphs whose spacing comes only from the document defaults (see ReadTable).</summary>
+        private readonly HashSet<Wpf.Paragraph> _defaultSpacing = new();
 
         public Reader(WordprocessingDocument package)
         {
@@ -342,6 +344,9 @@ public static class DocxReader
             if (First(levels, e => e.GetFirstChild<SpacingBetweenLines>()?.After?.Value) is { } after)
                 margin.Bottom = Math.Max(0, Twips(after));
             paragraph.Margin = margin;
+            if (known == null && First(ParagraphLevels(properties, styleId, false),
+                    e => e.GetFirstChild<SpacingBetweenLines>() is { } s && (s.Before != null || s.After != null) ? s : null) == null)
+                _defaultSpacing.Add(paragraph);
             var spacing = levels.Select(e => e.GetFirstChild<SpacingBetweenLines>()).FirstOrDefault(s => s?.Line?.Value != null);
             if (spacing != null && (spacing.LineRule == null || spacing.LineRule.Value == LineSpacingRuleValues.Auto)
                 && double.TryParse(spacing.Line!.Value, out var line) && line > 0 && Math.Abs(line / 240 - 1) > 0.01)
@@ -745,8 +750,8 @@ public static class DocxReader
                     foreach (var paragraph in tableCell.Blocks.OfType<Wpf.Paragraph>())
                     {
                         // Cell paragraphs without their own spacing sit tight, as in Word tables.
-                        if (paragraph.ReadLocalValue(Block.MarginProperty) == DependencyProperty.UnsetValue)
-                            paragraph.Margin = new Thickness(0);
+                        if (_defaultSpacing.Contains(paragraph))
+                            paragraph.Margin = new Thickness(paragraph.Margin.Left, 0, paragraph.Margin.Right, 0);
                     }
                     if (merge != null)
                         merges[column] = tableCell;
