@@ -45,6 +45,9 @@ public partial class SpreadsheetView : UserControl, IComponentConnector
             return;
         }
         grids.Stale = false;
+        // Rows, columns, merges or the filter may have changed: the sheet's cached merges and
+        // filter range are dropped and the cells are read again.
+        sheet.RefreshAll();
 
         // SplitRow and SplitColumn give the frozen pane counts. They are clamped at zero so that
         // Frozen, Rest and FrozenColumnCount never see a negative count.
