@@ -276,6 +276,8 @@ public partial class SpreadsheetView
         }
         else
         {
+            // A picture on the clipboard (copied here or in another program) goes to the current cell.
+            if (mode == PasteMode.All && PictureLayerOf(tab)?.PasteFromClipboard() == true) return;
             string text;
             try { text = Clipboard.ContainsText() ? Clipboard.GetText() : ""; }
             catch (System.Runtime.InteropServices.ExternalException) { return; }
