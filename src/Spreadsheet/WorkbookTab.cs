@@ -243,6 +243,7 @@ public sealed class WorkbookTab : ObservableObject
     {
         if (top < 1 || left < 1 || bottom < top || right < left) return;
         var before = AreaSnapshot.Capture(ws, top, left, bottom, right, Store);
+        BulkEdit.Prepare(Workbook, BulkEdit.Formulas(ws, top, left, bottom, right));
         FormulaChain.Guard(Workbook, change);
         var after = AreaSnapshot.Capture(ws, top, left, bottom, right, Store);
         var step = new ActionStep(ws,
