@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
@@ -23,7 +22,7 @@ public static class RecoveryHost
         var channel = new RecoveryPipe(pipe);
         var running = new ConcurrentDictionary<int, CancellationTokenSource>();
         // Uygulama ölürse boru kapatılır; okuma döngüsü de böylece biter.
-        using var watch = new Timer(_ => { if (!IsAlive(parentProcessId)) pipe.Dispose(); }, null, 2000, 2000);
+        using var watch = new Timer(_ => { if (!PcHealth.SensorHost.IsAlive(parentProcessId)) pipe.Dispose(); }, null, 2000, 2000);
         try
         {
             while (channel.Receive() is { } frame)
@@ -145,19 +144,6 @@ public static class RecoveryHost
                 at += n;
                 left -= n;
             }
-        }
-    }
-
-    private static bool IsAlive(int processId)
-    {
-        try
-        {
-            using var parent = Process.GetProcessById(processId);
-            return !parent.HasExited;
-        }
-        catch (ArgumentException)
-        {
-            return false;
         }
     }
 

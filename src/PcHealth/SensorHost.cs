@@ -104,7 +104,7 @@ public static class SensorHost
             Collect(sub, readings);
     }
 
-    private static bool IsAlive(int processId)
+    internal static bool IsAlive(int processId)
     {
         try
         {

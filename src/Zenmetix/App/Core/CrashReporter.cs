@@ -75,7 +75,7 @@ public static partial class CrashReporter
     /// <summary>
     /// Varsayilan hedef yalnizca kurulu kopyada kullanilir; ZENMETIX_CRASH_URL her zaman onceliklidir.
     /// </summary>
-    private static bool IsInstalledCopy =>
+    internal static bool IsInstalledCopy =>
         Environment.ProcessPath is { } path &&
         path.Contains("\\ZenmetixApp\\current\\", StringComparison.OrdinalIgnoreCase);
 

@@ -33,9 +33,7 @@ public static class FileAssociations
     };
 
     /// <summary>Yalnızca kurulu (Velopack) kopyada true.</summary>
-    public static bool IsInstalled =>
-        Environment.ProcessPath is { } path &&
-        path.Contains("\\ZenmetixApp\\current\\", StringComparison.OrdinalIgnoreCase);
+    public static bool IsInstalled => CrashReporter.IsInstalledCopy;
 
     /// <summary>Kurulu kopyada ilişkiler henüz sorulmadıysa true.</summary>
     public static bool ShouldAsk => IsInstalled && Read(AppKey, "IliskilerSoruldu") is null;
