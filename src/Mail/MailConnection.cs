@@ -190,7 +190,7 @@ public sealed class MailConnection : IAsyncDisposable
     {
         var folder = await OpenFolderAsync(client, path, FolderAccess.ReadOnly, cancellation);
         var changed = Cache.CheckUidValidity(_account.Id, path, folder.UidValidity);
-        var all = folder.Count == 0 ? [] : await folder.SearchAsync(SearchQuery.All, cancellation);
+        var all = await folder.SearchAsync(SearchQuery.All, cancellation);
         var window = full || all.Count <= RecentWindow ? all : all.Skip(all.Count - RecentWindow).ToList();
         // Below the window's first UID the cached rows are not checked, since the window does not cover them.
         var minUid = window.Count == all.Count || window.Count == 0 ? 0 : window[0].Id;

@@ -163,6 +163,7 @@ public sealed class PresentationModule : IModule, IFileOpener
     public void SaveAsTemplate(PresentationSession? session)
     {
         if (session == null) return;
+        _view.CommitPendingEdits();
         var name = _view.Prompt("Şablon olarak kaydet",
                 "Şablonun adı (Yeni sunum ekranında \"Şablonlarım\"da görünür):",
                 Path.GetFileNameWithoutExtension(session.Path ?? session.Name));
@@ -185,7 +186,7 @@ public sealed class PresentationModule : IModule, IFileOpener
         {
             // The open text edit is committed before writing, otherwise the last typed text would
             // be missing from the saved file.
-            _view.Editor.EndTextEdit(true);             // açık metin düzenlemesi belgeye aktarılsın
+            _view.CommitPendingEdits();                 // notlar ve açık metin düzenlemesi belgeye aktarılsın
             session.Document.Save(path);
             session.Document.MarkSaved();
             session.Path = path;
@@ -208,6 +209,7 @@ public sealed class PresentationModule : IModule, IFileOpener
     /// <summary>Kaydedilmemiş değişiklikler için üç şıklı sor. true = işlem sürsün (kaydedildi ya da bilerek atıldı).</summary>
     private bool ConfirmDiscard(PresentationSession session)
     {
+        _view.CommitPendingEdits();
         if (!session.Document.IsDirty) return true;
         _view.Activate(session);   // kullanıcı hangi sunu olduğunu görsün
         var r = System.Windows.MessageBox.Show(Host.Window, $"\"{session.Title.TrimEnd(' ', '•')}\" üzerindeki değişiklikler kaydedilsin mi?",
@@ -223,7 +225,7 @@ public sealed class PresentationModule : IModule, IFileOpener
     {
         // Pending text edits are committed first so IsDirty reflects them before any session is
         // asked about.
-        _view.Editor.EndTextEdit(true);   // açık metin kutusu son düzenlemesini belgeye nakletsin (sorgudan önce)
+        _view.CommitPendingEdits();   // notlar ve açık metin kutusu son düzenlemesini belgeye nakletsin (sorgudan önce)
         // The loops iterate over a ToList copy because saving or activating a session can change
         // the Sessions collection.
         foreach (var s in _view.Sessions.ToList())

@@ -298,6 +298,7 @@ public static class Export
     {
         var session = view.Active;
         if (session is null) return;
+        view.CommitPendingEdits();
         if (AskOptions(view, "PDF olarak dışa aktar", "Kaydet…") is not { } options) return;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
@@ -389,6 +390,7 @@ public static class Export
     {
         var session = view.Active;
         if (session is null) return;
+        view.CommitPendingEdits();
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Slaytları resim olarak kaydet",
@@ -431,6 +433,7 @@ public static class Export
     {
         var session = view.Active;
         if (session is null) return;
+        view.CommitPendingEdits();
         if (AskOptions(view, "Yazdır", "Yazdır…") is not { } options) return;
         var dialog = new System.Windows.Controls.PrintDialog();
         var landscape = options.Layout == "slayt";

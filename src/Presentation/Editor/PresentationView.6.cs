@@ -322,6 +322,14 @@ public sealed partial class PresentationView : DockPanel
         if (_notes.Text != _notesLoaded) _notes.Text = _notesLoaded;
     }
 
+    /// <summary>Commits the notes box and the open text edit into the document, before a save, an
+    /// export or a close question (the ribbon's buttons and Ctrl+S leave keyboard focus where it is).</summary>
+    internal void CommitPendingEdits()
+    {
+        SaveNotes();
+        _editor.EndTextEdit(true);
+    }
+
     private void SaveNotes()
     {
         var slide = Active?.Current;

@@ -23,6 +23,7 @@ internal static class VideoExport
     {
         var session = view.Active;
         if (session == null) return;
+        view.CommitPendingEdits();
         var owner = Window.GetWindow(view);
 
         var resolution = new ComboBox { Margin = new(0, 2, 0, 10) };
