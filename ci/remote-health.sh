@@ -2,7 +2,7 @@
 # Servers and tools for the Remote, DataRecovery and PcHealth tests, on 127.0.0.1 only:
 # - sshd on port 2222 (its own config) for SFTP, and vsftpd on port 2121 (FTP and explicit FTPS
 #   with a self-signed certificate, passive ports 30100-30120), both for the password user
-#   "zenmetix-uzak" (password "Uzak-Test-2026");
+#   "zenmetix-uzak" (password "Uzak-Test-2026"); vsftpd announces UTF8 (file names keep Turkish letters);
 # - dosfstools, mtools, exfatprogs and ntfs-3g to build the disk images of the recovery tests.
 # Idempotent: installs only what is missing and starts only what is not running.
 set -euo pipefail
@@ -71,6 +71,7 @@ force_local_logins_ssl=NO
 force_local_data_ssl=NO
 require_ssl_reuse=NO
 ssl_ciphers=HIGH
+utf8_filesystem=YES
 CONF
 echo "$user" > "$dir/vsftpd.users"
 if ! (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null; then /usr/sbin/vsftpd "$dir/vsftpd.conf"; fi

@@ -101,7 +101,8 @@ public abstract class DbDialect
             $"WHERE t.CONSTRAINT_TYPE = 'PRIMARY KEY' AND t.{schemaColumn} = @s AND t.TABLE_NAME = @t",
             r => S(r, 0), ct, ("@s", schemaValue), ("@t", table.Name));
         return await QueryAsync(c,
-            "SELECT COLUMN_NAME, DATA_TYPE, IS_NULLABLE, CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS\n" +
+            "SELECT COLUMN_NAME, DATA_TYPE, IS_NULLABLE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLUMN_DEFAULT\n" +
+            "FROM INFORMATION_SCHEMA.COLUMNS\n" +
             $"WHERE {schemaColumn} = @s AND TABLE_NAME = @t ORDER BY ORDINAL_POSITION",
             r =>
             {
@@ -110,14 +111,17 @@ public abstract class DbDialect
                 // Character types show their length: varchar(50); -1 is SQL Server's (max).
                 if (length.Length > 0 && !type.Contains("text", StringComparison.OrdinalIgnoreCase))
                     type += length == "-1" ? "(max)" : $"({length})";
-                return new DbColumn(S(r, 0), type, S(r, 2) == "YES", keys.Contains(S(r, 0)));
+                // Exact numbers show their precision and scale: numeric(10,2).
+                if (S(r, 4).Length > 0 && (type.Equals("numeric", StringComparison.OrdinalIgnoreCase) || type.Equals("decimal", StringComparison.OrdinalIgnoreCase)))
+                    type += $"({S(r, 4)},{S(r, 5)})";
+                return new DbColumn(S(r, 0), type, S(r, 2) == "YES", keys.Contains(S(r, 0))) { Default = r.IsDBNull(6) ? null : S(r, 6) };
             }, ct, ("@s", schemaValue), ("@t", table.Name));
     }
 
     /// <summary>CREATE TABLE text rebuilt from the columns.</summary>
     protected string BuildCreateTable(DbObjectRef table, List<DbColumn> columns)
     {
-        var lines = columns.Select(c => $"    {Quote(c.Name)} {c.Type}{(c.Nullable ? "" : " NOT NULL")}").ToList();
+        var lines = columns.Select(c => $"    {Quote(c.Name)} {c.Type}{(c.Default is null ? "" : " DEFAULT " + c.Default)}{(c.Nullable ? "" : " NOT NULL")}").ToList();
         var keys = columns.Where(c => c.PrimaryKey).Select(c => Quote(c.Name)).ToList();
         if (keys.Count > 0) lines.Add($"    PRIMARY KEY ({string.Join(", ", keys)})");
         return $"CREATE TABLE {QualifiedName(table)} (\n{string.Join(",\n", lines)}\n);";

@@ -83,5 +83,8 @@ public sealed record DbObjectRef(string Schema, string Name, DbObjectKind Kind)
 
 public sealed record DbColumn(string Name, string Type, bool Nullable, bool PrimaryKey)
 {
+    /// <summary>The column's default as the server writes it (null when it has none).</summary>
+    public string? Default { get; init; }
+
     public string Display => $"{Name}  ({Type}{(PrimaryKey ? ", PK" : "")}{(Nullable ? "" : ", boş olamaz")})";
 }

@@ -120,6 +120,42 @@ public class DbDialectTests
         }
     }
 
+    [Fact]
+    public async Task PostgreSqlTableScriptKeepsPrecisionScaleAndDefaults()
+    {
+        var dialect = DbDialect.For(DbKind.PostgreSql);
+        await using var c = await OpenAsync(Info(DbKind.PostgreSql));
+        var suffix = Guid.NewGuid().ToString("N")[..8];
+        var (first, second) = (new DbObjectRef("zs_" + suffix, "urun", DbObjectKind.Table), new DbObjectRef("zk_" + suffix, "urun", DbObjectKind.Table));
+        // The copy is built in a second schema from the first table's script.
+        async Task<List<string>> DescribeAsync(DbObjectRef t)
+        {
+            await using var command = c.CreateCommand();
+            command.CommandText = "SELECT concat_ws('|', column_name, data_type, is_nullable, character_maximum_length, numeric_precision, numeric_scale, column_default)\n" +
+                                  "FROM information_schema.columns WHERE table_schema = @s AND table_name = @t ORDER BY ordinal_position";
+            command.Parameters.Add(new Npgsql.NpgsqlParameter("s", t.Schema));
+            command.Parameters.Add(new Npgsql.NpgsqlParameter("t", t.Name));
+            await using var reader = await command.ExecuteReaderAsync();
+            var rows = new List<string>();
+            while (await reader.ReadAsync()) rows.Add(reader.GetString(0));
+            return rows;
+        }
+        await RunAsync(c, $"CREATE SCHEMA {dialect.Quote(first.Schema)}; CREATE SCHEMA {dialect.Quote(second.Schema)}");
+        try
+        {
+            await RunAsync(c, $"CREATE TABLE {dialect.QualifiedName(first)} (id serial PRIMARY KEY, fiyat numeric(10,2) NOT NULL DEFAULT 0, ad varchar(40))");
+            var script = await dialect.CreateScriptAsync(c, "zenmetix_test", first, default);
+            await RunAsync(c, script.Replace(dialect.QualifiedName(first), dialect.QualifiedName(second)));
+            Assert.Equal(3, (await DescribeAsync(first)).Count);
+            Assert.Equal(await DescribeAsync(first), await DescribeAsync(second));
+            await RunAsync(c, $"INSERT INTO {dialect.QualifiedName(second)} (ad) VALUES ('kalem')");
+        }
+        finally
+        {
+            await RunAsync(c, $"DROP SCHEMA {dialect.Quote(second.Schema)} CASCADE; DROP SCHEMA {dialect.Quote(first.Schema)} CASCADE");
+        }
+    }
+
     [Theory]
     [InlineData(nameof(DbKind.Sqlite))]
     [InlineData(nameof(DbKind.MySql))]

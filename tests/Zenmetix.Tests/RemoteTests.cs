@@ -47,7 +47,7 @@ public class FileClientTests
 
         var home = await client.HomeAsync(ct);
         var root = RemotePath.Combine(home, "zt-" + Guid.NewGuid().ToString("N")[..8]);
-        var folder = RemotePath.Combine(root, "alt");
+        var folder = RemotePath.Combine(root, "Klasör");
         var local = Directory.CreateTempSubdirectory().FullName;
         try
         {
@@ -60,14 +60,16 @@ public class FileClientTests
             File.WriteAllBytes(half, data[..120_000]);
 
             // Son ilerleme bildirimi tam boyu gösterir; yarım yüklenen dosya kaldığı yerden tamamlanır.
-            var remote = RemotePath.Combine(folder, "veri.bin");
+            var remote = RemotePath.Combine(folder, "rapor şğü.bin");
             var reports = new List<long>();
             await client.UploadAsync(half, remote, 0, new SyncProgress(p => reports.Add(p.Transferred)), ct);
             Assert.Equal(120_000, reports.Last());
             await client.UploadAsync(source, remote, 120_000, null, ct);
+            // The server is this machine, and its user is not shut in: the name stands on its disk as written.
+            Assert.True(File.Exists(remote));
 
             var listed = Assert.Single(await client.ListAsync(folder, ct));
-            Assert.Equal(("veri.bin", false, (long)data.Length), (listed.Name, listed.IsDirectory, listed.Size));
+            Assert.Equal(("rapor şğü.bin", false, (long)data.Length), (listed.Name, listed.IsDirectory, listed.Size));
             Assert.Equal(remote, listed.FullPath);
             Assert.True(Assert.Single(await client.ListAsync(root, ct)).IsDirectory);
             Assert.Equal(data.Length, (await client.StatAsync(remote, ct))!.Size);
