@@ -30,6 +30,15 @@ public sealed class ChatModule : IModule
         _client = new AccountClient();
         _view = new ChatView(_client, StartChatAsync, StopChatAsync);
         host.Window.Closed += async (_, _) => await StopChatAsync();
+        // Oturum açıksa servis program açılırken başlar: rozet, bildirimler ve gelen aramalar
+        // Sohbet sekmesi açılmadan çalışır. Hatalar sekme açılınca görünümde gösterilir.
+        if (_client.HasSession) _ = StartStoredSessionAsync();
+    }
+
+    private async Task StartStoredSessionAsync()
+    {
+        try { if (await _client!.RefreshAsync() is { } me) await StartChatAsync(me); }
+        catch (AccountException) { }
     }
 
     public bool CanClose() => true;
