@@ -68,7 +68,6 @@ public sealed partial class ChatPanel : Grid
             var nameRow = new DockPanel();
             var name = TextInput(workspace.Name);
             var save = SecondaryButton("Kaydet");
-            save.Click += (_, _) => SaveWorkspaceName(id, name, error);
             // DockPanel lets its last child fill the remaining space, so the docked button must be
             // added before the text box for the box to stretch.
             nameRow.Children.Add(Docked(save, Dock.Right));
@@ -80,7 +79,7 @@ public sealed partial class ChatPanel : Grid
             var email = TextInput("");
             var send = PrimaryButton("Davet gönder");
             send.Margin = new Thickness(8, 0, 0, 0);
-            send.Click += (_, _) => SendInvite(id, email, send, error);
+            WireWorkspaceEdit(id, error, name, save, email, send);
             inviteRow.Children.Add(Docked(send, Dock.Right));
             inviteRow.Children.Add(WithPlaceholder(email, "e-posta adresi"));
             body.Children.Add(inviteRow);
@@ -118,7 +117,6 @@ public sealed partial class ChatPanel : Grid
         var group = SecondaryButton("Şirket grubu kur…");
         group.HorizontalAlignment = HorizontalAlignment.Left;
         group.Margin = new Thickness(0, 16, 0, 0);
-        group.Click += (_, _) => ShowCreateGroup(id);
         body.Children.Add(group);
 
         body.Children.Add(new TextBlock
@@ -155,7 +153,7 @@ public sealed partial class ChatPanel : Grid
         leave.Foreground = Brushes.Firebrick;
         leave.HorizontalAlignment = HorizontalAlignment.Left;
         leave.Margin = new Thickness(0, 20, 0, 0);
-        leave.Click += (_, _) => LeaveWorkspace(id, error);
+        WireWorkspaceActions(id, workspace, error, group, leave);
         body.Children.Add(leave);
 
         // The page replaces whatever the conversation area showed. The back button restores it

@@ -54,8 +54,6 @@ public sealed partial class ChatPanel : Grid
     );
 
     // ── Şirket bilgisi ────────────────────────────────────────────────
-    // ChatPanel.3 bu düğmeleri ChatPanel.Core.cs'teki yardımcılarla bağlar: derlemeye alınmaz.
-#if CHAT_PANEL_VARIANTS
     private void WireWorkspaceActions(long id, WorkspaceInfo workspace, TextBlock error, Button createGroup, Button leave)
     {
         createGroup.Click += (_, _) => ShowCreateGroup(id);
@@ -102,7 +100,6 @@ public sealed partial class ChatPanel : Grid
             send.IsEnabled = true;
         };
     }
-#endif
 
     // Bekleyen davetin "İptal" düğmesi.
     private RoutedEventHandler CancelInviteHandler(long id, WorkspaceInviteInfo invite, TextBlock error) =>

@@ -142,8 +142,6 @@ public sealed partial class ChatPanel : Grid
         internal bool nba() => input.Focus();
     }
 
-    // Eşdeğerleri ChatPanel.cs, .2 ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
-#if CHAT_PANEL_VARIANTS
     private sealed class bfd
     {
         public TextBlock status;
@@ -195,6 +193,8 @@ public sealed partial class ChatPanel : Grid
         internal async void nbl(object b, RoutedEventArgs c) { await nbh(showFolder: true); }
     }
 
+    // Eşdeğerleri ChatPanel.cs, .2 ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
+#if CHAT_PANEL_VARIANTS
     private sealed class bfj
     {
         public TextBlock hint;
