@@ -488,7 +488,7 @@ public partial class SpreadsheetView
         var ws = tab.ActiveWorksheet;
         var sheet = tab.ActiveSheet;
         var top = range.FirstAddress.RowNumber;
-        var bottom = Math.Max(range.LastAddress.RowNumber, ws.LastRowUsed()?.RowNumber() ?? top);
+        var bottom = range.LastAddress.RowNumber;
         var values = Enumerable.Range(top + 1, Math.Max(0, bottom - top))
             .Select(r => SafeDisplay(ws.Cell(r, column))).Select(v => v.Length == 0 ? FilterPopup.Blank : v).Distinct().ToList();
         var popup = new FilterPopup(values, sheet.Filters.TryGetValue(column, out var allowed) ? allowed : null)

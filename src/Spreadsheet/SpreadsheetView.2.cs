@@ -362,7 +362,7 @@ public partial class SpreadsheetView
             var range = defined.Ranges.FirstOrDefault();
             if (range is null) return false;
             // Başvurunun bulunduğu sayfaya geç, aralığın tamamını seç.
-            var index = tab.Workbook.Worksheets.ToList().FindIndex(w => ReferenceEquals(w, range.Worksheet));
+            var index = tab.Workbook.Worksheets.OrderBy(w => w.Position).ToList().FindIndex(w => ReferenceEquals(w, range.Worksheet));
             // Changing SheetTabs.SelectedIndex switches the active sheet before the range is
             // selected.
             if (index >= 0 && index != tab.ActiveSheetIndex) SheetTabs.SelectedIndex = index;

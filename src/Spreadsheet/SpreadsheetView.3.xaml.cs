@@ -273,7 +273,7 @@ public partial class SpreadsheetView
         {
             return [tab.ActiveWorksheet];
         }
-        var all = tab.Workbook.Worksheets.ToList();
+        var all = tab.Workbook.Worksheets.OrderBy(w => w.Position).ToList();
         var index = all.IndexOf(tab.ActiveWorksheet);
         // With four sheets and the third active, the order is 2, 3, 0, 1.
         return [.. Enumerable.Range(0, all.Count).Select(i => all[(index + i) % all.Count])];
@@ -338,7 +338,7 @@ public partial class SpreadsheetView
         }
         if (found.Sheet != tab.ActiveWorksheet)
         {
-            var index = tab.Workbook.Worksheets.ToList().IndexOf(found.Sheet);
+            var index = tab.Workbook.Worksheets.OrderBy(w => w.Position).ToList().IndexOf(found.Sheet);
             // The flag stops the tab selection handler from reacting to this programmatic change.
             _updatingUi = true;
             SheetTabs.SelectedIndex = index;

@@ -5,6 +5,8 @@ using System.IO.Compression;
 using System.Text;
 using System.Windows.Controls;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
 using Zenmetix.App.Core;
 
 namespace Zenmetix.App.Modules.Spreadsheet;
@@ -122,7 +124,7 @@ public sealed class WorkbookTab : ObservableObject
     /// <summary>Brings the name list in step with the workbook, changing only what differs.</summary>
     public void RefreshSheetNames()
     {
-        var names = Workbook.Worksheets.Select(w => w.Name).ToList();
+        var names = Workbook.Worksheets.OrderBy(w => w.Position).Select(w => w.Name).ToList();
         for (var i = 0; i < names.Count; i++)
         {
             if (i >= _sheetNames.Count) _sheetNames.Add(names[i]);
@@ -293,6 +295,14 @@ public sealed class WorkbookTab : ObservableObject
             using (var stream = new MemoryStream())
             {
                 Workbook.SaveAs(stream);
+                // An opened .xlsm keeps its macro-enabled type (and macros) in ClosedXML; an .xlsx
+                // must be a plain workbook.
+                using (var document = SpreadsheetDocument.Open(stream, true))
+                    if (document.DocumentType != SpreadsheetDocumentType.Workbook)
+                    {
+                        if (document.WorkbookPart?.VbaProjectPart is { } macros) document.WorkbookPart.DeletePart(macros);
+                        document.ChangeDocumentType(SpreadsheetDocumentType.Workbook);
+                    }
                 bytes = stream.ToArray();
             }
             File.WriteAllBytes(path, PictureNames.Fix(bytes));

@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Text;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
 using Zenmetix.App.Modules.Spreadsheet;
 
 namespace Zenmetix.Tests;
@@ -71,6 +73,33 @@ public sealed class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void Xlsm_saved_as_xlsx_is_written_as_a_plain_workbook()
+    {
+        var source = Path.Combine(_folder, "makro.xlsm");
+        using (var wb = new XLWorkbook())
+        {
+            wb.AddWorksheet("Sayfa1").Cell(1, 1).Value = 1;
+            wb.SaveAs(source);
+        }
+        using (var doc = SpreadsheetDocument.Open(source, true))
+        {
+            Assert.Equal(SpreadsheetDocumentType.MacroEnabledWorkbook, doc.DocumentType);
+            using var macros = doc.WorkbookPart!.AddNewPart<VbaProjectPart>().GetStream();
+            macros.Write([1, 2, 3]);
+        }
+
+        var tab = WorkbookTab.Open(source, 0);
+        var target = Path.Combine(_folder, "duz.xlsx");
+        tab.Save(target);
+        tab.Close();
+        using (var doc = SpreadsheetDocument.Open(target, false))
+        {
+            Assert.Equal(SpreadsheetDocumentType.Workbook, doc.DocumentType);
+            Assert.Null(doc.WorkbookPart!.VbaProjectPart);
+        }
+    }
+
+    [Fact]
     public void Csv_is_read_with_semicolons_and_Turkish_values_and_written_back()
     {
         var source = Path.Combine(_folder, "liste.csv");
@@ -110,6 +139,24 @@ public sealed class SpreadsheetTests : IDisposable
         tab.Redo();
         Assert.Equal("b", ws.Cell(1, 1).Value.GetText());
         Assert.Equal(XLColor.Red, ws.Cell(2, 2).Style.Fill.BackgroundColor);
+        tab.Close();
+    }
+
+    [Fact]
+    public void Duplicated_sheet_is_listed_where_it_is_shown()
+    {
+        var tab = WorkbookTab.CreateNew(1);
+        tab.Workbook.AddWorksheet("Sayfa2");
+        tab.RefreshSheetNames();
+        // As "Sayfayı çoğalt": the copy goes right after the active sheet.
+        tab.ActiveWorksheet.CopyTo("Sayfa1 (2)", tab.ActiveSheetIndex + 2);
+        tab.RefreshSheetNames();
+        Assert.Equal(["Sayfa1", "Sayfa1 (2)", "Sayfa2"], tab.SheetNames);
+        for (var i = 0; i < tab.SheetNames.Count; i++)
+        {
+            tab.ActiveSheetIndex = i;
+            Assert.Equal(tab.SheetNames[i], tab.ActiveWorksheet.Name);
+        }
         tab.Close();
     }
 
