@@ -144,19 +144,33 @@ public partial class SpreadsheetView : UserControl
         e.Handled = true;
     }
 
-    /// <summary>Bırakılan her dosya için <c>FileDropped</c> olayını tetikler.</summary>
+    /// <summary>Resim dosyalarının uzantıları (<see cref="PictureLayer.InsertFile"/>'ın tanıdıkları).</summary>
+    private static readonly string[] PictureExtensions = [".png", ".jpg", ".jpeg", ".gif", ".bmp", ".tif", ".tiff"];
+
+    /// <summary>Bırakılan resim dosyasını etkin sayfaya ekler, diğer her dosya için <c>FileDropped</c> olayını tetikler.</summary>
     private void Area_Drop(object sender, DragEventArgs e)
     {
         // GetData returns null when the drop holds no file list, and the pattern match skips that
         // case, so a text or other drag does nothing.
         if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
         {
-            // FileDropped is raised once per file in the order the drop supplies them, and a
-            // multi-file drop opens each in turn.
+            // Files are taken in the order the drop supplies them: a picture goes onto the active
+            // sheet, every other file raises FileDropped, and a multi-file drop opens each in turn.
             foreach (var file in files)
-                FileDropped?.Invoke(this, file);
+                if (PictureExtensions.Contains(System.IO.Path.GetExtension(file).ToLowerInvariant()))
+                    PictureLayerOf(ActiveTab)?.InsertFile(file);
+                else
+                    FileDropped?.Invoke(this, file);
         }
         e.Handled = true;
+    }
+
+    /// <summary>Resim: seçilen resim dosyasını etkin sayfaya, geçerli hücreye ekler.</summary>
+    private void InsertPicture_Click(object sender, RoutedEventArgs e)
+    {
+        if (PictureLayerOf(ActiveTab) is not { } layer) return;
+        var dialog = new OpenFileDialog { Title = "Resim Ekle", Filter = "Resimler|" + string.Join(";", PictureExtensions.Select(x => "*" + x)) };
+        if (dialog.ShowDialog(Window.GetWindow(this)) == true) layer.InsertFile(dialog.FileName);
     }
 
     public void SyncColumnWidths(WorkbookTab tab)
