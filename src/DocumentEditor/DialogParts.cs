@@ -43,4 +43,17 @@ internal static class DialogParts
             Children = { ok, cancel },
         };
     }
+
+    /// <summary>Etiketli satır: solda 120 piksellik etiket, sağda alan (tablo pencereleri).</summary>
+    public static FrameworkElement Row(string label, FrameworkElement field)
+    {
+        var grid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        var text = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(field, 1);
+        grid.Children.Add(text);
+        grid.Children.Add(field);
+        return grid;
+    }
 }

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using ClosedXML.Excel;
+using Zenmetix.App.Modules.DocumentEditor;
 
 namespace Zenmetix.App.Modules.Spreadsheet;
 
