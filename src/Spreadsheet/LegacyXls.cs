@@ -9,7 +9,7 @@ namespace Zenmetix.App.Modules.Spreadsheet;
 /// <summary>
 /// .xls (BIFF) reader. ClosedXML only opens .xlsx, so a legacy workbook is
 /// read into a new workbook with its values (a formula shows its last
-/// calculated result), number formats, row
+/// calculated result), number formats, horizontal alignment, indents, row
 /// heights, column widths and merged ranges.
 /// </summary>
 public static class LegacyXls
@@ -85,6 +85,26 @@ public static class LegacyXls
                         {
                             cell.Style.NumberFormat.NumberFormatId = 49;
                         }
+
+                        // ExcelDataReader 3.6.0, the served version, has no GetCellStyle.
+#if EXCELDATAREADER_CELL_STYLE
+                        var style = reader.GetCellStyle(columnIndex);
+                        if (style.HorizontalAlignment != ExcelDataReader.HorizontalAlignment.General)
+                        {
+                            cell.Style.Alignment.Horizontal = style.HorizontalAlignment switch
+                            {
+                                ExcelDataReader.HorizontalAlignment.Centered => XLAlignmentHorizontalValues.Center,
+                                ExcelDataReader.HorizontalAlignment.Right => XLAlignmentHorizontalValues.Right,
+                                ExcelDataReader.HorizontalAlignment.Justified => XLAlignmentHorizontalValues.Justify,
+                                _ => XLAlignmentHorizontalValues.Left,
+                            };
+                        }
+
+                        if (style.IndentLevel > 0)
+                        {
+                            cell.Style.Alignment.Indent = style.IndentLevel;
+                        }
+#endif
                     }
                 }
 
