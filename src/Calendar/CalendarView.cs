@@ -158,10 +158,11 @@ public sealed class CalendarView : UserControl
     {
         Mode = mode;
         _scrollOffset = null;
+        _timeScroll = null;
         Render();
     }
 
-    public void GoToday() { Anchor = DateTime.Today; _scrollOffset = null; Render(); }
+    public void GoToday() { Anchor = DateTime.Today; _scrollOffset = null; _timeScroll = null; Render(); }
 
     public void Move(int direction)
     {
@@ -874,6 +875,10 @@ public sealed class CalendarView : UserControl
             // going on without them.
             _calendar.Upsert(e);
         }
+        catch (Exception ex)
+        {
+            MessageBox.Show(Owner, $"İşlem tamamlanamadı: {AccountDialog.FriendlyError(ex)}", "Zenmetix", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         finally
         {
             // Runs on every path, including early returns and exceptions, so the busy cursor never
@@ -954,6 +959,7 @@ public sealed class CalendarView : UserControl
         // Scrolls so the event's start hour is one hour below the top. Math.Max keeps the offset
         // at 0 or more for events before 01:00.
         _scrollOffset = Math.Max(0, (e.Start.LocalDateTime.Hour - 1) * HourHeight);
+        _timeScroll = null;
         if (Mode == CalendarMode.Month)
         {
             // The month view has no timed grid to scroll, so it falls back to the week view that
