@@ -83,7 +83,7 @@ public static class Invitations
         e.IsOrganizer = false;
         e.AccountId = account.Id;
         e.MyResponse = response;
-        e.Cancelled = false;
+        if (existing is null || invite.Sequence >= existing.Sequence) e.Cancelled = false;
         // If this account is not listed among the attendees, a new entry is built for the reply
         // only and is not added to the event.
         var me = e.Attendees.FirstOrDefault(a => a.Email.Equals(account.Email, StringComparison.OrdinalIgnoreCase)) ?? new Attendee
@@ -143,6 +143,8 @@ public static class Invitations
                 if (!existing.Cancelled)
                 {
                     existing.Cancelled = true;
+                    // The cancellation's sequence is kept, so an older invite answered later cannot undo it.
+                    existing.Sequence = Math.Max(existing.Sequence, invitation.Event.Sequence);
                     calendar.Save();
                 }
                 return "Bu toplantı iptal edildi; takviminizde iptal olarak işaretlendi.";
