@@ -148,7 +148,7 @@ public sealed class ChatView : UserControl
 
         // Enter in the password box raises Click directly. IsDefault would also catch Enter, but
         // raising the event keeps the path explicit for the PasswordBox.
-        password.KeyDown += (_, e) => { if (e.Key == Key.Enter) login.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
+        password.KeyDown += (_, e) => { if (e.Key == Key.Enter && login.IsEnabled) login.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
 
         _host.Content = Card("Zenmetix Hesabı", "Sohbet için Zenmetix hesabınızla giriş yapın. Aynı hesap ileride Zenmetix'nun mobil uygulamasında da geçerli olacak.",
         [
@@ -212,9 +212,9 @@ public sealed class ChatView : UserControl
             await EnterChatAsync();
         }), primary: true);
 
-        // Submits automatically once six trimmed characters are typed. RunAsync disables the
-        // button during the call, but each further edit that leaves six characters submits again.
-        code.TextChanged += (_, _) => { if (code.Text.Trim().Length == 6) verify.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
+        // Submits automatically once six trimmed characters are typed, unless a call is still
+        // running; each later edit that leaves six characters submits again.
+        code.TextChanged += (_, _) => { if (code.Text.Trim().Length == 6 && verify.IsEnabled) verify.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
 
         Button? resend = null;
         resend = Button("Kodu yeniden gönder", async () => await RunAsync(resend!, error, async () =>
