@@ -420,12 +420,13 @@ internal sealed class NtfsScanner : FileSystemScanner
             }
 
             List<(long Lcn, long Length)>? runs = c.Runs;
-            if (runs is null && continued.TryGetValue(c.Index, out var parts))
+            if (continued.TryGetValue(c.Index, out var parts))
             {
-                // Continuation parts are joined in VCN order. Their run lists are decoded
-                // separately, so each list's first LCN is absolute.
-                runs = parts.OrderBy(p => p.VcnStart).SelectMany(p => p.Runs).ToList();
-                found.Size = parts.Where(p => p.VcnStart == 0).Select(p => p.Size).FirstOrDefault();
+                // Continuation parts are joined in VCN order, after any runs of the base record.
+                // Their run lists are decoded separately, so each list's first LCN is absolute.
+                var joined = parts.OrderBy(p => p.VcnStart).SelectMany(p => p.Runs).ToList();
+                if (runs is null) found.Size = parts.Where(p => p.VcnStart == 0).Select(p => p.Size).FirstOrDefault();
+                runs = runs is null ? joined : runs.Concat(joined).ToList();
             }
 
             if (c.Resident is { } small)
