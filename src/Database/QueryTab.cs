@@ -264,7 +264,7 @@ public sealed partial class QueryTab : IAsyncDisposable
         int pos = 0;
         foreach (var blank in BlankLines().EnumerateMatches(sql))
         {
-            if (caretInSql <= blank.Index)
+            if (caretInSql < blank.Index + blank.Length)
             {
                 return sql[pos..blank.Index].Trim();
             }
@@ -273,7 +273,7 @@ public sealed partial class QueryTab : IAsyncDisposable
         return sql[pos..].Trim();
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"\r?\n[ \t]*\r?\n")]
+    [System.Text.RegularExpressions.GeneratedRegex(@"(?:\r?\n[ \t]*)+\r?\n")]
     private static partial System.Text.RegularExpressions.Regex BlankLines();
 
     /// <summary>
