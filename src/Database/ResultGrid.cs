@@ -165,7 +165,8 @@ namespace Zenmetix.App.Modules.Database
             if (type == typeof(string)) return text;
             var tr = CultureInfo.GetCultureInfo("tr-TR");
             // Düzenleme kültürü: tarih/sayı TR formatında ("24.05.2026 09:30"), ama metin tutarlıysa anlaşılır.
-            foreach (var culture in text.LastIndexOf(',') > text.LastIndexOf('.') ? new[] { tr, CultureInfo.InvariantCulture } : new[] { CultureInfo.InvariantCulture, tr })
+            var dottedDate = (type == typeof(DateTime) || type == typeof(DateTimeOffset)) && text.IndexOf('.') >= 0 && (text.IndexOf(':') < 0 || text.IndexOf('.') < text.IndexOf(':'));
+            foreach (var culture in dottedDate || text.LastIndexOf(',') > text.LastIndexOf('.') ? new[] { tr, CultureInfo.InvariantCulture } : new[] { CultureInfo.InvariantCulture, tr })
             {
                 try
                 {
