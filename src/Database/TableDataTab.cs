@@ -450,6 +450,9 @@ public sealed class TableDataTab : IAsyncDisposable
         _saving = true;
         // New rows may get server-side values (keys, defaults), so the data is reloaded after an insert.
         bool refetch = changes.Any(c => c.Sql.StartsWith("INSERT", StringComparison.Ordinal));
+        // The rows and values this save writes, so edits made while it runs stay pending afterwards.
+        List<(DataRow Row, object?[] Values)> written = _table.Rows.Cast<DataRow>().Where(r => r.RowState is DataRowState.Added or DataRowState.Modified).Select(r => (r, r.ItemArray)).ToList();
+        List<DataRow> removed = _table.Rows.Cast<DataRow>().Where(r => r.RowState == DataRowState.Deleted).ToList();
         DbTransaction? transaction = null;
         int rows = 0;
         try
@@ -509,7 +512,17 @@ public sealed class TableDataTab : IAsyncDisposable
             await transaction.CommitAsync();
             // Accepting only after the commit keeps the rows' original values if the transaction
             // fails, so a retry still addresses rows by the keys they were loaded with.
-            _table.AcceptChanges();
+            foreach ((DataRow row, object?[] values) in written)
+            {
+                AcceptWritten(row, values);
+            }
+            foreach (DataRow row in removed)
+            {
+                if (row.RowState == DataRowState.Deleted)
+                {
+                    row.AcceptChanges();
+                }
+            }
             _status.Text = $"Kaydedildi: {rows} satır ({DateTime.Now:HH:mm:ss}).";
             _status.ToolTip = Preview(changes);
             LastSql = Preview(changes);
@@ -517,8 +530,8 @@ public sealed class TableDataTab : IAsyncDisposable
             // Cleared before the reload or follow-up save, since both call back into code that
             // checks the flag and would otherwise only set _saveAgain.
             _saving = false;
-            // A reload replaces the table and so already shows every later edit; a queued
-            // follow-up save is then not run, and _saveAgain stays set until the next save ends.
+            // A reload replaces the table, asking first when edits made during the save are still
+            // pending; a queued follow-up save is then not run, and _saveAgain stays set until the next save ends.
             if (refetch)
             {
                 await LoadAsync();
@@ -579,6 +592,45 @@ public sealed class TableDataTab : IAsyncDisposable
             if (transaction is not null)
             {
                 await transaction.DisposeAsync();
+            }
+        }
+    }
+
+    /// <summary>Marks a row clean at the values a save wrote; values edited since stay pending on top.</summary>
+    private static void AcceptWritten(DataRow row, object?[] written)
+    {
+        if (row.RowState == DataRowState.Detached)
+        {
+            return;
+        }
+
+        bool deleted = row.RowState == DataRowState.Deleted;
+        if (deleted)
+        {
+            row.RejectChanges();
+        }
+
+        object?[] now = row.ItemArray;
+        for (int i = 0; i < written.Length; i++)
+        {
+            if (!Equals(now[i], written[i]))
+            {
+                row[i] = written[i]!;
+            }
+        }
+
+        row.AcceptChanges();
+        if (deleted)
+        {
+            row.Delete();
+            return;
+        }
+
+        for (int i = 0; i < written.Length; i++)
+        {
+            if (!Equals(now[i], written[i]))
+            {
+                row[i] = now[i]!;
             }
         }
     }
