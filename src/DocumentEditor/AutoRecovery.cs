@@ -45,9 +45,9 @@ public sealed class AutoRecovery
 
         _timer.Tick += (_, _) =>
         {
-            // Only dirty documents whose stamp differs from the last snapshot count; a clean tab
-            // never triggers a write, and a tab never snapshotted counts as new.
-            if (!_tabs().Any(t => t.IsDirty && (!_written.TryGetValue(t.RecoveryId, out int c) || c != t.ChangeStamp)))
+            // Only dirty documents whose stamp differs from the last snapshot count, or any dirty one
+            // after a failed write; a clean tab never triggers a write, and a tab never snapshotted counts as new.
+            if (!_tabs().Any(t => t.IsDirty && (_writeFailed || !_written.TryGetValue(t.RecoveryId, out int c) || c != t.ChangeStamp)))
             {
                 _timer.Interval = TimeSpan.FromMinutes(2);
                 return;                              // nothing new to protect
