@@ -159,7 +159,7 @@ public sealed class DocumentEditorModule : IModule, IFileOpener
         {
             if (answer == MessageBoxResult.Yes)
             {
-                Run(() =>
+                if (!Run(() =>
                 {
                     // A recovered document opens untitled with no path, so a save asks where to
                     // put it instead of overwriting the original.
@@ -168,9 +168,12 @@ public sealed class DocumentEditorModule : IModule, IFileOpener
                     // Marked dirty so the recovered work is snapshotted again and a close still
                     // asks about it.
                     tab.IsDirty = true;
-                });
+                }))
+                {
+                    continue;
+                }
             }
-            // Each leftover is deleted whatever the answer: opened copies now live in their tab
+            // Each leftover is deleted unless it failed to open: opened copies now live in their tab
             // and get new snapshots, refused ones are meant to go.
             AutoRecovery.DeleteLeftover(leftover.Docx);
         }
