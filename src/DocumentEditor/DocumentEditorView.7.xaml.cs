@@ -383,8 +383,8 @@ public partial class DocumentEditorView : UserControl
         foreach (var row in table.RowGroups.SelectMany(g => g.Rows))
             if (index < row.Cells.Count)
                 row.Cells.RemoveAt(index);
-        // A table with no columns left is removed from its parent blocks.
-        if (table.Columns.Count == 0)
+        // A table with no columns and no cells left is removed from its parent blocks.
+        if (table.Columns.Count == 0 && table.RowGroups.SelectMany(g => g.Rows).All(r => r.Cells.Count == 0))
             table.SiblingBlocks.Remove(table);
     }
 
