@@ -90,7 +90,8 @@ public sealed class FontDialog : Window
         // A mixed-size selection returns no double, leaving the box empty, so size is not applied
         // unless typed.
         _size.Text = selection.GetPropertyValue(TextElement.FontSizeProperty) is double px
-            ? (Math.Round(Documents.DocumentDefaults.PxToPt(px) * 2) / 2).ToString(Turkish) : "";
+            ? (Math.Round(Documents.DocumentDefaults.PxToPt(px / (selection.GetPropertyValue(Inline.BaselineAlignmentProperty)
+                is BaselineAlignment.Superscript or BaselineAlignment.Subscript ? 0.65 : 1)) * 2) / 2).ToString(Turkish) : "";
 
         var decorations = selection.GetPropertyValue(Inline.TextDecorationsProperty) as TextDecorationCollection;
         _underline.IsChecked = decorations?.Any(d => d.Location == TextDecorationLocation.Underline) == true;
