@@ -62,9 +62,10 @@ CREATE INDEX IF NOT EXISTS ix_messages_date ON messages(account, folder, date DE
         var marker = path + ".onar";
         if (!File.Exists(marker))
         {
+            SqliteConnection? db = null;
             try
             {
-                var db = new SqliteConnection("Data Source=" + path);
+                db = new SqliteConnection("Data Source=" + path);
                 db.Open();
                 using (var meta = db.CreateCommand())
                 {
@@ -79,6 +80,7 @@ CREATE INDEX IF NOT EXISTS ix_messages_date ON messages(account, folder, date DE
             }
             catch (SqliteException)
             {
+                db?.Dispose();
                 // hemen aşağıda onarılır
             }
         }
