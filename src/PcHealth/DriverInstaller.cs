@@ -114,7 +114,7 @@ public static class DriverInstaller
             // WinVerifyTrust accepts a signature from any trusted publisher, so the signer's name
             // is checked separately.
             using var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
-            if (!certificate.Subject.Contains(Signer, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(certificate.GetNameInfo(X509NameType.SimpleName, false), Signer, StringComparison.OrdinalIgnoreCase))
                 return "imzalayan beklenen değil (" + certificate.GetNameInfo(X509NameType.SimpleName, false) + ")";
         }
         catch (CryptographicException ex)
