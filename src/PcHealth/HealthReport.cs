@@ -32,7 +32,8 @@ public static class HealthReport
             r.Name is "GPU Core" or "GPU Hot Spot" && r.Value > 0).Select(r => r.Value).Max();
 
     public static IEnumerable<SensorReading> DiskReadings(SensorFile? sensors, string? model) =>
-        Of(sensors, r => r.HardwareType == "Storage" && Similar(r.Hardware, model!));
+        string.IsNullOrEmpty(model) ? Enumerable.Empty<SensorReading>()
+            : Of(sensors, r => r.HardwareType == "Storage" && Similar(r.Hardware, model));
 
     private static float? Named(IEnumerable<SensorReading> readings, params string[] names) =>
         names.Select(n => readings.FirstOrDefault(r => r.Name == n)?.Value).FirstOrDefault(v => v is not null);
@@ -350,7 +351,7 @@ public static class HealthReport
             rows.Add(("Yazılım sürümü", d.Firmware));
             var severity = d.Health == "Sağlıksız" ? Severity.Danger : d.Health == "Uyarı" ? Severity.Warning : Severity.Good;
             // Disk olağan dışıysa satır bulguların rengine de boyanır.
-            var diskFindings = Evaluate(new HealthSnapshot { Disks = [d] }, sensors);
+            var diskFindings = Evaluate(new HealthSnapshot { Disks = [d] }, sensors).Where(f => f.Area == "Disk").ToList();
             // A Danger finding always wins. A Warning finding only raises the colour when Windows
             // health is still Good, so it never lowers an existing Warning or Danger.
             if (diskFindings.Any(f => f.Severity == Severity.Danger)) severity = Severity.Danger;
