@@ -123,7 +123,10 @@ public static class SensorHost
         File.WriteAllText(temporary, JsonSerializer.Serialize(data));
         // Writing to a temp file and then moving it over the target means a reader never sees a
         // half-written JSON file.
-        File.Move(temporary, file, true);
+        // If the reader holds the file open right now, this snapshot is skipped; the next pass
+        // writes a fresh one.
+        try { File.Move(temporary, file, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 }
 
