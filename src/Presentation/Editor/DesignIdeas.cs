@@ -80,9 +80,10 @@ public static class DesignIdeas
                 ShapeById(r, bodyId)?.Remove();
                 Place(ShapeById(r, titleId), new Rect(W * 0.07, H * 0.06, W * 0.86, H * 0.18), null, "l", "b");
                 var art = SmartArt.Build(r, SmartArt.Layouts.First(l => l.Id == layout), items, area);
-                // The name is set after Build so the new frame carries the layout's display name.
+                // The name is set after Build so the new frame carries the idea prefix before the
+                // layout's display name, and Reset removes it with the other idea shapes.
                 art.Descendants().First(e => e.Name.LocalName == "cNvPr")
-                    .SetAttributeValue("name", "SmartArt " + SmartArt.Layouts.First(l => l.Id == layout).Name);
+                    .SetAttributeValue("name", Prefix + "SmartArt " + SmartArt.Layouts.First(l => l.Id == layout).Name);
                 ShapeOps.Tree(r).Add(art);
             }
             ideas.Add(Idea("Kartlar", r => Art(r, "liste")));

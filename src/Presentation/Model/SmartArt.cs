@@ -25,8 +25,10 @@ public static class SmartArt
         new("matris", "Temel Matris", "Matris", "\uE80A", "Dört çeyrek"),
     ];
 
-    /// <summary>True for any SmartArt group we generated.</summary>
-    public static bool IsSmartArt(XElement shape) => shape.Name.LocalName == "grpSp" && ShapeOps.Name(shape).StartsWith("SmartArt ", StringComparison.Ordinal);
+    /// <summary>True for any SmartArt group we generated, also one a design idea added under its "Tasarım: " prefix.</summary>
+    public static bool IsSmartArt(XElement shape) => shape.Name.LocalName == "grpSp" && GroupName(shape).StartsWith("SmartArt ", StringComparison.Ordinal);
+
+    private static string GroupName(XElement group) => ShapeOps.Name(group) is var name && name.StartsWith("Tasarım: ", StringComparison.Ordinal) ? name["Tasarım: ".Length..] : name;
 
     /// <summary>Bullets with indentation levels — the text editing format.</summary>
     public static List<(string Text, int Level)> ParseItems(string text)
@@ -58,7 +60,7 @@ public static class SmartArt
         if (!IsSmartArt(group)) return null;
         // "SmartArt " is 9 characters, so this is the layout name. An unknown name falls back to
         // the first layout.
-        string name = ShapeOps.Name(group)[9..];
+        string name = GroupName(group)[9..];
         SmartArtLayout layout = Layouts.FirstOrDefault(l => l.Name == name) ?? Layouts[0];
         List<(int Index, string Text, int Level)> items = [];
         foreach (XElement shape in group.Elements().Where(e => e.Name.LocalName == "sp"))
