@@ -39,14 +39,22 @@ public sealed partial class PresentationView : DockPanel
     internal async Task InsertMediaFile(DocumentFormat.OpenXml.Packaging.SlidePart slide, string path, bool video) {
         // Doc is checked again because this method is internal and may be called without going
         // through InsertMedia's check.
-        if (Doc == null) return;
+        var doc = Doc;
+        if (doc == null) return;
         // The status is set before the await, so it shows while the poster is being prepared.
         // UpdateStatus at the end replaces it.
         _module.Host.SetStatus("Medya hazırlanıyor…");
         // Audio has no file to read, so only video awaits MediaPoster. The tuple's natural size is
         // used for scaling below.
         var (poster, natural) = video ? await MediaPoster.Video(path) : MediaPoster.Audio();
-        var slideSize = Doc.SlideSize;
+        // The document may have been closed while the poster was prepared; one switched away from
+        // still takes the media.
+        if (!_sessions.Any(s => ReferenceEquals(s.Document, doc))) {
+            try { File.Delete(poster); } catch (IOException) { }
+            UpdateStatus();
+            return;
+        }
+        var slideSize = doc.SlideSize;
         // Both ratios are capped at 60% of the slide, so the smaller one keeps the aspect ratio.
         // Math.Max(1, …) keeps a zero-sized poster from dividing by zero. For example, a 1920×1080
         // poster on a 960×540 slide gives min(576/1920, 324/1080) = 0.3, so the shape is 576×324.
@@ -61,9 +69,9 @@ public sealed partial class PresentationView : DockPanel
         // InsertMedia only builds the element and Add puts it on the shape tree. Both run inside
         // one Doc.Edit, so the insert is a single step under the "Video ekle"/"Ses ekle" label.
         // Run's result tells whether the edit went through.
-        var done = Run(() => Doc.Edit(label, () => {
-            shape = Doc.InsertMedia(slide, path, poster, bounds);
-            ShapeOps.Tree(Doc.SlideRoot(slide)).Add(shape);
+        var done = Run(() => doc.Edit(label, () => {
+            shape = doc.InsertMedia(slide, path, poster, bounds);
+            ShapeOps.Tree(doc.SlideRoot(slide)).Add(shape);
         }, slide));
         // The poster is deleted whether or not the edit succeeded. An IOException is swallowed so
         // that a locked or missing temporary file does not abort the insert.
