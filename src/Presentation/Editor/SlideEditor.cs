@@ -35,7 +35,7 @@ public sealed class SlideEditor : Grid
     private readonly List<Line> _guides = new();
     private Vector _snap;
     private double _pendingRotation;
-    private Rect _pendingResize;
+    private Rect _pendingResize = Rect.Empty;
     private string _nudgeBase;
     private DateTime _nudgeTime;
     private int _nudgeSerial;
@@ -516,6 +516,7 @@ public sealed class SlideEditor : Grid
             var t = ToSlide(s);
             var c = t.Transform(new Point(Tag(s).Bounds.Width / 2, Tag(s).Bounds.Height / 2));
             _rotationStart = Math.Atan2(p.Y - c.Y, p.X - c.X) * 180 / Math.PI;
+            _pendingRotation = Tag(s).Rotation;
             _resizeLocal = new Rect(0, 0, Tag(s).Bounds.Width, Tag(s).Bounds.Height);
             _scroll.CaptureMouse();
             e.Handled = true;
@@ -666,10 +667,11 @@ public sealed class SlideEditor : Grid
         ClearGuides();
 
         var end = e.GetPosition(_rendered);
-        // The delta is recomputed from the release point, not the last mouse-move. Snap runs while
-        // _mode is still Moving… no, _mode was already reset, so Snap returns the delta unchanged
-        // here and the commit uses the raw drag.
+        // The delta is recomputed from the release point, not the last mouse-move. Snap runs with
+        // the finished drag's mode briefly restored, so the commit uses the snapped position.
+        _mode = mode;
         var delta = Snap(end - _start);
+        _mode = Mode.None;
         // The Shift axis is picked from the raw drag, matching what mouse-move showed.
         if (mode == Mode.Moving && Keyboard.Modifiers == ModifierKeys.Shift)
         {
