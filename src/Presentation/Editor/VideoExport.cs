@@ -163,8 +163,8 @@ internal static class VideoExport
 
     private static void TryDelete(string path)
     {
-        // Only IOException is ignored. Other failures from File.Delete propagate.
-        try { File.Delete(path); } catch (IOException) { }
+        // Only IOException and UnauthorizedAccessException are ignored. Other failures from File.Delete propagate.
+        try { File.Delete(path); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     public static async Task Export(
@@ -237,6 +237,7 @@ internal static class VideoExport
                 var count = Math.Max(1, (int)Math.Round(segment.Length / frameMs));
                 if (segment.Kind == SegmentKind.Hold)
                 {
+                    cancel.ThrowIfCancellationRequested();
                     animator.Apply(segment.Completed, null, 0);
                     Reset(host, previousHost, overlay, keepPrevious: false);
                     // A hold captures one frame and the writer repeats it count times, so static
