@@ -199,6 +199,11 @@ public sealed partial class PptxDocument
             data.ChangeIdOfPart(added, id);
         using var stream = source.GetStream();
         added.FeedData(stream);
+        // Parts the copied part points at (such as a diagram's images) are shared under the same ids.
+        foreach (var rel in source.Parts)
+            added.AddPart(rel.OpenXmlPart, rel.RelationshipId);
+        foreach (var rel in source.ExternalRelationships)
+            added.AddExternalRelationship(rel.RelationshipType, rel.Uri, rel.Id);
     }
 
     /// <summary>
@@ -577,8 +582,12 @@ public sealed partial class PptxDocument
             // empty line a paragraph with no run.
             foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
                 body.Add(new XElement(Ooxml.A + "p",
-                    line.Length > 0 ? new XElement(Ooxml.A + "r", new XElement(Ooxml.A + "rPr", new XAttribute("lang", "tr-TR")),
-                        new XElement(Ooxml.A + "t", line)) : null,
+                    line.Split('\u000B').Select((piece, i) => new object?[]
+                    {
+                        i > 0 ? new XElement(Ooxml.A + "br", new XElement(Ooxml.A + "rPr", new XAttribute("lang", "tr-TR"))) : null,
+                        piece.Length > 0 ? new XElement(Ooxml.A + "r", new XElement(Ooxml.A + "rPr", new XAttribute("lang", "tr-TR")),
+                            new XElement(Ooxml.A + "t", piece)) : null,
+                    }),
                     new XElement(Ooxml.A + "endParaRPr", new XAttribute("lang", "tr-TR"))));
         }
         // A new notes part is created before the edit, outside any undo step; undo then only
