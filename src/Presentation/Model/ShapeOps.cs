@@ -525,6 +525,21 @@ public static class ShapeOps
     /// </summary>
     public static void SetFill(XElement shape, XElement? colorElement)
     {
+        if (shape.Name.LocalName == "graphicFrame")
+        {
+            // A graphic frame has no spPr; a table takes the fill in each cell's tcPr instead.
+            foreach (var tcPr in shape.Descendants(Ooxml.A + "tcPr").ToList())
+            {
+                foreach (var old in tcPr.Elements().Where(e => e.Name.LocalName is "noFill" or "solidFill" or "gradFill"
+                                                                 or "blipFill" or "pattFill" or "grpFill").ToList())
+                    old.Remove();
+                var cellFill = colorElement is null ? new XElement(Ooxml.A + "noFill") : new XElement(Ooxml.A + "solidFill", colorElement);
+                // In tcPr the fill follows the border lines and cell3D.
+                var last = tcPr.Elements().LastOrDefault(e => e.Name.LocalName.StartsWith("ln") || e.Name.LocalName == "cell3D");
+                if (last is not null) last.AddAfterSelf(cellFill); else tcPr.AddFirst(cellFill);
+            }
+            return;
+        }
         // Shapes without spPr fall back to the properties element that holds their xfrm, creating
         // one if needed.
         var pr = Ooxml.Child(shape, "spPr") ?? Xfrm(shape, true)!.Parent!;
@@ -541,6 +556,8 @@ public static class ShapeOps
 
     public static void SetLine(XElement shape, XElement? colorElement = null, double? widthPt = null, string? dash = null)
     {
+        // A graphic frame has no spPr to hold a line, and a:ln is not allowed directly in it.
+        if (shape.Name.LocalName == "graphicFrame") return;
         var pr = Ooxml.Child(shape, "spPr") ?? Xfrm(shape, true)!.Parent!;
         var ln = pr.Element(Ooxml.A + "ln");
         if (ln is null)
