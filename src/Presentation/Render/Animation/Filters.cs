@@ -149,9 +149,9 @@ public static class Filters
                     };
                     double len = (w + h) * v;
                     // Each sheet grows toward the interior, away from its corner; the legs are
-                    // twice len so the hypotenuse sweeps the whole page by v = 1.
+                    // len, which reaches w + h, so the hypotenuse sweeps the whole page by v = 1.
                     double dx = c.X == 0 ? 1 : -1, dy = c.Y == 0 ? 1 : -1;
-                    return (Polygon(c, new Point(c.X + dx * len * 2, c.Y), new Point(c.X, c.Y + dy * len * 2)), default);
+                    return (Polygon(c, new Point(c.X + dx * len, c.Y), new Point(c.X, c.Y + dy * len)), default);
                 }
             case "wedge":
                 // A radius of the diagonal reaches every corner from the centre; the start angle
