@@ -105,6 +105,8 @@ public sealed class MotionPath
                     case 'Z':
                         pos = start;
                         path._points.Add(pos);
+                        // Close has no arity, so stray numbers after it fall to the skipping default.
+                        cmd = '\0';
                         break;
                     case 'E':
                         // E ends the path; anything after it is ignored.
