@@ -563,6 +563,14 @@ public static class ChartRenderer {
 		}
 	}
 
+	static bool CategoryReversed(XElement type) {
+		var ids = type.Elements(Ooxml.C + "axId").Select(a => Ooxml.Attr(a, "val")).ToList();
+		return type.Parent?.Elements().Any(e => e.Name.LocalName is "catAx" or "dateAx"
+			&& ids.Contains(Val(e.Element(Ooxml.C + "axId")))
+			&& e.Element(Ooxml.C + "scaling")?.Element(Ooxml.C + "orientation")
+				?.Attribute("val")?.Value == "maxMin") == true;
+	}
+
 	static double Scale(Axis axis, double v) {
 		double p = axis.Max <= axis.Min ? 0 : (v - axis.Min) / (axis.Max - axis.Min);
 		return axis.Reverse ? 1 - p : p;
@@ -615,6 +623,7 @@ public static class ChartRenderer {
 			for (int i = 0; i < categories; i++)
 				pctSum[i] = series.Sum(s => Math.Abs(s.Values.ElementAtOrDefault(i) ?? 0));
 		var labels = DataLabels(type);
+		bool reverse = CategoryReversed(type);
 		for (int si = 0; si < series.Count; si++) {
 			var s = series[si];
 			var fill = SeriesFill(s, ctx);
@@ -623,6 +632,7 @@ public static class ChartRenderer {
 			var seriesLabels = DataLabels(s.Element) ?? labels;
 			for (int i = 0; i < categories; i++) {
 				if (s.Values.ElementAtOrDefault(i) is not double raw) continue;
+				int k = reverse ? categories - 1 - i : i;
 				double v = grouping == "percentStacked" && pctSum[i] > 0 ? raw / pctSum[i] : raw;
 				double from, to;
 				if (stacked) {
@@ -634,13 +644,13 @@ public static class ChartRenderer {
 				double inset = (slot - barW) / 2 + (stacked ? 0 : si * barH * (1 - overlap));
 				Rect r;
 				if (horizontal) {
-					double y = plot.Bottom - (i + 1) * slot + inset;
+					double y = plot.Bottom - (k + 1) * slot + inset;
 					r = new Rect(plot.X + Math.Min(scaledFrom, scaledTo) * plot.Width,
 						y + (stacked ? 0 : 0), Math.Abs(scaledTo - scaledFrom) * plot.Width,
 						stacked ? barW : barH);
-					if (!stacked) r.Y = plot.Bottom - (i + 1) * slot + (slot - barW) / 2 + (n - 1 - si) * barH * (1 - overlap);
+					if (!stacked) r.Y = plot.Bottom - (k + 1) * slot + (slot - barW) / 2 + (n - 1 - si) * barH * (1 - overlap);
 				} else {
-					r = new Rect(plot.X + i * slot + inset, plot.Bottom - Math.Max(scaledFrom, scaledTo) * plot.Height,
+					r = new Rect(plot.X + k * slot + inset, plot.Bottom - Math.Max(scaledFrom, scaledTo) * plot.Height,
 						stacked ? barW : barH, Math.Abs(scaledTo - scaledFrom) * plot.Height);
 				}
 				var color = PointOverride(s, i, ctx) ?? (invert && raw < 0 ? Brushes.White : fill)!;
@@ -678,6 +688,7 @@ public static class ChartRenderer {
 		string grouping = type.Element(Ooxml.C + "grouping")?.Attribute("val")?.Value ?? "standard";
 		bool stacked = grouping is "stacked" or "percentStacked";
 		double step = plot.Width / categories;
+		bool reverse = CategoryReversed(type);
 		var acc = new double[categories];
 		var pctAcc = new double[categories];
 		if (grouping == "percentStacked")
@@ -695,9 +706,10 @@ public static class ChartRenderer {
 				double v = s.Values.ElementAtOrDefault(i) ?? 0;
 				if (grouping == "percentStacked" && pctAcc[i] > 0) v /= pctAcc[i];
 				if (stacked) { acc[i] += v; v = acc[i]; }
+				int k = reverse ? categories - 1 - i : i;
 				double x = axis.Element.Element(Ooxml.C + "crossBetween")?.Attribute("val")?.Value == "midCat" && categories > 1
-					? plot.X + i * plot.Width / (categories - 1)
-					: plot.X + (i + 0.5) * step;
+					? plot.X + k * plot.Width / (categories - 1)
+					: plot.X + (k + 0.5) * step;
 				double y = plot.Bottom - Scale(axis, Math.Clamp(v, axis.Min, axis.Max)) * plot.Height;
 				points.Add(s.Values.ElementAtOrDefault(i) is null && !stacked
 					? (Point?)null : new Point(x, y));
