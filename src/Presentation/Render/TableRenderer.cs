@@ -66,7 +66,7 @@ public static class TableRenderer
                 // at the grid edge; rows with no h add 0, so a cell can be measured shorter than
                 // its auto-sized row.
                 var cellSize = new Size(cols.Skip(c).Take(span).Sum(), Enumerable.Range(r, Math.Min(rowSpan, rows.Count - r)).Sum(i => Ooxml.Px(Ooxml.AttrLong(rows[i], "h") ?? 0)));
-                var cell = Cell(tc, parts, ctx, cellSize, topRow: r == 0, leftCol: c == 0);
+                var cell = Cell(tc, parts, ctx, cellSize, topRow: r == 0, leftCol: c == 0, bottomRow: r + rowSpan >= rows.Count, rightCol: c + span >= cols.Count);
                 Grid.SetRow(cell, r); Grid.SetColumn(cell, c);
                 // Spans are clamped to the grid so an overlong gridSpan/rowSpan cannot point past
                 // the last column or row.
@@ -99,7 +99,7 @@ public static class TableRenderer
     /// then a:txBody laid out as a text stack at tcPr's margins (91440/45720 EMU DrawingML
     /// defaults), with anchor from tcPr@anchor and the table style's conditional a:tcTxStyle
     /// as the paragraphs' default run properties.</summary>
-    private static FrameworkElement Cell(XElement tc, List<XElement> styleParts, RenderContext ctx, Size size, bool topRow, bool leftCol)
+    private static FrameworkElement Cell(XElement tc, List<XElement> styleParts, RenderContext ctx, Size size, bool topRow, bool leftCol, bool bottomRow, bool rightCol)
     {
         var tcPr = Ooxml.Child(tc, "tcPr");
         var local = new Rect(0, 0, size.Width, size.Height);
@@ -122,8 +122,8 @@ public static class TableRenderer
         }
         var (bl, bcl) = CellBorder("lnL", "left", "insideV", leftCol);
         var (bt, bct) = CellBorder("lnT", "top", "insideH", topRow);
-        var (br, bcr) = CellBorder("lnR", "right", "insideV", false);
-        var (bb, bcb) = CellBorder("lnB", "bottom", "insideH", false);
+        var (br, bcr) = CellBorder("lnR", "right", "insideV", rightCol);
+        var (bb, bcb) = CellBorder("lnB", "bottom", "insideH", bottomRow);
         (double W, Brush B) CellBorder(string own, string styleName, string inside, bool outer)
         {
             var ln = tcPr?.Child(own);
