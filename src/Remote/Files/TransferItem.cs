@@ -38,7 +38,7 @@ public sealed class TransferItem : INotifyPropertyChanged
     /// </summary>
     public long Transferred { get => _transferred; set => Set(ref _transferred, value, nameof(Transferred), nameof(ProgressText), nameof(Percent)); }
     public double Speed { get => _speed; set => Set(ref _speed, value, nameof(Speed), nameof(ProgressText)); }
-    public TransferState State { get => _state; set => Set(ref _state, value, nameof(State), nameof(StateText), nameof(ProgressText)); }
+    public TransferState State { get => _state; set => Set(ref _state, value, nameof(State), nameof(StateText), nameof(ProgressText), nameof(Percent)); }
     public string Message { get => _message; set => Set(ref _message, value, nameof(Message), nameof(StateText)); }
 
     /// <summary>
