@@ -221,7 +221,7 @@ public static partial class CellInput
         {
             var text = value.GetText();
             // sayi ya da formul gibi gorunen metin ' ile zorlanir ki geri yazilinca metin kalsin
-            if (IsTextFormat(cell) || !TryParseNumber(text.Trim(), out _) && !text.StartsWith('='))
+            if (IsTextFormat(cell) || !TryParseNumber(text.Trim(), out _) && !text.StartsWith('=') && !ReadsAsValue(text))
                 return text;
             return "'" + text;
         }
@@ -330,5 +330,19 @@ public static partial class CellInput
         var f = format.ToLowerInvariant();
         // Formats with d, y or '[' (elapsed time such as [h]:mm) are not treated as time-only.
         return f.Contains('h') && !f.Contains('d') && !f.Contains('y') && !f.Contains('[');
+    }
+
+    // metin geri yazilinca metin disi bir degere ya da onekli metne donusur mu
+    private static bool ReadsAsValue(string text)
+    {
+        var t = text.Trim();
+        return text.StartsWith('\'')
+               || t.Length > 2 && t[0] == '(' && t[^1] == ')' && TryParseNumber(t[1..^1].Trim(), out var abs) && abs >= 0
+               || Scientific().IsMatch(t)
+               || TryParsePercent(t, out _)
+               || DateTime.TryParseExact(t, DateFormats, Turkish, DateTimeStyles.None, out _)
+               || TimePattern().IsMatch(t) && TimeSpan.TryParse(t, CultureInfo.InvariantCulture, out var time) && time.TotalDays < 1
+               || t.Equals("DOĞRU", StringComparison.CurrentCultureIgnoreCase) || t.Equals("TRUE", StringComparison.OrdinalIgnoreCase)
+               || t.Equals("YANLIŞ", StringComparison.CurrentCultureIgnoreCase) || t.Equals("FALSE", StringComparison.OrdinalIgnoreCase);
     }
 }
