@@ -436,10 +436,10 @@ public sealed class CellModel : ObservableObject
             var right = Math.Max(Width(b.RightBorder), Width(sheet.Cell(Row, Column + 1).Style.Border.LeftBorder));
             var bottom = Math.Max(Width(b.BottomBorder), Width(sheet.Cell(Row + 1, Column).Style.Border.TopBorder));
             // Thickness order is Left, Top, Right, Bottom
-            var left = Width(b.LeftBorder) > 0 && (Column == 1 || Width(sheet.Cell(Row, Column - 1).Style.Border.RightBorder) == 0)
+            var left = Width(b.LeftBorder) > 0 && Column == 1
                 ? Width(b.LeftBorder) : 0;
             // Row one has no row above, so its top line is always its own to draw.
-            var top = Width(b.TopBorder) > 0 && (Row == 1 || Width(sheet.Cell(Row - 1, Column).Style.Border.BottomBorder) == 0)
+            var top = Width(b.TopBorder) > 0 && Row == 1
                 ? Width(b.TopBorder) : 0;
             return new Thickness(left, top, right, bottom);
         }
