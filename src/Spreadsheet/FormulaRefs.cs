@@ -108,10 +108,10 @@ public static partial class FormulaRefs
 
                 quote = null;
             }
-            else if (quote == '"')
+            else if (quote is not null)
             {
-                // Characters inside single quotes are kept, because the ! after the sheet name
-                // already stops the lookahead from matching it.
+                // Characters inside single quotes are blanked too, since a sheet name may hold
+                // spaces followed by text that looks like a cell.
                 chars[index] = ' '; // letters and digits inside a string are not references
             }
         }
