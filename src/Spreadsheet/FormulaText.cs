@@ -190,11 +190,19 @@ public static class FormulaText
             var c = formula[k];
             if (quote is null && c is '"' or '\'') { quote = c; continue; }
             if (c == quote) quote = null;
-            else if (quote is null && c == ',' && (k == 0 || !char.IsDigit(formula[k - 1]) || k + 1 >= formula.Length || !char.IsDigit(formula[k + 1])))
-                return false; // a comma that is not between digits can only be a standard separator
+            else if (quote is null && c == ',' && (k == 0 || !char.IsDigit(formula[k - 1]) || EndsReference(formula, k) || k + 1 >= formula.Length || !char.IsDigit(formula[k + 1])))
+                return false; // a comma that is not between number digits can only be a standard separator
         }
         // A formula with no separators at all is read as display form, so 1,5 becomes 1.5.
         return true;
+    }
+
+    /// <summary>True when the digits just before <paramref name="end"/> close a cell reference such as A1 or $B$2.</summary>
+    private static bool EndsReference(string text, int end)
+    {
+        var k = end - 1;
+        while (k >= 0 && char.IsDigit(text[k])) k--;
+        return k >= 0 && (char.IsLetter(text[k]) || text[k] == '$');
     }
 
     /// <summary>Grid/paste local form -> file: standard names and separators.</summary>
