@@ -353,7 +353,7 @@ public sealed class PictureLayer : Canvas
             for (var i = 0; i < 8; i++)
             {
                 // Kırpma alanının dışında kalan tutamaç gösterilmiyor.
-                if (clip is { } c && !c.Contains(grips[i]))
+                if (clip is { } c && !c.Contains(grips[i]) && _dragGrip != i)
                 {
                     _grips[i].Visibility = Visibility.Collapsed;
                     continue;
