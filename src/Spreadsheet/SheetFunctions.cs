@@ -541,11 +541,11 @@ public static class SheetFunctions
 	/// </summary>
 	internal static string TurkishFormatCode(string code)
 	{
-		// Letters are translated only if the code has an A or G in some case and no AM/PM. For
+		// Letters are translated only if the code has an unquoted A or G in some case and no AM/PM. For
 		// example, "GG.AA.YYYY" becomes "dd.mm.YYYY", while "#.##0,00" gets its separators swapped
 		// to "#,##0.00". D or d is rewritten to m because Turkish writes minutes that way; an
 		// English "d" is only safe when the code has no A or G.
-		var prefix = code.Any(ch => ch is 'A' or 'G' or 'a' or 'g')
+		var prefix = code.Split('"').Where((_, i) => i % 2 == 0).SelectMany(s => s).Any(ch => ch is 'A' or 'G' or 'a' or 'g')
 			&& !code.Contains("AM/PM", StringComparison.OrdinalIgnoreCase);
 
 		var sb = new StringBuilder(code.Length);
@@ -840,11 +840,11 @@ public static class SheetFunctions
 			_arrayType ??= array.GetType().BaseType?.Name == "Array" ? array.GetType().BaseType : array.GetType();
 
 			var arrayType = array.GetType();
-			_arrayWidth ??= arrayType.GetProperty("Width", Any);
-			_arrayHeight ??= arrayType.GetProperty("Height", Any);
+			var width = arrayType.GetProperty("Width", Any);
+			var height = arrayType.GetProperty("Height", Any);
 			var item = arrayType.GetProperties(Any).First(p => p.GetIndexParameters().Length == 2);
-			var columns = (int)_arrayWidth!.GetValue(array)!;
-			var rows = (int)_arrayHeight!.GetValue(array)!;
+			var columns = (int)width!.GetValue(array)!;
+			var rows = (int)height!.GetValue(array)!;
 
 			return new(rows, columns, rows, (r, c) => (XLCellValue)_scalarToCell!.Invoke(item.GetValue(array, [r, c]), null)!);
 		}
@@ -856,8 +856,6 @@ public static class SheetFunctions
 
 	private static Type? _arrayType;
 	private static MethodInfo? _tryPickArray;
-	private static PropertyInfo? _arrayWidth;
-	private static PropertyInfo? _arrayHeight;
 	private static PropertyInfo? _arrayItem;
 
 	private static double? Num(Arg arg) => arg.Scalar is { } cell ? Num(cell) : null;
@@ -2119,16 +2117,21 @@ public static class SheetFunctions
 
 	private static object SumPairs(Arg[] a, Func<double, double, double> term)
 	{
-		var xs = a[0].Values().ToList();
-		var ys = a[1].Values().ToList();
+		var xs = a[0].Grid;
+		var ys = a[1].Grid;
 
-		if (xs.Count != ys.Count)
+		if ((long)xs.Rows * xs.Columns != (long)ys.Rows * ys.Columns)
 			return Error(XLError.NoValueAvailable);
 
 		var sum = 0.0;
-		for (var i = 0; i < xs.Count; i++)
-			if (xs[i].IsUnifiedNumber && ys[i].IsUnifiedNumber)
-				sum += term(xs[i].GetUnifiedNumber(), ys[i].GetUnifiedNumber());
+		var limit = Math.Min((long)xs.UsedRows * xs.Columns, (long)ys.UsedRows * ys.Columns);
+		for (long i = 0; i < limit; i++)
+		{
+			var x = xs[(int)(i / xs.Columns), (int)(i % xs.Columns)];
+			var y = ys[(int)(i / ys.Columns), (int)(i % ys.Columns)];
+			if (x.IsUnifiedNumber && y.IsUnifiedNumber)
+				sum += term(x.GetUnifiedNumber(), y.GetUnifiedNumber());
+		}
 
 		return Value(sum);
 	}
