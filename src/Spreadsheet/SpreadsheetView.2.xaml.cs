@@ -311,11 +311,17 @@ public partial class SpreadsheetView
         var current = cell.Text;
         // The current text is preselected only on an exact culture-aware match with an item.
         list.SelectedItem = items.FirstOrDefault(x => string.Equals(x, current, StringComparison.CurrentCulture));
-        list.PreviewMouseLeftButtonUp += (_, _) => popup.IsOpen = false;
+        var picked = false;
+        list.PreviewMouseLeftButtonUp += (_, _) =>
+        {
+            picked = true;
+            popup.IsOpen = false;
+        };
         list.PreviewKeyDown += (_, key) =>
         {
             if (key.Key is Key.Escape or Key.Tab)
             {
+                picked = key.Key == Key.Tab;
                 popup.IsOpen = false;
                 // Escape is consumed, while Tab is left to travel on so focus moves as usual.
                 key.Handled = key.Key == Key.Escape;
@@ -323,7 +329,7 @@ public partial class SpreadsheetView
         };
         popup.Closed += (_, _) =>
         {
-            if (list.SelectedItem is string chosen)
+            if (picked && list.SelectedItem is string chosen)
             {
                 // While the cell is being edited the choice replaces the typed text; otherwise it
                 // is applied as an undoable edit from the earlier text.
