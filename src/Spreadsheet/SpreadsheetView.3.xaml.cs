@@ -378,6 +378,10 @@ public partial class SpreadsheetView
             GoToFound(cells[0]);
             // The list is rebuilt after switching so it holds the cells of the newly active sheet.
             current = cells.Where(f => f.Sheet == tab.ActiveWorksheet).ToList();
+            if (current.Count == 0)
+            {
+                return;
+            }
         }
 
         var sheet = tab.ActiveSheet;
