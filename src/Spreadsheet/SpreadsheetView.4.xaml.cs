@@ -32,9 +32,9 @@ public partial class SpreadsheetView : UserControl
         else if (selection.Top != selection.Bottom || selection.Left != selection.Right)
         {
             var range = ws.Range(selection.Top, selection.Left, selection.Bottom, selection.Right);
-            // The user is asked to confirm only when more than one cell has content. With one or
-            // no filled cells, nothing is lost and the merge goes ahead.
-            if (range.Cells().Count(c => !c.IsEmpty()) > 1 &&
+            // The user is asked to confirm only when a cell other than the top-left one has content.
+            // Otherwise nothing is lost and the merge goes ahead.
+            if (range.Cells().Skip(1).Any(c => !c.IsEmpty()) &&
                 MessageBox.Show(Owner,
                     "Birleştirince yalnızca sol üst hücredeki değer kalır, diğerleri silinir. Devam edilsin mi?",
                     "Zenmetix", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
