@@ -372,16 +372,17 @@ namespace Zenmetix.App.Modules.Spreadsheet
             if (tab == null) return;
             var source = tab.ActiveWorksheet;
             var name = source.Name + " (2)";
+            // A name over 31 characters keeps its last 31 characters, so the number suffix
+            // survives. The shortened name is the one checked for duplicates.
+            if (name.Length > 31) name = name[^31..];
             var number = 3;
             // Names are tried as "(2)", then "(3)" and so on, until one is free.
             while (tab.Workbook.Worksheets.Contains(name))
             {
                 name = $"{source.Name} ({number})";
+                if (name.Length > 31) name = name[^31..];
                 number++;
             }
-            // A name over 31 characters keeps its last 31 characters, so the number suffix
-            // survives. The shortened name is not checked again for duplicates.
-            if (name.Length > 31) name = name[^31..];
             // Worksheet positions count from 1, so +2 places the copy right after the active
             // sheet, whose index counts from 0.
             source.CopyTo(name, tab.ActiveSheetIndex + 2);
