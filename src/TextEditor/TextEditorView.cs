@@ -674,34 +674,42 @@ public sealed class TextEditorView : UserControl
         var text = editor.Document.Text;
         Match? match;
 
-        if (!backward)
+        try
         {
-            // Searching from the end of the selection keeps a selected match from being found
-            // again, so repeated F3 steps forward.
-            var from = editor.SelectionStart + editor.SelectionLength;
-            // The start is clamped to the text length because Regex.Match throws when the start
-            // offset lies past the end of the string.
-            match = regex.Match(text, Math.Min(from, text.Length));
-            // Wrapping restarts at offset 0, so with a single match the same match is selected
-            // again rather than reporting none.
-            if (!match.Success) match = regex.Match(text, 0); // wrap
-        }
-        else
-        {
-            var caret = editor.SelectionStart;
-            match = null;
-            Match? last = null;
-            foreach (Match m in regex.Matches(text))
+            if (!backward)
             {
-                // Backward search takes the last match starting before the selection start; the
-                // loop stops at the first match at or past it once one is found. When nothing lies
-                // before the caret, match stays null and the last match in the document is used,
-                // so the search wraps to the end.
-                if (m.Index >= caret && match is not null) break;
-                if (m.Index < caret) match = m;
-                last = m;
+                // Searching from the end of the selection keeps a selected match from being found
+                // again, so repeated F3 steps forward.
+                var from = editor.SelectionStart + editor.SelectionLength;
+                // The start is clamped to the text length because Regex.Match throws when the start
+                // offset lies past the end of the string.
+                match = regex.Match(text, Math.Min(from, text.Length));
+                // Wrapping restarts at offset 0, so with a single match the same match is selected
+                // again rather than reporting none.
+                if (!match.Success) match = regex.Match(text, 0); // wrap
             }
-            match ??= last; // wrap
+            else
+            {
+                var caret = editor.SelectionStart;
+                match = null;
+                Match? last = null;
+                foreach (Match m in regex.Matches(text))
+                {
+                    // Backward search takes the last match starting before the selection start; the
+                    // loop stops at the first match at or past it once one is found. When nothing lies
+                    // before the caret, match stays null and the last match in the document is used,
+                    // so the search wraps to the end.
+                    if (m.Index >= caret && match is not null) break;
+                    if (m.Index < caret) match = m;
+                    last = m;
+                }
+                match ??= last; // wrap
+            }
+        }
+        catch (RegexMatchTimeoutException)
+        {
+            _matchCount.Text = "Geçersiz ifade";
+            return;
         }
 
         if (match is null || !match.Success)
@@ -734,7 +742,16 @@ public sealed class TextEditorView : UserControl
         var editor = tab.Editor;
         if (editor.SelectionLength > 0)
         {
-            var match = regex.Match(editor.Document.Text, editor.SelectionStart);
+            Match match;
+            try
+            {
+                match = regex.Match(editor.Document.Text, editor.SelectionStart);
+            }
+            catch (RegexMatchTimeoutException)
+            {
+                _matchCount.Text = "Geçersiz ifade";
+                return;
+            }
             // Only replaces when the selection is exactly a match at its own start; otherwise the
             // first press just moves to a match, and the second press replaces it.
             if (match.Success && match.Index == editor.SelectionStart && match.Length == editor.SelectionLength)
@@ -761,16 +778,26 @@ public sealed class TextEditorView : UserControl
         var text = document.Text;
         // The count is taken before replacing, since after the replace the matches may no longer
         // exist.
-        var count = regex.Matches(text).Count;
-        if (count == 0)
+        int count;
+        string replaced;
+        try
         {
-            _matchCount.Text = "Bulunamadı";
+            count = regex.Matches(text).Count;
+            if (count == 0)
+            {
+                _matchCount.Text = "Bulunamadı";
+                return;
+            }
+            // Regex mode supports $1-style group references; literal mode must
+            // treat '$' literally. The document replace is a single undo step.
+            var template = _regex.IsChecked == true ? _replaceBox.Text : _replaceBox.Text.Replace("$", "$$");
+            replaced = regex.Replace(text, template);
+        }
+        catch (RegexMatchTimeoutException)
+        {
+            _matchCount.Text = "Geçersiz ifade";
             return;
         }
-        // Regex mode supports $1-style group references; literal mode must
-        // treat '$' literally. The document replace is a single undo step.
-        var template = _regex.IsChecked == true ? _replaceBox.Text : _replaceBox.Text.Replace("$", "$$");
-        var replaced = regex.Replace(text, template);
         // Replacing the whole document in one call is what makes the replace-all undoable in a
         // single step.
         document.Replace(0, document.TextLength, replaced);
