@@ -38,8 +38,8 @@ public sealed partial record TextStats(
         int characters = new StringInfo(normalized.Replace("\n", "")).LengthInTextElements;
         int charactersNoSpaces = new StringInfo(WhiteSpace().Replace(normalized, "")).LengthInTextElements;
         int words = WordPattern().Count(normalized);
-        // A terminator must follow a letter, digit or closing quote and be followed by whitespace
-        // or the end. So "3.5" and a lone "..." add no sentence.
+        // A terminator must follow a letter, digit or closing quote and be followed, after any
+        // closing quotes, by whitespace or the end. So "3.5" and a lone "..." add no sentence.
         int sentences = SentenceEnd().Count(normalized);
         // A final sentence without a terminator still counts. For example, "Hi. There" gives 1
         // match + 1 = 2.
@@ -76,7 +76,7 @@ public sealed partial record TextStats(
     [GeneratedRegex(@"\S*[\p{L}\p{N}]\S*")]
     private static partial Regex WordPattern();
 
-    [GeneratedRegex(@"[\p{L}\p{N})""”’][.!?…]+(?=\s|$)")]
+    [GeneratedRegex(@"[\p{L}\p{N})""”’][.!?…]+[)""”’]*(?=\s|$)")]
     private static partial Regex SentenceEnd();
 
     [GeneratedRegex(@"[.!?…][)""”’]*\s*$")]
