@@ -61,7 +61,7 @@ public static class AppUpdater
                     if (json.TryGetProperty("url", out var u) && u.GetString() is { Length: > 0 } url) return url;
                 }
             }
-            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
             {
                 Log($"update.json okunamadı: {ex.Message}");
             }
