@@ -150,6 +150,7 @@ namespace b2xtranslator.WordprocessingMLMapping
             var paragraph = new Paragraph();
             var run = new StringBuilder();
             var depth = 0;
+            var separated = new Stack<bool>(); // per open field: whether its result mark (20) was seen
 
             void FlushRun()
             {
@@ -169,9 +170,15 @@ namespace b2xtranslator.WordprocessingMLMapping
             {
                 switch (c)
                 {
-                    case '\u0013': depth++; continue;
-                    case '\u0014': depth = Math.Max(0, depth - 1); continue;
-                    case '\u0015': continue;
+                    case '\u0013': depth++; separated.Push(false); continue;
+                    case '\u0014':
+                        depth = Math.Max(0, depth - 1);
+                        if (separated.Count > 0) { separated.Pop(); separated.Push(true); }
+                        continue;
+                    case '\u0015':
+                        // A field with no result (such as an index entry) closes its code here.
+                        if (separated.Count > 0 && !separated.Pop()) depth = Math.Max(0, depth - 1);
+                        continue;
                 }
                 if (depth > 0)
                     continue;

@@ -180,17 +180,24 @@ public static class LegacyDoc
     {
         var builder = new StringBuilder(raw.Length);
         // This is a counter, not a flag, so nested fields are handled: each 19 opens one level and
-        // each 20 closes one; the code is skipped until the depth returns to zero.
+        // each 20 closes one, as does a 21 whose field had no 20; the code is skipped until the
+        // depth returns to zero.
         int alan = 0; // 19 ile 20 arası: alan kodunun içindeyiz
+        var ayirici = new Stack<bool>(); // Açık her alan için: 20 görüldü mü
         foreach (var karakter in raw)
         {
             if (karakter == '\u0015')
             {
+                if (ayirici.Count > 0 && !ayirici.Pop())
+                {
+                    alan = Math.Max(0, alan - 1);
+                }
                 continue; // Alan sonu
             }
             if (karakter == '\u0013')
             {
                 alan++;
+                ayirici.Push(false);
                 continue;
             }
             if (karakter == '\u0014')
@@ -198,6 +205,11 @@ public static class LegacyDoc
                 // Clamped at zero, so a stray separator without an opening mark cannot push the
                 // counter negative and hide the text that follows.
                 alan = Math.Max(0, alan - 1);
+                if (ayirici.Count > 0)
+                {
+                    ayirici.Pop();
+                    ayirici.Push(true);
+                }
                 continue;
             }
             if (alan > 0)
