@@ -375,4 +375,14 @@ public sealed class SpreadsheetTests : IDisposable
         Assert.Equal("DOĞRU", CellDisplay.Format(ws.Cell(2, 1)));
         Assert.Equal("", CellDisplay.Format(ws.Cell(3, 1)));
     }
+
+    [Fact]
+    public void Text_that_looks_like_a_date_stays_text_when_its_edit_text_is_written_back()
+    {
+        using var wb = NewBook(out var ws);
+        var cell = ws.Cell(1, 1);
+        cell.Value = "03.04.2024";
+        CellInput.Apply(cell, CellInput.EditText(cell));
+        Assert.Equal("03.04.2024", cell.Value);
+    }
 }
