@@ -385,4 +385,10 @@ public sealed class SpreadsheetTests : IDisposable
         CellInput.Apply(cell, CellInput.EditText(cell));
         Assert.Equal("03.04.2024", cell.Value);
     }
+
+    [Fact]
+    public void Standard_form_comma_after_a_reference_stays_a_separator()
+    {
+        Assert.Equal("SUM(A1,2)", FormulaText.ToStandard("SUM(A1,2)"));
+    }
 }
