@@ -391,4 +391,10 @@ public sealed class SpreadsheetTests : IDisposable
     {
         Assert.Equal("SUM(A1,2)", FormulaText.ToStandard("SUM(A1,2)"));
     }
+
+    [Fact]
+    public void Quoted_sheet_name_holds_no_cell_reference()
+    {
+        Assert.Empty(FormulaRefs.Find("='Gelir A1'!B2"));
+    }
 }
