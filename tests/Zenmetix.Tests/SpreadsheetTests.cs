@@ -397,4 +397,10 @@ public sealed class SpreadsheetTests : IDisposable
     {
         Assert.Empty(FormulaRefs.Find("='Gelir A1'!B2"));
     }
+
+    [Fact]
+    public void Turkish_format_code_with_a_quoted_unit_keeps_its_decimal_comma()
+    {
+        Assert.Equal("#,##0.00 \"kg\"", SheetFunctions.TurkishFormatCode("#.##0,00 \"kg\""));
+    }
 }
