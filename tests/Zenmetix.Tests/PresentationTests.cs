@@ -152,6 +152,17 @@ public class PresentationModelTests
     }
 
     [Fact]
+    public void FillOfATableFrameGoesIntoItsCells()
+    {
+        var frame = new XElement(P + "graphicFrame", new XElement(P + "nvGraphicFramePr"), new XElement(P + "xfrm"),
+            new XElement(A + "graphic", new XElement(A + "graphicData", new XElement(A + "tbl", new XElement(A + "tr",
+                new XElement(A + "tc", new XElement(A + "txBody"), new XElement(A + "tcPr", new XElement(A + "lnL"), new XElement(A + "noFill"))))))));
+        ShapeOps.SetFill(frame, new XElement(A + "srgbClr", new XAttribute("val", "FF0000")));
+        Assert.Equal(["nvGraphicFramePr", "xfrm", "graphic"], frame.Elements().Select(e => e.Name.LocalName));
+        Assert.Equal(["lnL", "solidFill"], frame.Descendants(A + "tcPr").Single().Elements().Select(e => e.Name.LocalName));
+    }
+
+    [Fact]
     public void AnimationsRoundTripWithBuildList()
     {
         var slide = Slide(2, 3);
