@@ -500,6 +500,19 @@ public class PresentationDocumentTests : IDisposable
     }
 
     [Fact]
+    public void NotesLineBreaksAreWrittenAsBreaksAndSaved()
+    {
+        var path = Deck();
+        using (var doc = PptxDocument.Open(path))
+        {
+            doc.SetNotesText(doc.Slides[0].Part, "Birinci\u000Bikinci");
+            doc.Save(path);
+        }
+        using var reopened = PptxDocument.Open(path);
+        Assert.Equal("Birinci\u000Bikinci", reopened.NotesText(reopened.Slides[0].Part));
+    }
+
+    [Fact]
     public void ShowSetupIsWrittenToThePropertiesPartAndSaved()
     {
         var path = Deck();
