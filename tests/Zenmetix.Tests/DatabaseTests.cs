@@ -310,6 +310,12 @@ public class ResultExportTests
         Assert.True(sheet.Cell(3, 2).IsEmpty());
         Assert.True(sheet.AutoFilter.IsEnabled);
     }
+
+    [Fact]
+    public void TypedTurkishDateKeepsTheDayBeforeTheMonth()
+    {
+        Assert.Equal(new DateTime(2026, 3, 5, 9, 30, 0), ResultGrid.Parse("05.03.2026 09:30", typeof(DateTime)));
+    }
 }
 
 public class DbStoreTests
