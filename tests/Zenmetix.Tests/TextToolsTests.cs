@@ -30,6 +30,10 @@ public class TextStatsTests
     }
 
     [Fact]
+    public void ASentenceEndingInsideClosingQuotesIsCounted() =>
+        Assert.Equal(2, TextStats.Of("Dedi ki \"Geldim.\" Sonra gitti.").Sentences);
+
+    [Fact]
     public void ReadingAndSpeakingTimesUseTheirPaces()
     {
         var stats = TextStats.Of(string.Join(' ', Enumerable.Repeat("kelime", 260)));
