@@ -70,6 +70,18 @@ public class HealthReportTests
     }
 
     [Fact]
+    public void DisksGetOnlyTheirOwnReadingsAndFindings()
+    {
+        // Adı okunamayan disk başka diskin ömrünü almaz; sıcak işlemci disk satırlarını boyamaz.
+        var snapshot = new HealthSnapshot { Disks = [.. Machine().Disks, new DiskInfo(1, "", "SSD", "USB", 500 * GiB, "Sağlıklı", "Çalışıyor", "", "", [])] };
+        var sensors = Sensors(Cpu("CPU Package", 96), Disk("Percentage Used", "Level", 92));
+
+        Assert.Single(HealthReport.Evaluate(snapshot, sensors), f => f.Text.Contains("kalan ömür"));
+        var disks = HealthReport.Groups(snapshot, sensors).Single(g => g.Title == "Diskler").Items;
+        Assert.Equal([Severity.Danger, Severity.Good], disks.Select(d => d.Status));
+    }
+
+    [Fact]
     public void BatteryEventsAndScoreBands()
     {
         Severity? Worst(HealthSnapshot s) => HealthReport.Evaluate(s).Select(f => (Severity?)f.Severity).FirstOrDefault();
