@@ -44,6 +44,24 @@ public class DocumentsTests
     }
 
     [Fact]
+    public void LegacyDocKeepsTheTextAfterAFieldWithoutASeparator()
+    {
+        // "paragraf" becomes an index entry field: a begin mark and an end mark with no separator.
+        var bytes = File.ReadAllBytes(Sample);
+        var word = Encoding.Unicode.GetBytes("paragraf");
+        Encoding.Unicode.GetBytes("\u0013 XE ab\u0015").CopyTo(bytes, bytes.AsSpan().IndexOf(word));
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var input = Path.Combine(folder, "dizin.doc");
+        File.WriteAllBytes(input, bytes);
+        var text = Path.Combine(folder, "belge.txt");
+
+        Assert.Equal(0, LegacyDoc.Run(input, Path.Combine(folder, "belge.docx"), text));
+        var lines = File.ReadAllText(text, Encoding.UTF8).Split('\n');
+        Assert.Equal("İkinci , bağlantı ile.", lines[1]);
+        Assert.Equal("Son satır.", lines[^1]);
+    }
+
+    [Fact]
     public void LegacyDocRunRefusesAFileThatIsNotAWordDocument()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
