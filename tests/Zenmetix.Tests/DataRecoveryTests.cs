@@ -133,6 +133,51 @@ public sealed class DataRecoveryTests : IDisposable
     }
 
     [Fact]
+    public async Task NtfsDeletedFileWithLaterRunsInAnExtensionRecordIsReadWhole()
+    {
+        var image = Path.Combine(_dir, "parcali.img");
+        using (var f = File.Create(image)) f.SetLength(16 << 20);
+        Tool("mkntfs", "-F", "-Q", "-q", image);
+        var data = Enumerable.Range(0, 40_000).Select(i => (byte)(i % 251)).ToArray();
+        File.WriteAllBytes(Path.Combine(_dir, "parcali.bin"), data);
+        Tool("ntfscp", "-f", image, Path.Combine(_dir, "parcali.bin"), "Parçalı.bin");
+
+        // Silinmiş kaydın ilk kümesi asıl kayıtta kalır, kalan kümeler boş bir önceki kayda
+        // (uzantı kaydı, VCN 1'den) taşınır.
+        var bytes = File.ReadAllBytes(image);
+        var cluster = BitConverter.ToUInt16(bytes, 0x0B) * bytes[0x0D];
+        var mft = (int)(BitConverter.ToInt64(bytes, 0x30) * cluster);
+        var name = Encoding.Unicode.GetBytes("Parçalı.bin");
+        var record = Enumerable.Range(0, 256).Select(i => mft + i * 1024).First(r => bytes.AsSpan(r, 1024).IndexOf(name) >= 0);
+        bytes[record + 0x16] &= 0xFE;
+        var extension = record - 1024;
+        Array.Copy(bytes, record, bytes, extension, 1024);
+        BitConverter.GetBytes((long)(record - mft) / 1024).CopyTo(bytes, extension + 0x20);
+        int Data(int r)
+        {
+            var a = r + BitConverter.ToUInt16(bytes, r + 0x14);
+            while (BitConverter.ToUInt32(bytes, a) != 0x80) a += BitConverter.ToInt32(bytes, a + 4);
+            return a;
+        }
+        BitConverter.GetBytes(1L).CopyTo(bytes, Data(extension) + 16);
+        var head = Data(record);
+        int runs = head + BitConverter.ToUInt16(bytes, head + 32), moved = runs - record + extension;
+        Assert.Equal(0x01, bytes[runs] & 0x0F); // tek baytlık uzunluk
+        int lcnBytes = bytes[runs] >> 4;
+        long lcn = 0;
+        for (var i = lcnBytes - 1; i >= 0; i--) lcn = lcn << 8 | bytes[runs + 2 + i];
+        bytes[runs + 1] = 1;
+        bytes[moved + 1]--;
+        for (var i = 0; i < lcnBytes; i++) bytes[moved + 2 + i] = (byte)(lcn + 1 >> 8 * i);
+        File.WriteAllBytes(image, bytes);
+
+        using var client = Client();
+        var (_, files) = await ScanAsync(client, image, deep: false);
+        var found = Assert.Single(files, f => f.Name == "Parçalı.bin");
+        Assert.Equal(data, await ReadAsync(client, image, found));
+    }
+
+    [Fact]
     public async Task ExFatDeletedFileInAFolderComesBackWithItsNameAndBytes()
     {
         var image = Path.Combine(_dir, "exsil.img");
