@@ -17,145 +17,145 @@ namespace Zenmetix.App.Modules.Chat;
 
 public sealed partial class ChatPanel : Grid
 {
-    private sealed class bfa
+    private sealed class ConversationHandlers
     {
-        public ChatPanel naf;
+        public ChatPanel panel;
         public ChatPeer peer;
         public Button menu;
         public Emoji.Wpf.RichTextBox input;
 
-        internal async void naj(object a, RoutedEventArgs b)
+        internal async void OnDeleteConversation(object sender, RoutedEventArgs e)
         {
             // Only the local copy is deleted. The prompt tells the user that the other side or
             // other members keep the conversation.
-            if (MessageBox.Show(Window.GetWindow(naf),
+            if (MessageBox.Show(Window.GetWindow(panel),
                     peer.IsGroup
                         ? peer.Name + " grubundaki bütün konuşma sizin cihazlarınızdan silinsin mi? Diğer üyelerdeki konuşma silinmez."
                         : peer.Name + " ile bütün konuşma sizin cihazlarınızdan silinsin mi? Karşı taraftaki konuşma silinmez.",
                     "Zenmetix", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                await naf._chat.DeleteConversationAsync(peer.Id);
+                await panel._chat.DeleteConversationAsync(peer.Id);
             }
         }
 
-        internal async void nak(object a, RoutedEventArgs b) { await naf.LeaveGroupAsync(peer); }
+        internal async void OnLeaveGroup(object sender, RoutedEventArgs e) { await panel.LeaveGroupAsync(peer); }
 
-        internal async void nal(object a, RoutedEventArgs b)
+        internal async void OnRemoveContact(object sender, RoutedEventArgs e)
         {
-            if (MessageBox.Show(Window.GetWindow(naf), peer.Name + " kişilerinizden çıkarılsın mı? Sohbet geçmişi bu bilgisayarda kalır.", "Zenmetix", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            if (MessageBox.Show(Window.GetWindow(panel), peer.Name + " kişilerinizden çıkarılsın mı? Sohbet geçmişi bu bilgisayarda kalır.", "Zenmetix", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
             try
             {
-                await naf._chat.RemoveContactAsync(peer.Id);
+                await panel._chat.RemoveContactAsync(peer.Id);
             }
             catch (AccountException ex)
             {
-                MessageBox.Show(Window.GetWindow(naf), ex.Message, "Zenmetix");
+                MessageBox.Show(Window.GetWindow(panel), ex.Message, "Zenmetix");
             }
         }
 
-        internal async void nam(object a, RoutedEventArgs b)
+        internal async void OnAddContact(object sender, RoutedEventArgs e)
         {
             try
             {
-                await naf._chat.AddContactAsync(peer.Email);
+                await panel._chat.AddContactAsync(peer.Email);
             }
             catch (AccountException ex)
             {
-                MessageBox.Show(Window.GetWindow(naf), ex.Message, "Zenmetix");
+                MessageBox.Show(Window.GetWindow(panel), ex.Message, "Zenmetix");
             }
         }
 
-        internal void nan(object a, RoutedEventArgs b)
+        internal void OnMenuClick(object sender, RoutedEventArgs e)
         {
             menu.ContextMenu.PlacementTarget = menu; menu.ContextMenu.IsOpen = true;
         }
 
-        internal void nao() { naf.StartMeetingAsync(peer); }
+        internal void StartMeeting() { panel.StartMeetingAsync(peer); }
 
-        internal void nap(object a, System.Windows.Input.MouseButtonEventArgs b) { naf.ShowGroupInfo(peer.Id); }
+        internal void OnTitleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { panel.ShowGroupInfo(peer.Id); }
 
         /// <summary>
         /// Trailing CR/LF are dropped, so a message that ends in a newline from the RichTextBox is
         /// not sent with blank lines. Text that is only newlines becomes empty.
         /// </summary>
-        internal string naq() => (input.Text ?? "").TrimEnd('\r', '\n');
+        internal string InputText() => (input.Text ?? "").TrimEnd('\r', '\n');
 
-        internal async Task nar()
+        internal async Task SendAsync()
         {
-            var text = naq();
+            var text = InputText();
             if (string.IsNullOrWhiteSpace(text)) return;
             // Messages longer than 8000 characters are refused with a message box. The input is
             // left untouched so the user can shorten the text.
             if (text.Length > 8000)
             {
-                MessageBox.Show(Window.GetWindow(naf), "Mesaj çok uzun (en fazla 8.000 karakter).", "Zenmetix");
+                MessageBox.Show(Window.GetWindow(panel), "Mesaj çok uzun (en fazla 8.000 karakter).", "Zenmetix");
                 return;
             }
             // The box is cleared before the send is awaited. A second Enter pressed during a slow
             // send finds it empty and sends nothing.
             input.Text = "";
-            await naf._chat.SendAsync(naf._current, text);
+            await panel._chat.SendAsync(panel._current, text);
         }
 
-        internal async void nas(object a, RoutedEventArgs b) { await nar(); }
+        internal async void OnSendClick(object sender, RoutedEventArgs e) { await SendAsync(); }
 
-        internal async void nat(object a, KeyEventArgs e)
+        internal async void OnInputKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
             {
                 // While the mention popup is open, Enter is left unhandled here so the popup's key
                 // handler can insert the highlighted member instead of sending.
-                if (naf._mentionPopup?.IsOpen != true) { e.Handled = true; await nar(); }
+                if (panel._mentionPopup?.IsOpen != true) { e.Handled = true; await SendAsync(); }
             }
         }
 
-        internal void nau(object a, TextChangedEventArgs b)
+        internal void OnInputChanged(object sender, TextChangedEventArgs e)
         {
-            if (naq().Length > 0) naf._chat.TypingAsync(naf._current);
+            if (InputText().Length > 0) panel._chat.TypingAsync(panel._current);
         }
 
-        internal void nav(object a, Emoji.Wpf.EmojiPickedEventArgs e) { input.CaretPosition.InsertTextInRun(e.Emoji); input.Focus(); }
+        internal void OnEmojiPicked(object sender, Emoji.Wpf.EmojiPickedEventArgs e) { input.CaretPosition.InsertTextInRun(e.Emoji); input.Focus(); }
 
-        internal void naw()
+        internal void PickFiles()
         {
             var dlg = new OpenFileDialog { Title = "Gönderilecek resim ya da dosya", Multiselect = true };
-            if (dlg.ShowDialog(Window.GetWindow(naf)) == true) naf.SendFilesAsync(dlg.FileNames);
+            if (dlg.ShowDialog(Window.GetWindow(panel)) == true) panel.SendFilesAsync(dlg.FileNames);
         }
 
-        internal void nax(object a, KeyEventArgs e)
+        internal void OnPasteKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && naf.TryPasteFiles()) e.Handled = true;
+            if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && panel.TryPasteFiles()) e.Handled = true;
         }
 
         /// <summary>
-        /// Both checks are needed. naq can be empty while the document still holds non-text content
+        /// Both checks are needed. InputText can be empty while the document still holds non-text content
         /// such as an emoji image, and that content still counts as input.
         /// </summary>
-        internal bool nay() => naq().Length == 0 && IsDocumentEmpty(input);
+        internal bool IsInputEmpty() => InputText().Length == 0 && IsDocumentEmpty(input);
 
-        internal void naz(object a, DragEventArgs e)
+        internal void OnDrop(object sender, DragEventArgs e)
         {
-            if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) _ = naf.SendFilesAsync(paths);
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) _ = panel.SendFilesAsync(paths);
         }
 
-        internal bool nba() => input.Focus();
+        internal bool FocusInput() => input.Focus();
     }
 
-    private sealed class bfd
+    private sealed class AttachmentDownload
     {
         public TextBlock status;
-        public ChatPanel nbg;
-        public ChatAttachment a;
+        public ChatPanel panel;
+        public ChatAttachment attachment;
         public ProgressBar progress;
-        public ChatMessage m;
+        public ChatMessage message;
 
-        public async Task nbh(bool showFolder = false)
+        public async Task DownloadAndOpenAsync(bool showFolder = false)
         {
             status.Visibility = Visibility.Collapsed;
             // The progress bar and "İndiriliyor…" status appear only when the file has no local
             // copy yet. An existing copy opens without showing them.
-            if (nbg._chat.History.FilePath(a.Id) == null)
+            if (panel._chat.History.FilePath(attachment.Id) == null)
             {
                 progress.Visibility = Visibility.Visible;
                 progress.Value = 0;
@@ -164,17 +164,17 @@ public sealed partial class ChatPanel : Grid
             }
             try
             {
-                var path = await nbg._chat.Files.GetAsync(m, new Progress<double>(p => progress.Value = p));
+                var path = await panel._chat.Files.GetAsync(message, new Progress<double>(p => progress.Value = p));
                 progress.Visibility = Visibility.Collapsed;
                 status.Visibility = Visibility.Collapsed;
                 // Marks the attachment as local. RenderMessages then shows the file card in its
                 // "Aç" state.
-                nbg._localFiles[a.Id] = true;
+                panel._localFiles[attachment.Id] = true;
                 // With showFolder set, Explorer opens with the file selected. Otherwise the file
                 // is opened with its associated program through the shell.
                 Process.Start(showFolder ? new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"")
                                          : new ProcessStartInfo(path) { UseShellExecute = true });
-                if (!a.IsImage && nbg._messages != null) nbg.RenderMessages(); // dosya kartı "Aç" durumuna geçsin
+                if (!attachment.IsImage && panel._messages != null) panel.RenderMessages(); // dosya kartı "Aç" durumuna geçsin
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or Win32Exception)
             {
@@ -184,58 +184,58 @@ public sealed partial class ChatPanel : Grid
             }
         }
 
-        internal void nbi(double p) { progress.Value = p; }
+        internal void ShowProgress(double p) { progress.Value = p; }
 
-        internal async void nbj(object b, System.Windows.Input.MouseButtonEventArgs c) { await nbh(); }
+        internal async void OnImageClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { await DownloadAndOpenAsync(); }
 
-        internal async void nbk(object b, RoutedEventArgs c) { await nbh(); }
+        internal async void OnOpenClick(object sender, RoutedEventArgs e) { await DownloadAndOpenAsync(); }
 
-        internal async void nbl(object b, RoutedEventArgs c) { await nbh(showFolder: true); }
+        internal async void OnLocateClick(object sender, RoutedEventArgs e) { await DownloadAndOpenAsync(showFolder: true); }
     }
 
     // Eşdeğerleri ChatPanel.cs, .2 ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
 #if CHAT_PANEL_VARIANTS
-    private sealed class bfj
+    private sealed class PlaceholderHint
     {
         public TextBlock hint;
         public Func<bool> isEmpty;
         public Control box;
 
-        internal void nbt() => hint.Visibility = isEmpty() ? Visibility.Visible : Visibility.Collapsed;
+        internal void Update() => hint.Visibility = isEmpty() ? Visibility.Visible : Visibility.Collapsed;
 
-        internal void nbu(object a, TextChangedEventArgs b)
+        internal void OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            nbt();
+            Update();
             // A second check is queued at Background priority. The document may not have settled
             // when TextChanged fires, and the hint must match its final state.
-            box.Dispatcher.BeginInvoke(new Action(nbt), DispatcherPriority.Background);
+            box.Dispatcher.BeginInvoke(new Action(Update), DispatcherPriority.Background);
         }
     }
 
-    private sealed class bfk
+    private sealed class InviteHandlers
     {
-        public ChatPanel nbv;
+        public ChatPanel panel;
         public PendingInvite invite;
 
-        internal async void nby(object a, RoutedEventArgs b) =>
-            await nbv.RunAsync(() => nbv._chat.AcceptInviteAsync(invite.Id));
+        internal async void OnAccept(object sender, RoutedEventArgs e) =>
+            await panel.RunAsync(() => panel._chat.AcceptInviteAsync(invite.Id));
 
-        internal Task nbz() => nbv._chat.AcceptInviteAsync(invite.Id);
+        internal Task AcceptAsync() => panel._chat.AcceptInviteAsync(invite.Id);
 
-        internal async void nca(object a, RoutedEventArgs b) =>
-            await nbv.RunAsync(() => nbv._chat.DeclineInviteAsync(invite.Id));
+        internal async void OnDecline(object sender, RoutedEventArgs e) =>
+            await panel.RunAsync(() => panel._chat.DeclineInviteAsync(invite.Id));
 
-        internal Task ncb() => nbv._chat.DeclineInviteAsync(invite.Id);
+        internal Task DeclineAsync() => panel._chat.DeclineInviteAsync(invite.Id);
     }
 
-    private sealed class bfn
+    private sealed class MentionHandlers
     {
         public Emoji.Wpf.RichTextBox input;
-        public ChatPanel nch;
+        public ChatPanel panel;
         public Popup popup;
         public ListBox list;
 
-        internal string? nci()
+        internal string? MentionToken()
         {
             // Only text in the current run before the caret is searched. An '@' in an earlier run,
             // for example before an emoji, is not seen.
@@ -249,14 +249,14 @@ public sealed partial class ChatPanel : Grid
             return token.Length <= 30 && !token.Contains('\n') ? token : null;
         }
 
-        internal void ncj()
+        internal void UpdatePopup()
         {
-            var token = nci();
+            var token = MentionToken();
             // With no group open, or no token, the list is empty and the popup closes. The current
             // user is left out, and the list is capped at 8 entries.
             var hits = token == null ? new List<ChatMember>() :
-                (nch._chat.Group(nch._current)?.Members ?? new List<ChatMember>()).Where(
-                    m => m.Id != nch._chat.Me.Id && (token.Length == 0 ||
+                (panel._chat.Group(panel._current)?.Members ?? new List<ChatMember>()).Where(
+                    m => m.Id != panel._chat.Me.Id && (token.Length == 0 ||
                          m.Name.Contains(token, StringComparison.CurrentCultureIgnoreCase))).Take(8).ToList();
             if (hits.Count == 0) { popup.IsOpen = false; return; }
             list.ItemsSource = hits;
@@ -264,24 +264,24 @@ public sealed partial class ChatPanel : Grid
             popup.IsOpen = true;
         }
 
-        internal void ncl(object a, TextChangedEventArgs b) => ncj();
+        internal void OnTextChanged(object sender, TextChangedEventArgs e) => UpdatePopup();
 
-        internal void ncm(object a, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             if (!popup.IsOpen) return;
             switch (e.Key)
             {
                 case Key.Escape: popup.IsOpen = false; e.Handled = true; break;
-                case Key.Enter: case Key.Tab: nck(); e.Handled = true; break;
+                case Key.Enter: case Key.Tab: InsertSelected(); e.Handled = true; break;
                 case Key.Up: list.SelectedIndex = Math.Max(0, list.SelectedIndex - 1); e.Handled = true; break;
                 // Clamped to the last item so Down on the final entry stays put.
                 case Key.Down: list.SelectedIndex = Math.Min(list.Items.Count - 1, list.SelectedIndex + 1); e.Handled = true; break;
             }
         }
 
-        internal void nck()
+        internal void InsertSelected()
         {
-            if (list.SelectedItem is not ChatMember m || nci() is not { } token) return;
+            if (list.SelectedItem is not ChatMember m || MentionToken() is not { } token) return;
             // Steps back over the token plus the '@' itself. For "@ay" that is 3 positions, so the
             // typed text is replaced by "@Name ".
             var start = input.CaretPosition.GetPositionAtOffset(-(token.Length + 1));
@@ -293,12 +293,12 @@ public sealed partial class ChatPanel : Grid
             input.Focus();
         }
 
-        internal void ncn(object a, System.Windows.Input.MouseButtonEventArgs b) => nck();
+        internal void OnListClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => InsertSelected();
     }
 
-    private sealed class bfp
+    private sealed class CreateGroupForm
     {
-        public ChatPanel ncq;
+        public ChatPanel panel;
         public ContentControl people;
         public Func<List<long>> selected;
         public long? chosen;
@@ -306,19 +306,19 @@ public sealed partial class ChatPanel : Grid
         public TextBlock error;
         public Button create;
 
-        internal void ncr(long? ws)
+        internal void ShowPeople(long? ws)
         {
             // For a workspace, the current user is removed from the pool. A workspace id that is
             // not found gives an empty list.
-            var pool = ws == null ? ncq._chat.KnownPeople() : (ncq._chat.Workspace(ws.Value)?.Members.Where(
-                m => m.Id != ncq._chat.Me.Id).ToList() ?? new List<ChatMember>());
-            var (ui, get) = ncq.PeopleChecklist(pool, new HashSet<long>());
+            var pool = ws == null ? panel._chat.KnownPeople() : (panel._chat.Workspace(ws.Value)?.Members.Where(
+                m => m.Id != panel._chat.Me.Id).ToList() ?? new List<ChatMember>());
+            var (ui, get) = panel.PeopleChecklist(pool, new HashSet<long>());
             people.Content = ui; selected = get;
         }
 
-        internal bool ncs(ChatMember m) => m.Id != ncq._chat.Me.Id;
+        internal bool IsNotMe(ChatMember member) => member.Id != panel._chat.Me.Id;
 
-        internal async void nct(object a, RoutedEventArgs b)
+        internal async void OnCreateClick(object sender, RoutedEventArgs e)
         {
             if (name.Text.Trim().Length == 0) { error.Text = "Grup adını yazın."; return; }
             // The button stays disabled while the request runs, so a double click cannot create
@@ -327,31 +327,31 @@ public sealed partial class ChatPanel : Grid
             // key keeps 0 unless CreateGroupAsync finishes. Open is called only when RunAsync
             // reports success.
             long key = 0;
-            if (await ncq.RunAsync(async () => key = await ncq._chat.CreateGroupAsync(name.Text.Trim(), selected(), chosen), error))
-                ncq.Open(key);
+            if (await panel.RunAsync(async () => key = await panel._chat.CreateGroupAsync(name.Text.Trim(), selected(), chosen), error))
+                panel.Open(key);
             create.IsEnabled = true;
         }
 
-        internal bool ncu() => name.Focus();
+        internal bool FocusName() => name.Focus();
     }
 
-    private sealed class bfq
+    private sealed class WorkspaceChoice
     {
         public long preset;
         public ComboBox combo;
-        public bfp ncv;
+        public CreateGroupForm form;
 
-        internal bool ncw(WorkspaceInfo w) => w.Id == preset;
-        internal void ncx(object a, SelectionChangedEventArgs b) =>
-            ncv.ncr(ncv.chosen = (combo.SelectedItem as ComboBoxItem)?.Tag is long t && t > 0 ? t : null);
+        internal bool IsPreset(WorkspaceInfo w) => w.Id == preset;
+        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e) =>
+            form.ShowPeople(form.chosen = (combo.SelectedItem as ComboBoxItem)?.Tag is long t && t > 0 ? t : null);
     }
 
-    private sealed class bfr
+    private sealed class CreateGroupRequest
     {
         public long key;
-        public bfp ncy;
+        public CreateGroupForm form;
 
-        internal async Task ncz() => key = await ncy.ncq._chat.CreateGroupAsync(ncy.name.Text.Trim(), ncy.selected(), ncy.chosen);
+        internal async Task CreateAsync() => key = await form.panel._chat.CreateGroupAsync(form.name.Text.Trim(), form.selected(), form.chosen);
     }
 #endif
 }

@@ -65,7 +65,7 @@ public sealed partial class ChatPanel : Grid
         var card = new StackPanel();
         var status = new TextBlock { FontSize = 11.5, Foreground = mine ? Frozen(221, 219, 255) : Muted, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 0) };
         var progress = new ProgressBar { Height = 4, Minimum = 0, Maximum = 1, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0) };
-        _downloads[a.Id] = new bfd { nbg = this, m = m, a = a, progress = progress, status = status };
+        _downloads[a.Id] = new AttachmentDownload { panel = this, message = m, attachment = a, progress = progress, status = status };
         if (a.IsImage && a.Preview is { Length: > 0 })
         {
             var img = new Image { Stretch = Stretch.Uniform, MaxWidth = 280, MaxHeight = 280, Cursor = Cursors.Hand, ToolTip = $"{a.Name} · {ChatFiles.Size(a.Size)} — büyük hali için tıklayın" };
