@@ -102,7 +102,7 @@ public static class AnimationPresets
         // Subtypes are direction flags: 1 top, 2 right, 4 bottom, 8 left, and sums give corners,
         // e.g. 3 = 1+2 is top-right and 12 = 4+8 is bottom-left. Exit effects get the "towards"
         // wording, the others the "from" wording.
-        static string? clz(int subtype, bool exit) => subtype switch
+        static string? DirectionName(int subtype, bool exit) => subtype switch
         {
             1  => exit ? "Yukarı" : "Üstten",
             2  => exit ? "Sağa" : "Sağdan",
@@ -119,8 +119,8 @@ public static class AnimationPresets
         // own name starts with "msoAnimEffect".
         return id switch
         {
-            2 or 7     => clz(subtype, exit),
-            12 or 22   => subtype is 1 or 2 or 4 or 8 ? clz(subtype, exit) : null,
+            2 or 7     => DirectionName(subtype, exit),
+            12 or 22   => subtype is 1 or 2 or 4 or 8 ? DirectionName(subtype, exit) : null,
             3 or 5 or 14 or 17 or 19 => subtype switch { 5 => "Dikey", 10 => "Yatay", _ => null },
             4 or 6 or 8 or 13       => subtype switch { 16 => "İçe", 32 => "Dışa", _ => null },
             16         => subtype switch { 21 => "Dikey içe", 26 => "Yatay içe", 37 => "Dikey dışa", 42 => "Yatay dışa", _ => null },
