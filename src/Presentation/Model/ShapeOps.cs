@@ -347,15 +347,15 @@ public static class ShapeOps
                 new XElement(Ooxml.A + "tcStyle",
                     new XElement(Ooxml.A + "tcBdr", Border("left", 12700), Border("right", 12700), Border("top", 12700), Border("bottom", 12700),
                         Border("insideH", 12700), Border("insideV", 12700)),
-                    Fill(cmr(20000)))),
-            new XElement(Ooxml.A + "band1H", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(cmr(40000)))),
+                    Fill(Accent1Color(20000)))),
+            new XElement(Ooxml.A + "band1H", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(Accent1Color(40000)))),
             new XElement(Ooxml.A + "band2H", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"))),
-            new XElement(Ooxml.A + "band1V", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(cmr(40000)))),
+            new XElement(Ooxml.A + "band1V", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(Accent1Color(40000)))),
             new XElement(Ooxml.A + "band2V", new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"))),
-            new XElement(Ooxml.A + "lastCol", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(cmr()))),
-            new XElement(Ooxml.A + "firstCol", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(cmr()))),
-            new XElement(Ooxml.A + "lastRow", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr", Border("top", 38100)), Fill(cmr()))),
-            new XElement(Ooxml.A + "firstRow", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr", Border("bottom", 38100)), Fill(cmr())))));
+            new XElement(Ooxml.A + "lastCol", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(Accent1Color()))),
+            new XElement(Ooxml.A + "firstCol", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr"), Fill(Accent1Color()))),
+            new XElement(Ooxml.A + "lastRow", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr", Border("top", 38100)), Fill(Accent1Color()))),
+            new XElement(Ooxml.A + "firstRow", Text(true, "lt1"), new XElement(Ooxml.A + "tcStyle", new XElement(Ooxml.A + "tcBdr", Border("bottom", 38100)), Fill(Accent1Color())))));
         // The part is marked changed so the edited XML is saved.
         doc.Touch(part);
     }
@@ -733,7 +733,7 @@ public static class ShapeOps
     #endregion
 
     /// <summary>The accent1 theme colour, with an optional a:tint.</summary>
-    internal static XElement cmr(int? tint = null) => new(Ooxml.A + "schemeClr",
+    internal static XElement Accent1Color(int? tint = null) => new(Ooxml.A + "schemeClr",
         new XAttribute("val", "accent1"),
         tint is null ? null! : new XElement(Ooxml.A + "tint", new XAttribute("val", tint)));
 }
