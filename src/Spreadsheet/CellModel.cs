@@ -12,7 +12,7 @@ namespace Zenmetix.App.Modules.Spreadsheet;
 /// </summary>
 public sealed class CellModel : ObservableObject
 {
-    private readonly SheetModel cbm;
+    private readonly SheetModel _sheet;
 
     /// <summary>The conditional-format verdict, cached under the sheet's edit version.</summary>
     private CfVisual _conditional;
@@ -24,7 +24,7 @@ public sealed class CellModel : ObservableObject
 
     public CellModel(SheetModel sheet, int row, int column)
     {
-        cbm = sheet;
+        _sheet = sheet;
         Row = row;
         Column = column;
     }
@@ -36,14 +36,14 @@ public sealed class CellModel : ObservableObject
 
     public string Address => SheetModel.ColumnLetter(Column) + Row;
 
-    private IXLCell XL => cbm.Worksheet.Cell(Row, Column);
+    private IXLCell XL => _sheet.Worksheet.Cell(Row, Column);
 
     /// <summary>True for a merged cell that is not the merge's top-left cell.</summary>
     private bool IsMergeInterior
     {
         get
         {
-            var merge = cbm.MergeAt(Row, Column);
+            var merge = _sheet.MergeAt(Row, Column);
             return merge is not null &&
                    (merge.FirstAddress.RowNumber != Row || merge.FirstAddress.ColumnNumber != Column);
         }
@@ -85,7 +85,7 @@ public sealed class CellModel : ObservableObject
             if (value == Text && !XL.HasFormula) return;
             // The edit is only reported here with the before and after text, and null is stored as
             // an empty string so undo has text to restore.
-            cbm.RaiseEdited(new CellEdit(cbm.Worksheet, Row, Column, EditText, value ?? ""));
+            _sheet.RaiseEdited(new CellEdit(_sheet.Worksheet, Row, Column, EditText, value ?? ""));
         }
     }
 
@@ -100,7 +100,7 @@ public sealed class CellModel : ObservableObject
         {
             try
             {
-                var pictures = InCellPictures.For(cbm.Worksheet.Workbook);
+                var pictures = InCellPictures.For(_sheet.Worksheet.Workbook);
                 // A workbook with no in-cell pictures yields null here, and then no cell has a
                 // picture.
                 return pictures is null || IsMergeInterior ? null : pictures.Picture(XL);
@@ -170,7 +170,7 @@ public sealed class CellModel : ObservableObject
         if (formula | sameRow) OnPropertyChanged(nameof(SpanWidth));
         // Only cells covered by a rule refresh their conditional properties, which keeps a single
         // edit from repainting every cell.
-        if (cbm.HasConditionalFormat(Row, Column))
+        if (_sheet.HasConditionalFormat(Row, Column))
         {
             OnPropertyChanged(nameof(FontWeight));
             OnPropertyChanged(nameof(Foreground));
@@ -189,7 +189,7 @@ public sealed class CellModel : ObservableObject
         {
             try
             {
-                var range = cbm.FilterRange;
+                var range = _sheet.FilterRange;
                 return range is not null && range.FirstAddress.RowNumber == Row &&
                        Column >= range.FirstAddress.ColumnNumber && Column <= range.LastAddress.ColumnNumber;
             }
@@ -203,12 +203,12 @@ public sealed class CellModel : ObservableObject
     /// <summary>
     /// True when the cell has a filter button and its column has a filter set.
     /// </summary>
-    public bool IsFiltered => HasFilterButton && cbm.Filters.ContainsKey(Column);
+    public bool IsFiltered => HasFilterButton && _sheet.Filters.ContainsKey(Column);
 
     // ---- Style: read from the cell on every get
 
     private IXLStyle Style => XL.Style;
-    private XLWorkbook Workbook => cbm.Worksheet.Workbook;
+    private XLWorkbook Workbook => _sheet.Worksheet.Workbook;
 
     public FontWeight FontWeight =>
         Style.Font.Bold || (Conditional?.Bold ?? false) ? FontWeights.Bold : FontWeights.Normal;
@@ -275,11 +275,11 @@ public sealed class CellModel : ObservableObject
             // The sheet's rule version advances on edits, so a verdict computed under an older
             // version is recomputed once and then reused by every property read until the next
             // edit.
-            if (_conditionalVersion != cbm.Cf.Version)
+            if (_conditionalVersion != _sheet.Cf.Version)
             {
-                _conditionalVersion = cbm.Cf.Version;
+                _conditionalVersion = _sheet.Cf.Version;
                 // Inner cells of a merge get no verdict, matching their empty text.
-                try { _conditional = IsMergeInterior ? null : cbm.Cf.Evaluate(Row, Column); }
+                try { _conditional = IsMergeInterior ? null : _sheet.Cf.Evaluate(Row, Column); }
                 catch (Exception)
                 {
                     // A rule that will not evaluate is no reason to fail painting the cell.
@@ -341,13 +341,13 @@ public sealed class CellModel : ObservableObject
     /// conditional fill, then the cell's own.
     /// </summary>
     public Brush Background
-        => cbm.MergeAt(Row, Column) is not null ? Brushes.Transparent : Conditional?.Fill ?? Fill ?? Brushes.Transparent;
+        => _sheet.MergeAt(Row, Column) is not null ? Brushes.Transparent : Conditional?.Fill ?? Fill ?? Brushes.Transparent;
 
     /// <summary>
     /// A merged span sits in the cell that owns it and extends over the cells
     /// beside it, so it fills from there rather than in each of its own cells.
     /// </summary>
-    public Brush SpanBackground => cbm.MergeAt(Row, Column) is null || IsMergeInterior ? null : Fill;
+    public Brush SpanBackground => _sheet.MergeAt(Row, Column) is null || IsMergeInterior ? null : Fill;
 
     public TextAlignment Alignment
     {
@@ -399,7 +399,7 @@ public sealed class CellModel : ObservableObject
         {
             // The sheet measures the span, which may include the next cells when text overflows
             // into them.
-            try { return cbm.SpanWidth(this, XL); }
+            try { return _sheet.SpanWidth(this, XL); }
             catch (Exception)
             {
                 return double.NaN;
@@ -429,7 +429,7 @@ public sealed class CellModel : ObservableObject
     {
         get
         {
-            var sheet = cbm.Worksheet;
+            var sheet = _sheet.Worksheet;
             var b = Style.Border;
             // The right neighbour's left line and this cell's right line share an edge, so the
             // thicker of the two is drawn here. For example, Thin against Thick gives 3.
