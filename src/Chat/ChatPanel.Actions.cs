@@ -10,7 +10,7 @@ namespace Zenmetix.App.Modules.Chat;
 public sealed partial class ChatPanel : Grid
 {
     // ── Grup bilgisi ──────────────────────────────────────────────────
-    // ChatPanel.2 bu düğmeleri kendisi bağlar: derlemeye alınmaz.
+    // ChatPanel.Groups.cs bu düğmeleri kendisi bağlar: derlemeye alınmaz.
 #if CHAT_PANEL_VARIANTS
     private void WireGroupLeave(Button leave, long key)
     {

@@ -193,7 +193,7 @@ public sealed partial class ChatPanel : Grid
         internal async void OnLocateClick(object sender, RoutedEventArgs e) { await DownloadAndOpenAsync(showFolder: true); }
     }
 
-    // Eşdeğerleri ChatPanel.cs, .2 ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
+    // Eşdeğerleri ChatPanel.cs, ChatPanel.Groups.cs ve ChatPanel.Core.cs'te kullanılan sınıflar: derlemeye alınmaz.
 #if CHAT_PANEL_VARIANTS
     private sealed class PlaceholderHint
     {
