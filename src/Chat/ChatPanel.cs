@@ -228,7 +228,7 @@ public sealed partial class ChatPanel : Grid
         frame.CacheOption = BitmapCacheOption.OnLoad; // bellekle al — dosya kilitlenmesin
         frame.EndInit();
         // İndirilemeyen görsel önbellekte kalmasın; sonraki listelemede yeniden denensin.
-        ((BitmapSource)frame).DownloadFailed += (_, _) => Avatars.Remove(key);
+        frame.DownloadFailed += (_, _) => Avatars.Remove(key);
         // Same first-in-first-out eviction as the preview cache; the key pairs the absolute URI
         // with the decode width, so one picture at two sizes takes two slots.
         if (Avatars.Count >= AvatarCacheSize && AvatarOrder.TryDequeue(out var oldest)) Avatars.Remove(oldest);
