@@ -70,8 +70,8 @@ public sealed partial class PresentationView : DockPanel
                     Needs(Ribbon.Small("\uE7AD", "Sağa 90°", "Sağa 90° döndür", () => Rotate(90))),
                     Needs(Ribbon.Small("\uE7A7", "Sola 90°", "Sola 90° döndür", () => Rotate(-90))))),
             Ribbon.Group("Boyut ve konum",
-                Ribbon.Column(Field0("Yatay:", _x, "cm"), Field0("Dikey:", _y, "cm")),
-                Ribbon.Column(Field0("Genişlik:", _w, "cm"), Field0("Yükseklik:", _h, "cm"))),
+                Ribbon.Column(LabeledField("Yatay:", _x, "cm"), LabeledField("Dikey:", _y, "cm")),
+                Ribbon.Column(LabeledField("Genişlik:", _w, "cm"), LabeledField("Yükseklik:", _h, "cm"))),
             Ribbon.Group("Seçim",
                 Ribbon.Large("\uE8FD", "Seçim bölmesi", "Slayttaki şekillerin listesi: seç, gizle, yeniden adlandır", ShowSelectionPane)));
     }
@@ -262,7 +262,7 @@ public sealed partial class PresentationView : DockPanel
     };
 
     /// <summary>Etiket, kutu ve birimden oluşan şerit satırı.</summary>
-    private static UIElement Field0(string label, FrameworkElement box, string? unit)
+    private static UIElement LabeledField(string label, FrameworkElement box, string? unit)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
         if (label.Length > 0)

@@ -232,7 +232,7 @@ public sealed partial class PresentationView : DockPanel
             // PowerPoint's Timing group: start / duration / delay, and Move Earlier /
             // Move Later.
             Ribbon.Group("Zamanlama",
-                Ribbon.Column(Field0("", _animStart, null), Field0("Süre:", _animDuration, "sn"), Field0("Gecikme:", _animDelay, "sn")),
+                Ribbon.Column(LabeledField("", _animStart, null), LabeledField("Süre:", _animDuration, "sn"), LabeledField("Gecikme:", _animDelay, "sn")),
                 Ribbon.Column(
                     Ribbon.Small("\uE70E", "Önce taşı", "Efekti sırada bir öne al", () => MoveEffects(-1)),
                     Ribbon.Small("\uE70D", "Sonra taşı", "Efekti sırada bir sonraya al", () => MoveEffects(1))))
