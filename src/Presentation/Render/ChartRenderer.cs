@@ -183,7 +183,7 @@ public static class ChartRenderer {
 			?? [];
 		var allSeries = groups.SelectMany(ReadSeries).ToList();
 
-		var outer = new Rect(size).Inflate2(-7, -7);
+		var outer = new Rect(size).InflateNonEmpty(-7, -7);
 		var titleEl = chart.Element(Ooxml.C + "title");
 		bool autoTitleDeleted = ValBool(chart.Element(Ooxml.C + "autoTitleDeleted")) == true;
 		string? title = titleEl != null
@@ -216,7 +216,7 @@ public static class ChartRenderer {
 
 		if (plotArea is null || groups.Count == 0) return;
 
-		var plot = outer.Inflate2(-4, -4);
+		var plot = outer.InflateNonEmpty(-4, -4);
 		var layout = plotArea.Element(Ooxml.C + "layout")?.Element(Ooxml.C + "manualLayout");
 		bool inner = false;
 		if (layout?.Element(Ooxml.C + "w") != null) {

@@ -12,7 +12,7 @@ internal static class RectExtensions
     /// Inflating an empty or negative-sized Rect would yield Rect.Empty, so the original position
     /// is kept with each side at least 1 unit; a 0x5 rect shrunk by 3 gives 1x5 at the same origin.
     /// </summary>
-    public static Rect Inflate2(this Rect r, double dx, double dy)
+    public static Rect InflateNonEmpty(this Rect r, double dx, double dy)
     {
         var t = r;
         t.Inflate(dx, dy);
