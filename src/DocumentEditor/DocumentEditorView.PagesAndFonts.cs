@@ -84,12 +84,12 @@ public partial class DocumentEditorView : UserControl
             if (dist == 0) break;
         }
         var origin = PageOrigin(tab, hit);
-        var (sTop, sBottom) = tab.Slices[hit];
+        var (sTop, sHeight) = tab.Slices[hit];
         // The Y is measured from the top of the page's content area, below the top margin, and
         // then clamped into the slice. A click in the margin or footer therefore lands on the
         // slice's first or last line instead of on a neighbouring page's text.
         var pageY = p.Y - origin.Y - pad.Top;                     // from content top
-        var ey = sTop + Math.Clamp(pageY, 0, Math.Max(0, sBottom - 1));
+        var ey = sTop + Math.Clamp(pageY, 0, Math.Max(0, sHeight - 1));
         // X is clamped to the page width, so a click in the gutter beside a page still resolves to
         // a position on that line.
         return new Point(Math.Clamp(p.X - origin.X, 0, size.Width), ey);
