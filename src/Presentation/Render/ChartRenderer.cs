@@ -485,19 +485,20 @@ public static class ChartRenderer {
 			}
 		}
 
-		// Plot.
+		// Plot. Bars and points follow the category labels' order.
+		bool reverse = catAxis is { Kind: not "valAx", Reverse: true };
 		foreach (var g in groups) {
 			if (g.Val == null) continue;
 			switch (g.t.Name.LocalName) {
 				case "barChart": case "bar3DChart":
 					DrawBars(canvas, g.t, g.Series, g.Val, categories, plot, ctx, labelStyle,
-						horizontalBars);
+						horizontalBars, reverse);
 					break;
 				case "lineChart": case "line3DChart": case "stockChart":
-					DrawLines(canvas, g.t, g.Series, g.Val, categories, plot, ctx, labelStyle, false);
+					DrawLines(canvas, g.t, g.Series, g.Val, categories, plot, ctx, labelStyle, false, reverse);
 					break;
 				case "areaChart": case "area3DChart":
-					DrawLines(canvas, g.t, g.Series, g.Val, categories, plot, ctx, labelStyle, true);
+					DrawLines(canvas, g.t, g.Series, g.Val, categories, plot, ctx, labelStyle, true, reverse);
 					break;
 				case "scatterChart" or "bubbleChart":
 					if (g.Cat != null && g.Cat.Kind == "valAx")
@@ -563,14 +564,6 @@ public static class ChartRenderer {
 		}
 	}
 
-	static bool CategoryReversed(XElement type) {
-		var ids = type.Elements(Ooxml.C + "axId").Select(a => Ooxml.Attr(a, "val")).ToList();
-		return type.Parent?.Elements().Any(e => e.Name.LocalName is "catAx" or "dateAx"
-			&& ids.Contains(Val(e.Element(Ooxml.C + "axId")))
-			&& e.Element(Ooxml.C + "scaling")?.Element(Ooxml.C + "orientation")
-				?.Attribute("val")?.Value == "maxMin") == true;
-	}
-
 	static double Scale(Axis axis, double v) {
 		double p = axis.Max <= axis.Min ? 0 : (v - axis.Min) / (axis.Max - axis.Min);
 		return axis.Reverse ? 1 - p : p;
@@ -606,7 +599,7 @@ public static class ChartRenderer {
 	}
 
 	static void DrawBars(Canvas canvas, XElement type, List<Series> series, Axis axis,
-		int categories, Rect plot, RenderContext ctx, TextStyle labelStyle, bool horizontal) {
+		int categories, Rect plot, RenderContext ctx, TextStyle labelStyle, bool horizontal, bool reverse) {
 		string grouping = type.Element(Ooxml.C + "grouping")?.Attribute("val")?.Value ?? "clustered";
 		bool stacked = grouping is "stacked" or "percentStacked";
 		double gap = (ValDouble(type.Element(Ooxml.C + "gapWidth")) ?? 150) / 100;
@@ -623,7 +616,6 @@ public static class ChartRenderer {
 			for (int i = 0; i < categories; i++)
 				pctSum[i] = series.Sum(s => Math.Abs(s.Values.ElementAtOrDefault(i) ?? 0));
 		var labels = DataLabels(type);
-		bool reverse = CategoryReversed(type);
 		for (int si = 0; si < series.Count; si++) {
 			var s = series[si];
 			var fill = SeriesFill(s, ctx);
@@ -684,11 +676,10 @@ public static class ChartRenderer {
 	}
 
 	static void DrawLines(Canvas canvas, XElement type, List<Series> series,
-		Axis axis, int categories, Rect plot, RenderContext ctx, TextStyle labelStyle, bool area) {
+		Axis axis, int categories, Rect plot, RenderContext ctx, TextStyle labelStyle, bool area, bool reverse) {
 		string grouping = type.Element(Ooxml.C + "grouping")?.Attribute("val")?.Value ?? "standard";
 		bool stacked = grouping is "stacked" or "percentStacked";
 		double step = plot.Width / categories;
-		bool reverse = CategoryReversed(type);
 		var acc = new double[categories];
 		var pctAcc = new double[categories];
 		if (grouping == "percentStacked")
