@@ -103,24 +103,32 @@ public sealed class DataRecoveryTests : IDisposable
         Assert.Equal(RecoverState.Good, Assert.Single(ssdFiles, f => f.Extension == ".jpg").State);
     }
 
-    [Fact]
-    public async Task NtfsImageListsARecordMarkedDeletedAndReadsItsClusters()
+    /// <summary>A 16 MB NTFS image holding one 40 000-byte file whose MFT record has its in-use
+    /// bit cleared in <c>Bytes</c>; the caller writes the bytes back.</summary>
+    private (string Image, byte[] Data, byte[] Bytes, int Mft, int Record) NtfsImageWithDeletedRecord(string imageName, string fileName)
     {
-        var image = Path.Combine(_dir, "nt.img");
+        var image = Path.Combine(_dir, imageName);
         using (var f = File.Create(image)) f.SetLength(16 << 20);
         Tool("mkntfs", "-F", "-Q", "-q", image);
         var data = Enumerable.Range(0, 40_000).Select(i => (byte)(i % 251)).ToArray();
-        File.WriteAllBytes(Path.Combine(_dir, "kayit.bin"), data);
-        Tool("ntfscp", "-f", image, Path.Combine(_dir, "kayit.bin"), "Silinecek kayıt.bin");
+        var source = Path.ChangeExtension(image, ".bin");
+        File.WriteAllBytes(source, data);
+        Tool("ntfscp", "-f", image, source, fileName);
 
         // Dosyanın MFT kaydında "kullanımda" bitini temizle (Windows silince olduğu gibi).
         var bytes = File.ReadAllBytes(image);
         var cluster = BitConverter.ToUInt16(bytes, 0x0B) * bytes[0x0D];
-        var mft = BitConverter.ToInt64(bytes, 0x30) * cluster;
-        var name = Encoding.Unicode.GetBytes("Silinecek kayıt.bin");
-        var record = Enumerable.Range(0, 256).Select(i => mft + i * 1024L)
-            .First(r => bytes.AsSpan((int)r, 1024).IndexOf(name) >= 0);
+        var mft = (int)(BitConverter.ToInt64(bytes, 0x30) * cluster);
+        var name = Encoding.Unicode.GetBytes(fileName);
+        var record = Enumerable.Range(0, 256).Select(i => mft + i * 1024).First(r => bytes.AsSpan(r, 1024).IndexOf(name) >= 0);
         bytes[record + 0x16] &= 0xFE;
+        return (image, data, bytes, mft, record);
+    }
+
+    [Fact]
+    public async Task NtfsImageListsARecordMarkedDeletedAndReadsItsClusters()
+    {
+        var (image, data, bytes, _, _) = NtfsImageWithDeletedRecord("nt.img", "Silinecek kayıt.bin");
         File.WriteAllBytes(image, bytes);
 
         using var client = Client();
@@ -135,21 +143,9 @@ public sealed class DataRecoveryTests : IDisposable
     [Fact]
     public async Task NtfsDeletedFileWithLaterRunsInAnExtensionRecordIsReadWhole()
     {
-        var image = Path.Combine(_dir, "parcali.img");
-        using (var f = File.Create(image)) f.SetLength(16 << 20);
-        Tool("mkntfs", "-F", "-Q", "-q", image);
-        var data = Enumerable.Range(0, 40_000).Select(i => (byte)(i % 251)).ToArray();
-        File.WriteAllBytes(Path.Combine(_dir, "parcali.bin"), data);
-        Tool("ntfscp", "-f", image, Path.Combine(_dir, "parcali.bin"), "Parçalı.bin");
-
+        var (image, data, bytes, mft, record) = NtfsImageWithDeletedRecord("parcali.img", "Parçalı.bin");
         // Silinmiş kaydın ilk kümesi asıl kayıtta kalır, kalan kümeler boş bir önceki kayda
         // (uzantı kaydı, VCN 1'den) taşınır.
-        var bytes = File.ReadAllBytes(image);
-        var cluster = BitConverter.ToUInt16(bytes, 0x0B) * bytes[0x0D];
-        var mft = (int)(BitConverter.ToInt64(bytes, 0x30) * cluster);
-        var name = Encoding.Unicode.GetBytes("Parçalı.bin");
-        var record = Enumerable.Range(0, 256).Select(i => mft + i * 1024).First(r => bytes.AsSpan(r, 1024).IndexOf(name) >= 0);
-        bytes[record + 0x16] &= 0xFE;
         var extension = record - 1024;
         Array.Copy(bytes, record, bytes, extension, 1024);
         BitConverter.GetBytes((long)(record - mft) / 1024).CopyTo(bytes, extension + 0x20);
